@@ -1,0 +1,42 @@
+using NebulaAPI.Networking;
+using NebulaAPI.Packets;
+using ProjectOrbitalRing.Patches.Logic.AssemblerModule;
+
+namespace ProjectOrbitalRing.Utils
+{
+    public sealed class SyncAssemblerModuleData
+    {
+        public int PlanetId { get; set; }
+        public int AssemblerId { get; set; }
+        public int EntityId { get; set; }
+        public int ItemId { get; set; }
+        public int Count { get; set; }
+        public int Inc { get; set; }
+        public int Need { get; set; }
+    }
+
+    [RegisterPacketProcessor]
+    public sealed class SyncAssemblerModuleDataProcessor
+        : BasePacketProcessor<SyncAssemblerModuleData>
+    {
+        public override void ProcessPacket(SyncAssemblerModuleData packet, INebulaConnection connection)
+        {
+            if (IsHost || packet == null || packet.Count < 0 || packet.Count > 1 ||
+                packet.Inc < 0 || packet.Inc > packet.Count * 10 ||
+                packet.Need < 0 || packet.Need > 1 ||
+                !MultiplayerTransfers.TryGetAssembler(
+                    packet.PlanetId, packet.AssemblerId, out var factory) ||
+                factory.assemblerPool[packet.AssemblerId].entityId != packet.EntityId)
+                return;
+
+            AssemblerModulePatches.ApplyNetworkData(factory, packet.AssemblerId,
+                new AssemblerModuleData
+                {
+                    ItemId = packet.ItemId,
+                    ItemCount = packet.Count,
+                    ItemInc = packet.Inc,
+                    NeedCount = packet.Need
+                });
+        }
+    }
+}
