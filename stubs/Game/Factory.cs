@@ -1,0 +1,46 @@
+// Stand-in for the game's factory types (Assembly-CSharp): plain fields, and the methods the patches target.
+public enum EMinerType
+{
+    None,
+    Water,
+    Vein,
+    Oil
+}
+
+public class PrefabDesc
+{
+    public EMinerType minerType;
+    public int minerPeriod;
+}
+
+public struct MinerComponent
+{
+    public int id;
+    public int entityId;
+    public EMinerType type;
+    public int period;
+}
+
+public class PlanetData
+{
+    public int id;
+    public int waterItemId;
+}
+
+public class FactorySystem
+{
+    public PlanetData planet;
+    public MinerComponent[] minerPool = new MinerComponent[8];
+    public int minerCursor = 1;
+
+    public FactorySystem(PlanetData planet) => this.planet = planet;
+
+    /// <summary>Takes the next pool slot and sets the period from the prefab.</summary>
+    public int NewMinerComponent(int entityId, PrefabDesc desc)
+    {
+        if (minerCursor == minerPool.Length) System.Array.Resize(ref minerPool, minerPool.Length * 2);
+        int id = minerCursor++;
+        minerPool[id] = new MinerComponent { id = id, entityId = entityId, period = desc.minerPeriod };
+        return id;
+    }
+}

@@ -1,0 +1,19 @@
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ProjectOrbitalRing.Tests
+{
+    /// <summary>Loads the plug-in once, as the loader does: construct, then Awake.</summary>
+    internal static class PluginHost
+    {
+        internal static readonly ProjectOrbitalRing Plugin = Load();
+
+        private static ProjectOrbitalRing Load()
+        {
+            var plugin = new ProjectOrbitalRing();
+            plugin.Awake();
+            return plugin;
+        }
+    }
+}
