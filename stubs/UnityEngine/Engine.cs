@@ -4,11 +4,14 @@ namespace UnityEngine
     public class Object
     {
         public string name { get; set; }
+        public static void Destroy(Object obj) { }
+        public static void DestroyImmediate(Object obj) { }
         public static implicit operator bool(Object o) => o is not null;
     }
 
     public class Component : Object
     {
+        public Transform transform { get; set; } = new();
     }
 
     public class Behaviour : Component
@@ -27,5 +30,27 @@ namespace UnityEngine
     {
         public static Camera main { get; set; }
         public Matrix4x4 projectionMatrix { get; set; } = Matrix4x4.identity;
+        public bool orthographic { get; set; }
+    }
+}
+
+namespace UnityEngine
+{
+    public class Transform
+    {
+        public Vector3 position { get; set; }
+        public Quaternion rotation { get; set; } = Quaternion.identity;
+        public Vector3 forward => rotation * Vector3.forward;
+    }
+
+    public static class Time
+    {
+        public static int frameCount { get; set; }
+        public static float deltaTime { get; set; } = 1f / 60f;
+    }
+
+    public class TextAsset : Object
+    {
+        public string text { get; set; }
     }
 }

@@ -268,6 +268,11 @@ namespace UnityEngine
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
         public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+        public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3)
+        {
+            m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w; m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
+            m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w; m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w;
+        }
         public static Matrix4x4 Translate(Vector3 p) => TRS(p, Quaternion.identity, Vector3.one);
         public static Matrix4x4 TRS(Vector3 p, Quaternion q, Vector3 s)
         {
@@ -344,6 +349,7 @@ namespace UnityEngine
     public static class GeometryUtility
     {
         public static Plane[] CalculateFrustumPlanes(Camera camera) => CalculateFrustumPlanes(camera.projectionMatrix);
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) => CalculateFrustumPlanes(camera).CopyTo(planes, 0);
         /// <summary>The stand-in's camera sees everything: six planes facing inward from infinity.</summary>
         public static Plane[] CalculateFrustumPlanes(Matrix4x4 m) =>
         [
@@ -358,6 +364,40 @@ namespace UnityEngine
                 if (p.GetDistanceToPoint(b.center) + r < 0f) return false;
             }
             return true;
+        }
+    }
+
+    public struct Color32
+    {
+        public byte r, g, b, a;
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+    }
+
+    public static class LineUtility
+    {
+        /// <summary>Ramer-Douglas-Peucker: keeps the indices of the points needed to stay within tolerance, both ends included.</summary>
+        public static void Simplify(System.Collections.Generic.List<Vector3> points, float tolerance, System.Collections.Generic.List<int> pointsToKeep)
+        {
+            pointsToKeep.Clear();
+            if (points.Count == 0) return;
+            pointsToKeep.Add(0);
+            if (points.Count > 1) { Keep(points, 0, points.Count - 1, tolerance, pointsToKeep); pointsToKeep.Add(points.Count - 1); }
+        }
+
+        private static void Keep(System.Collections.Generic.List<Vector3> points, int first, int last, float tolerance, System.Collections.Generic.List<int> kept)
+        {
+            float farthest = 0f; int index = -1;
+            var line = points[last] - points[first];
+            for (int i = first + 1; i < last; i++)
+            {
+                var offset = points[i] - points[first];
+                var distance = line.sqrMagnitude > 0f ? Vector3.Cross(line, offset).magnitude / line.magnitude : offset.magnitude;
+                if (distance > farthest) { farthest = distance; index = i; }
+            }
+            if (index < 0 || farthest <= tolerance) return;
+            Keep(points, first, index, tolerance, kept);
+            kept.Add(index);
+            Keep(points, index, last, tolerance, kept);
         }
     }
 }

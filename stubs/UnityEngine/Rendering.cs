@@ -1,0 +1,178 @@
+// Stand-in for the engine's rendering types (UnityEngine): meshes keep their data, materials keep
+// their properties; nothing is drawn. Only the members the plug-in uses.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public class Mesh : Object
+    {
+        private readonly List<int[]> subMeshes = new() { Array.Empty<int>() };
+        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
+        public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
+        public Vector4[] tangents { get; set; } = Array.Empty<Vector4>();
+        public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
+        public Color[] colors { get; set; } = Array.Empty<Color>();
+        public Color32[] colors32 { get; set; } = Array.Empty<Color32>();
+        public Bounds bounds { get; set; }
+        public bool isReadable { get; set; } = true;
+        public IndexFormat indexFormat { get; set; }
+        public int subMeshCount
+        {
+            get => subMeshes.Count;
+            set { while (subMeshes.Count < value) subMeshes.Add(Array.Empty<int>()); subMeshes.RemoveRange(value, subMeshes.Count - value); }
+        }
+        public int[] triangles { get => subMeshes.SelectMany(t => t).ToArray(); set { subMeshCount = 1; subMeshes[0] = value; } }
+        public int[] GetTriangles(int submesh) => subMeshes[submesh];
+        public uint GetIndexCount(int submesh) => (uint)subMeshes[submesh].Length;
+        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetNormals(List<Vector3> v) => normals = v.ToArray();
+        public void SetTangents(List<Vector4> v) => tangents = v.ToArray();
+        public void SetUVs(int channel, List<Vector2> v) => uv = v.ToArray();
+        public void SetColors(List<Color> v) => colors = v.ToArray();
+        public void SetTriangles(List<int> t, int submesh) { if (submesh >= subMeshCount) subMeshCount = submesh + 1; subMeshes[submesh] = t.ToArray(); }
+        public void SetTriangles(int[] t, int submesh) => SetTriangles(t.ToList(), submesh);
+        public void SetTriangles(List<int> t, int submesh, bool calculateBounds) => SetTriangles(t, submesh);
+        public void RecalculateTangents() { }
+        public void RecalculateNormals() { }
+        public void UploadMeshData(bool markNoLongerReadable) => isReadable = !markNoLongerReadable;
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero);
+            foreach (var v in vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
+        {
+            var v = new List<Vector3>(); var n = new List<Vector3>(); var t = new List<int>(); var u = new List<Vector2>();
+            foreach (var c in combine)
+            {
+                int offset = v.Count;
+                v.AddRange(c.mesh.vertices.Select(p => useMatrices ? c.transform.MultiplyPoint3x4(p) : p));
+                n.AddRange(c.mesh.normals.Select(p => useMatrices ? c.transform.MultiplyVector(p) : p));
+                u.AddRange(c.mesh.uv);
+                t.AddRange(c.mesh.GetTriangles(c.subMeshIndex).Select(i => i + offset));
+            }
+            vertices = v.ToArray(); normals = n.ToArray(); uv = u.ToArray(); triangles = t.ToArray();
+        }
+    }
+
+    public struct CombineInstance
+    {
+        public Mesh mesh;
+        public int subMeshIndex;
+        public Matrix4x4 transform;
+    }
+
+    public class Shader : Object
+    {
+        private static readonly Dictionary<string, int> ids = new();
+        public static Shader Find(string name) => null;
+        public bool isSupported { get; set; } = true;
+        public static int PropertyToID(string name)
+        {
+            if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1;
+            return id;
+        }
+    }
+
+    public class Material : Object
+    {
+        private readonly Dictionary<int, object> properties = new();
+        public Material(Shader shader) => this.shader = shader;
+        public Material(Material source) { shader = source.shader; properties = new(source.properties); renderQueue = source.renderQueue; }
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public bool HasProperty(string name) => properties.ContainsKey(Shader.PropertyToID(name));
+        public bool HasProperty(int id) => properties.ContainsKey(id);
+        public void SetTexture(string name, Texture value) => properties[Shader.PropertyToID(name)] = value;
+        public void SetTexture(int id, Texture value) => properties[id] = value;
+        public Texture GetTexture(string name) => properties.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
+        public void SetColor(string name, Color value) => properties[Shader.PropertyToID(name)] = value;
+        public void SetColor(int id, Color value) => properties[id] = value;
+        public Color GetColor(string name) => properties.TryGetValue(Shader.PropertyToID(name), out var v) ? (Color)v : default;
+        public void SetFloat(string name, float value) => properties[Shader.PropertyToID(name)] = value;
+        public void SetFloat(int id, float value) => properties[id] = value;
+        public float GetFloat(string name) => properties.TryGetValue(Shader.PropertyToID(name), out var v) ? Convert.ToSingle(v) : 0f;
+        public void SetInt(string name, int value) => properties[Shader.PropertyToID(name)] = value;
+        public void SetInt(int id, int value) => properties[id] = value;
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
+        public void SetOverrideTag(string tag, string value) { }
+    }
+
+    public class MaterialPropertyBlock
+    {
+        private readonly Dictionary<int, object> properties = new();
+        public void Clear() => properties.Clear();
+        public void SetColor(int id, Color value) => properties[id] = value;
+        public void SetFloat(int id, float value) => properties[id] = value;
+        public void SetVector(int id, Vector4 value) => properties[id] = value;
+        public void SetBuffer(int id, ComputeBuffer value) => properties[id] = value;
+        public void SetTexture(int id, Texture value) => properties[id] = value;
+        public Color GetColor(int id) => properties.TryGetValue(id, out var v) ? (Color)v : default;
+        public float GetFloat(int id) => properties.TryGetValue(id, out var v) ? (float)v : 0f;
+    }
+
+    public class ComputeBuffer : IDisposable
+    {
+        public ComputeBuffer(int count, int stride) { this.count = count; this.stride = stride; }
+        public int count { get; }
+        public int stride { get; }
+        public void SetData(Array data) { }
+        public void Release() { }
+        public void Dispose() { }
+    }
+
+    public class Texture : Object
+    {
+    }
+
+    public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17 }
+
+    public class Texture2D : Texture
+    {
+        public TextureFormat format { get; set; } = TextureFormat.RGBA32;
+        public static Texture2D blackTexture { get; } = new() { name = "black" };
+        public static Texture2D whiteTexture { get; } = new() { name = "white" };
+    }
+
+    public class Cubemap : Texture
+    {
+    }
+
+    public class Sprite : Object
+    {
+    }
+
+    public class AssetBundle : Object
+    {
+        /// <summary>The stand-in reads no bundle format: empty or unknown data gives null, as a bad bundle does.</summary>
+        public static AssetBundle LoadFromMemory(byte[] binary) => null;
+        public T LoadAsset<T>(string name) where T : Object => null;
+        public void Unload(bool unloadAllLoadedObjects) { }
+    }
+
+    public static class Resources
+    {
+        public static Object Load(string path, Type systemTypeInstance) => null;
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+    }
+
+    public static class Graphics
+    {
+        public static int DrawCalls;
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null) => DrawCalls++;
+        public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null) => DrawCalls++;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On }
+}
