@@ -4,6 +4,7 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
+using ProjectOrbitalRing.Compatibility;
 using ProjectOrbitalRing.Rendering;
 
 namespace ProjectOrbitalRing
@@ -39,6 +40,8 @@ namespace ProjectOrbitalRing
                 if (type.IsDefined(typeof(HarmonyPatch), false) ||
                     AccessTools.GetDeclaredMethods(type).Any(method => method.IsDefined(typeof(HarmonyPatch), false)))
                     harmony.CreateClassProcessor(type).Patch();
+            BlueprintTweaks.Awake();
+            FastTravelEnabler.Awake();
         }
 
         public void Update()

@@ -1,6 +1,4 @@
 using BepInEx;
-using CommonAPI;
-using ProjectOrbitalRing.Scripts;
 
 namespace ProjectOrbitalRing.Compatibility;
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CommonAPI;
-using CommonAPI.Systems;
 using HarmonyLib;
-using ProjectOrbitalRing.Scripts;
 using UnityEngine;
 
 namespace ProjectOrbitalRing.Patches.Logic.AddVein
