@@ -11,6 +11,7 @@ public class PrefabDesc
 {
     public EMinerType minerType;
     public int minerPeriod;
+    public UnityEngine.Mesh[] lodMeshes;
 }
 
 public struct MinerComponent
@@ -43,4 +44,37 @@ public class FactorySystem
         minerPool[id] = new MinerComponent { id = id, entityId = entityId, period = desc.minerPeriod };
         return id;
     }
+}
+
+public struct EntityData
+{
+    public int id;
+    public short protoId;
+    public short modelIndex;
+    public UnityEngine.Vector3 pos;
+    public UnityEngine.Quaternion rot;
+}
+
+public class ModelProto
+{
+    public int ID;
+    public PrefabDesc prefabDesc;
+}
+
+public class ModelProtoSet
+{
+    public ModelProto[] dataArray = new ModelProto[0];
+
+    public ModelProto Select(int id)
+    {
+        foreach (var model in dataArray)
+            if (model != null && model.ID == id) return model;
+        return null;
+    }
+}
+
+/// <summary>The game's proto database; the stand-in starts empty and the host fills it.</summary>
+public static class LDB
+{
+    public static ModelProtoSet models = new();
 }
