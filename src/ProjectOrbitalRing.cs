@@ -5,6 +5,7 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using ProjectOrbitalRing.Compatibility;
+using ProjectOrbitalRing.Patches.Logic.OrbitalRing;
 using ProjectOrbitalRing.Rendering;
 
 namespace ProjectOrbitalRing
@@ -34,18 +35,49 @@ namespace ProjectOrbitalRing
         {
             logger = Logger;
             RemodelSettings.Configure(Config);
+            StructuralTrackPolicy.Configure(Config);
             harmony = new Harmony(MODGUID);
             // Patch classes carry [HarmonyPatch] on the class or only on their methods; both are patched.
             foreach (var type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly()))
                 if (type.IsDefined(typeof(HarmonyPatch), false) ||
                     AccessTools.GetDeclaredMethods(type).Any(method => method.IsDefined(typeof(HarmonyPatch), false)))
+                {
                     harmony.CreateClassProcessor(type).Patch();
+                    PatchEveryTarget(type);
+                }
             BlueprintTweaks.Awake();
             FastTravelEnabler.Awake();
         }
 
+        /// <summary>
+        /// A patch method may name several targets; Lib.Harmony merges them into the last one, so the
+        /// others are patched here, each once.
+        /// </summary>
+        private static void PatchEveryTarget(Type type)
+        {
+            foreach (var method in AccessTools.GetDeclaredMethods(type))
+            {
+                var targets = method.GetCustomAttributes(typeof(HarmonyPatch), false).Cast<HarmonyPatch>()
+                    .Select(patch => patch.info).Where(info => info.declaringType != null && info.methodName != null).ToList();
+                if (targets.Count < 2) continue;
+                foreach (var info in targets)
+                {
+                    var original = AccessTools.Method(info.declaringType, info.methodName, info.argumentTypes);
+                    var patches = Harmony.GetPatchInfo(original);
+                    if (patches != null && patches.Prefixes.Concat(patches.Postfixes).Concat(patches.Transpilers).Any(patch => patch.PatchMethod == method))
+                        continue;
+                    var patchMethod = new HarmonyMethod(method);
+                    harmony.Patch(original,
+                        prefix: method.IsDefined(typeof(HarmonyPrefix), false) ? patchMethod : null,
+                        postfix: method.IsDefined(typeof(HarmonyPostfix), false) ? patchMethod : null,
+                        transpiler: method.IsDefined(typeof(HarmonyTranspiler), false) ? patchMethod : null);
+                }
+            }
+        }
+
         public void Update()
         {
+            StructuralTrackConstruction.Update();
         }
 
         public static void LogInfo(object data) => logger?.LogInfo(data);

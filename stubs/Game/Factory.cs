@@ -11,6 +11,7 @@ public class PrefabDesc
 {
     public EMinerType minerType;
     public int minerPeriod;
+    public bool isBelt;
     public UnityEngine.Mesh[] lodMeshes;
 }
 
@@ -26,6 +27,13 @@ public class PlanetData
 {
     public int id;
     public int waterItemId;
+    public float radius = 200f;
+    public PlanetFactory factory;
+    public PlanetPhysics physics;
+}
+
+public class PlanetPhysics
+{
 }
 
 public class FactorySystem
@@ -53,12 +61,39 @@ public struct EntityData
     public short modelIndex;
     public UnityEngine.Vector3 pos;
     public UnityEngine.Quaternion rot;
+    public float tilt;
+    public int beltId;
+    public int stationId;
+    public int assemblerId;
+}
+
+public struct PrebuildData
+{
+    public int id;
+    public short protoId;
+    public UnityEngine.Vector3 pos;
+    public UnityEngine.Quaternion rot;
+    public UnityEngine.Quaternion rot2;
+    public float tilt;
 }
 
 public class ModelProto
 {
     public int ID;
     public PrefabDesc prefabDesc;
+}
+
+public class ItemProto
+{
+    public int ID;
+    public PrefabDesc prefabDesc;
+}
+
+public class ItemProtoSet
+{
+    public ItemProto[] dataArray = new ItemProto[0];
+
+    public ItemProto Select(int id) => System.Array.Find(dataArray, item => item?.ID == id);
 }
 
 public class ModelProtoSet
@@ -77,4 +112,5 @@ public class ModelProtoSet
 public static class LDB
 {
     public static ModelProtoSet models = new();
+    public static ItemProtoSet items = new();
 }

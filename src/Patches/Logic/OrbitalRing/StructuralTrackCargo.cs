@@ -14,7 +14,7 @@ using HarmonyLib;
 namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
 {
     [HarmonyPatch]
-    internal static class StructuralTrackCargo
+    internal static partial class StructuralTrackCargo
     {
         /// <summary>
         /// Snapshot of one path's belts, taken once and reused until invalidated.

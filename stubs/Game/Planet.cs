@@ -1,0 +1,357 @@
+// Stand-in for the game's planet factory, cargo traffic and cargo paths (Assembly-CSharp): pools, object
+// links and a byte buffer per path. The methods the patches target do the plain work they rely on.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum EObjectType
+{
+    Entity,
+    Prebuild
+}
+
+public class GalaxyData
+{
+    public PlanetData[] planets = new PlanetData[0];
+
+    public PlanetData PlanetById(int planetId) => Array.Find(planets, planet => planet?.id == planetId);
+}
+
+public static class GameMain
+{
+    public static bool isRunning;
+    public static PlanetData localPlanet;
+    public static GalaxyData galaxy = new();
+}
+
+public class PlanetFactory
+{
+    public PlanetData planet;
+    public int planetId;
+    public EntityData[] entityPool = new EntityData[64];
+    public int entityCursor = 1;
+    public PrebuildData[] prebuildPool = new PrebuildData[64];
+    public int prebuildCursor = 1;
+    public CargoTraffic cargoTraffic;
+    /// <summary>Object links: (object, slot) to (isOutput, other object, other slot); prebuilds have negative ids.</summary>
+    private readonly Dictionary<(int, int), (bool, int, int)> conns = new();
+
+    public PlanetFactory(PlanetData planet)
+    {
+        this.planet = planet;
+        planetId = planet.id;
+        planet.factory = this;
+        cargoTraffic = new CargoTraffic(this);
+    }
+
+    /// <summary>Takes the next entity slot; a belt item (isBelt) also gets its belt component.</summary>
+    public int AddEntityDataWithComponents(EntityData entity, int prebuildId)
+    {
+        if (entityCursor == entityPool.Length) Array.Resize(ref entityPool, entityPool.Length * 2);
+        entity.id = entityCursor++;
+        if (LDB.items.Select(entity.protoId)?.prefabDesc?.isBelt == true)
+            entity.beltId = cargoTraffic.NewBeltComponent(entity.id, 1);
+        entityPool[entity.id] = entity;
+        return entity.id;
+    }
+
+    public int AddPrebuildDataWithComponents(PrebuildData prebuild)
+    {
+        if (prebuildCursor == prebuildPool.Length) Array.Resize(ref prebuildPool, prebuildPool.Length * 2);
+        prebuild.id = prebuildCursor++;
+        prebuildPool[prebuild.id] = prebuild;
+        return prebuild.id;
+    }
+
+    public void ReadObjectConn(int objId, int slot, out bool isOutput, out int otherObjId, out int otherSlot)
+    {
+        conns.TryGetValue((objId, slot), out var conn);
+        (isOutput, otherObjId, otherSlot) = conn;
+    }
+
+    /// <summary>Links both ends.</summary>
+    public void WriteObjectConn(int objId, int slot, bool isOutput, int otherObjId, int otherSlot)
+    {
+        conns[(objId, slot)] = (isOutput, otherObjId, otherSlot);
+        conns[(otherObjId, otherSlot)] = (!isOutput, objId, slot);
+    }
+
+    /// <summary>Links this end only.</summary>
+    public void WriteObjectConnDirect(int objId, int slot, bool isOutput, int otherObjId, int otherSlot) =>
+        conns[(objId, slot)] = (isOutput, otherObjId, otherSlot);
+
+    public void ClearObjectConn(int objId)
+    {
+        for (int slot = 0; slot < 16; slot++) ClearObjectConn(objId, slot);
+    }
+
+    /// <summary>Clears the slot and the other end's slot that points back at it.</summary>
+    public void ClearObjectConn(int objId, int slot)
+    {
+        if (!conns.TryGetValue((objId, slot), out var conn)) return;
+        conns.Remove((objId, slot));
+        if (conns.TryGetValue((conn.Item2, conn.Item3), out var back) && back.Item2 == objId && back.Item3 == slot)
+            conns.Remove((conn.Item2, conn.Item3));
+    }
+
+    /// <summary>The remaining entity's belt drops its links to the removed entity's belt.</summary>
+    public void ApplyEntityDisconnection(int otherEntityId, int removingEntityId, int otherSlotId, int removingSlotId)
+    {
+        int beltId = entityPool[otherEntityId].beltId, removed = entityPool[removingEntityId].beltId;
+        if (beltId <= 0 || removed <= 0) return;
+        var belt = cargoTraffic.beltPool[beltId];
+        int Keep(int id) => id == removed ? 0 : id;
+        cargoTraffic.AlterBeltConnections(beltId, Keep(belt.outputId), Keep(belt.rightInputId), Keep(belt.backInputId), Keep(belt.leftInputId), true);
+    }
+
+    /// <summary>Joins the new belt to the belts its object links name: output slots feed out, the others feed in.</summary>
+    public void OnBeltBuilt(int beltEntityId)
+    {
+        int beltId = entityPool[beltEntityId].beltId, output = 0;
+        var inputs = new List<int>();
+        for (int slot = 0; slot < 4; slot++)
+        {
+            ReadObjectConn(beltEntityId, slot, out bool isOutput, out int other, out _);
+            int otherBelt = other > 0 ? entityPool[other].beltId : 0;
+            if (otherBelt == 0) continue;
+            if (isOutput) output = otherBelt;
+            else inputs.Add(otherBelt);
+        }
+        int back = inputs.Count > 0 ? inputs[0] : 0, right = inputs.Count > 1 ? inputs[1] : 0, left = inputs.Count > 2 ? inputs[2] : 0;
+        if (beltId > 0) cargoTraffic.AlterBeltConnections(beltId, output, right, back, left, true);
+    }
+
+    public void PostRefreshPrebuildDisplay(int prebuildId, bool refreshPos) { }
+}
+
+public struct BeltComponent
+{
+    public int id;
+    public int entityId;
+    public int speed;
+    public int segPathId;
+    public int outputId;
+    public int mainInputId;
+    public int rightInputId;
+    public int backInputId;
+    public int leftInputId;
+}
+
+public struct Cargo
+{
+    public short item;
+    public byte stack;
+    public byte inc;
+}
+
+public class CargoContainer
+{
+    public bool tmpEnabled;
+    public int tmpCargoCount;
+    public Cargo[] cargoPool = new Cargo[64];
+    public int cargoCursor = 1;
+
+    public int AddCargo(short item, byte stack, byte inc)
+    {
+        if (cargoCursor == cargoPool.Length) Array.Resize(ref cargoPool, cargoPool.Length * 2);
+        cargoPool[cargoCursor] = new Cargo { item = item, stack = stack, inc = inc };
+        return cargoCursor++;
+    }
+}
+
+public class CargoTraffic
+{
+    public PlanetFactory factory;
+    public BeltComponent[] beltPool = new BeltComponent[64];
+    public int beltCursor = 1;
+    public CargoPath[] pathPool = new CargoPath[16];
+    public int pathCursor = 1;
+    public CargoContainer container = new();
+
+    public CargoTraffic(PlanetFactory factory) => this.factory = factory;
+
+    public int NewBeltComponent(int entityId, int speed)
+    {
+        if (beltCursor == beltPool.Length) Array.Resize(ref beltPool, beltPool.Length * 2);
+        beltPool[beltCursor] = new BeltComponent { id = beltCursor, entityId = entityId, speed = speed };
+        return beltCursor++;
+    }
+
+    public void UpgradeBeltComponent(int beltId, int speed) => beltPool[beltId].speed = speed;
+
+    /// <summary>Sets the belt's links; the main input is the back input, else the first other one.</summary>
+    public void AlterBeltConnections(int beltId, int outputId, int input0Id, int input1Id, int input2Id, bool updateRender)
+    {
+        ref var belt = ref beltPool[beltId];
+        belt.outputId = outputId;
+        belt.rightInputId = input0Id;
+        belt.backInputId = input1Id;
+        belt.leftInputId = input2Id;
+        belt.mainInputId = input1Id != 0 ? input1Id : input0Id != 0 ? input0Id : input2Id;
+    }
+
+    /// <summary>A new path over the traffic's container.</summary>
+    public CargoPath NewCargoPath(bool closed, int bufferLength)
+    {
+        if (pathCursor == pathPool.Length) Array.Resize(ref pathPool, pathPool.Length * 2);
+        var path = new CargoPath { id = pathCursor, closed = closed, cargoContainer = container, buffer = new byte[bufferLength], bufferLength = bufferLength };
+        pathPool[pathCursor++] = path;
+        return path;
+    }
+
+    public CargoPath GetCargoPath(int pathId) => pathPool[pathId];
+
+    /// <summary>The save format is the game's and is not rebuilt: the pools are kept as they are.</summary>
+    public void Import(System.IO.BinaryReader r) { }
+}
+
+/// <summary>
+/// A cargo takes ten bytes of the buffer: 246 247 248 249 250, its cargo id in four base-100 digits
+/// (each plus one), then 255.
+/// </summary>
+public class CargoPath
+{
+    public int id;
+    public bool closed;
+    public CargoContainer cargoContainer;
+    public List<int> belts = new();
+    public byte[] buffer;
+    public int bufferLength;
+
+    public void AddRelatedBelt(int beltId) => belts.Add(beltId);
+
+    public void RemoveRelatedBelt(int beltId) => belts.Remove(beltId);
+
+    public void TruncBuffer(int length) => bufferLength = Math.Min(length, buffer.Length);
+
+    public void Clear()
+    {
+        belts.Clear();
+        Array.Clear(buffer, 0, buffer.Length);
+    }
+
+    public void Import(System.IO.BinaryReader r) { }
+
+    /// <summary>The start of the cargo covering index, or -1.</summary>
+    int CargoStart(int index)
+    {
+        for (int start = index; start > index - 10 && start >= 0; start--)
+            if (start < bufferLength && buffer[start] == 246 && start + 9 < bufferLength && buffer[start + 9] == 255) return start;
+        return -1;
+    }
+
+    int CargoIdAt(int start)
+    {
+        int cargoId = 0;
+        for (int digit = 5; digit < 9; digit++) cargoId = cargoId * 100 + buffer[digit + start] - 1;
+        return cargoId;
+    }
+
+    int Take(int start)
+    {
+        if (start < 0) return -1;
+        int cargoId = CargoIdAt(start);
+        Array.Clear(buffer, start, 10);
+        return cargoId;
+    }
+
+    int FindCargo(int index, int length)
+    {
+        for (int i = Math.Max(0, index); i < index + length && i < bufferLength; i++)
+            if (CargoStart(i) is >= 0 and var start) return start;
+        return -1;
+    }
+
+    public bool TryInsertItem(int index, int itemId, byte stack, byte inc)
+    {
+        if (index < 0 || index + 10 > bufferLength) return false;
+        for (int i = index; i < index + 10; i++)
+            if (buffer[i] != 0) return false;
+        int cargoId = cargoContainer.AddCargo((short)itemId, stack, inc);
+        buffer[index] = 246; buffer[index + 1] = 247; buffer[index + 2] = 248; buffer[index + 3] = 249; buffer[index + 4] = 250;
+        for (int digit = 8; digit >= 5; digit--, cargoId /= 100) buffer[index + digit] = (byte)(cargoId % 100 + 1);
+        buffer[index + 9] = 255;
+        return true;
+    }
+
+    /// <summary>Inserts one cargo of up to maxStack items from count, and returns how many went in.</summary>
+    public int TryInsertItemWithStackIncreasement(int index, int itemId, int maxStack, ref int count, ref int inc)
+    {
+        int stack = Math.Min(count, maxStack), share = count > 0 ? inc * stack / count : 0;
+        if (stack <= 0 || !TryInsertItem(index, itemId, (byte)stack, (byte)share)) return 0;
+        count -= stack;
+        inc -= share;
+        return stack;
+    }
+
+    public bool HasCargoAtRear() => CargoStart(bufferLength - 1) >= 0;
+
+    public int TestBlankAtHead()
+    {
+        for (int i = 0; i < 10; i++)
+            if (i >= bufferLength || buffer[i] != 0) return -1;
+        return 0;
+    }
+
+    public int GetCargoIdAtRear() => CargoStart(bufferLength - 1) is >= 0 and var start ? CargoIdAt(start) : -1;
+
+    public int GetCargoIdAtIndex(int index, int length) => FindCargo(index, length) is >= 0 and var start ? CargoIdAt(start) : -1;
+
+    public bool GetCargoAtIndex(int index, ref Cargo cargo, ref int cargoId, ref int offset)
+    {
+        int start = CargoStart(index);
+        if (start < 0) return false;
+        cargoId = CargoIdAt(start);
+        cargo = cargoContainer.cargoPool[cargoId];
+        offset = index - start;
+        return true;
+    }
+
+    public int TryPickCargoAtEnd() => Take(CargoStart(bufferLength - 1));
+
+    public int TryPickCargo(int index, int length) => Take(FindCargo(index, length));
+
+    /// <summary>Takes the item in range (filter 0 takes any), or gives 0.</summary>
+    public int TryPickItem(int index, int length, int filter, out byte stack, out byte inc)
+    {
+        stack = inc = 0;
+        int start = FindCargo(index, length);
+        if (start < 0) return 0;
+        var cargo = cargoContainer.cargoPool[CargoIdAt(start)];
+        if (filter != 0 && cargo.item != filter) return 0;
+        Take(start);
+        stack = cargo.stack;
+        inc = cargo.inc;
+        return cargo.item;
+    }
+
+    /// <summary>Takes the rear cargo when its item is one of needs; needIdx is its place there.</summary>
+    public int TryPickItemAtRear(int[] needs, out int needIdx, out byte stack, out byte inc)
+    {
+        needIdx = -1;
+        stack = inc = 0;
+        int start = CargoStart(bufferLength - 1);
+        if (start < 0) return 0;
+        var cargo = cargoContainer.cargoPool[CargoIdAt(start)];
+        needIdx = Array.IndexOf(needs, (int)cargo.item);
+        if (needIdx < 0) return 0;
+        Take(start);
+        stack = cargo.stack;
+        inc = cargo.inc;
+        return cargo.item;
+    }
+
+    /// <summary>Moves each cargo one byte toward the rear where the byte ahead is free.</summary>
+    public void Update()
+    {
+        for (int start = bufferLength - 11; start >= 0; start--)
+            if (buffer[start] == 246 && buffer[start + 9] == 255 && buffer[start + 10] == 0)
+            {
+                Array.Copy(buffer, start, buffer, start + 1, 10);
+                buffer[start] = 0;
+            }
+    }
+
+    /// <summary>Drawing is the engine's: nothing is drawn here.</summary>
+    public void PresentCargos() { }
+}
