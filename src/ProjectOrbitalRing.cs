@@ -4,7 +4,9 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
+using UnityEngine;
 using ProjectOrbitalRing.Compatibility;
+using ProjectOrbitalRing.Patches.Logic;
 using ProjectOrbitalRing.Patches.Logic.OrbitalRing;
 using ProjectOrbitalRing.Rendering;
 
@@ -45,6 +47,9 @@ namespace ProjectOrbitalRing
                     harmony.CreateClassProcessor(type).Patch();
                     PatchEveryTarget(type);
                 }
+            // The courier shaders come with the plug-in's assets; once those are loaded, Shader.Find finds them.
+            LogisticCourierHeightFix.SetShaders(Shader.Find("ProjectOrbitalRing/Logistic Courier Instancing"),
+                Shader.Find("ProjectOrbitalRing/Logistic Courier Effect Instancing"));
             BlueprintTweaks.Awake();
             FastTravelEnabler.Awake();
         }

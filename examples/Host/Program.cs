@@ -6,6 +6,7 @@ using System.Diagnostics;
 using HarmonyLib;
 
 var tracksOff = args.Length > 0 && args[0] == "tracks-off";
+if (!tracksOff) LogicPatches.Run("the game alone");
 var plugin = new ProjectOrbitalRing.ProjectOrbitalRing();
 if (tracksOff) plugin.Config.Bind("Orbital tracks", "StructuralTracks", true, "").Value = false;
 plugin.Awake();
@@ -20,6 +21,7 @@ if (!tracksOff)
     var pump = new PrefabDesc { minerType = EMinerType.Water, minerPeriod = 60 };
     int id = factory.NewMinerComponent(1, pump);
     Console.WriteLine($"water pump {id}: period {factory.minerPool[id].period} (prefab period {pump.minerPeriod})");
+    LogicPatches.Run("with the plug-in");
 }
 
 Console.WriteLine(tracksOff ? "-- orbital tracks, setting StructuralTracks off" : "-- orbital tracks, setting StructuralTracks on");

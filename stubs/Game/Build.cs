@@ -13,6 +13,7 @@ public enum EBuildCondition
 public class BuildPreview
 {
     public ItemProto item;
+    public PrefabDesc desc;
     public int objId;
     public int coverObjId;
     public BuildPreview input;
@@ -66,6 +67,32 @@ public class BuildTool_Path : BuildTool
     public bool CheckBuildConditions() => AllOk(buildPreviews, buildPreviews.Count);
 
     public void CreatePrebuilds() => AddPrebuilds(buildPreviews, buildPreviews.Count);
+}
+
+public class BuildTool_Click : BuildTool
+{
+    public List<BuildPreview> buildPreviews = new();
+
+    /// <summary>
+    /// A power node must reach another one: a built node, another node preview, or the player, within
+    /// 70 (4900 squared); one that reaches none is out of distance.
+    /// </summary>
+    public bool CheckBuildConditions()
+    {
+        foreach (var preview in buildPreviews)
+        {
+            if (preview.desc?.isPowerNode != true) continue;
+            bool reached = false;
+            var nodes = factory.powerSystem.nodePool;
+            for (int i = 1; i < factory.powerSystem.nodeCursor; i++)
+                reached |= nodes[i].id == i && (factory.entityPool[nodes[i].entityId].pos - preview.lpos).sqrMagnitude <= 4900f;
+            foreach (var other in buildPreviews)
+                reached |= other != preview && other.desc?.isPowerNode == true && (other.lpos - preview.lpos).sqrMagnitude <= 4900f;
+            reached |= GameMain.mainPlayer != null && (GameMain.mainPlayer.position - preview.lpos).sqrMagnitude <= 4900f;
+            if (!reached) preview.condition = EBuildCondition.OutOfDistance;
+        }
+        return AllOk(buildPreviews, buildPreviews.Count);
+    }
 }
 
 public class BuildTool_BlueprintPaste : BuildTool

@@ -12,6 +12,8 @@ public class PrefabDesc
     public EMinerType minerType;
     public int minerPeriod;
     public bool isBelt;
+    public bool isPowerNode;
+    public UnityEngine.Vector3 powerPoint;
     public UnityEngine.Mesh[] lodMeshes;
 }
 
@@ -28,6 +30,7 @@ public class PlanetData
     public int id;
     public int waterItemId;
     public float radius = 200f;
+    public float realRadius = 200f;
     public PlanetFactory factory;
     public PlanetPhysics physics;
 }

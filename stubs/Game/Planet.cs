@@ -22,6 +22,42 @@ public static class GameMain
     public static bool isRunning;
     public static PlanetData localPlanet;
     public static GalaxyData galaxy = new();
+    public static Player mainPlayer;
+    public static GameHistoryData history = new();
+}
+
+public static class DSPGame
+{
+    public static bool IsMenuDemo;
+}
+
+public class GameHistoryData
+{
+    public float logisticCourierSpeedModified = 1f;
+}
+
+public class Player
+{
+    public Vector3 position;
+    public PlanetFactory factory;
+}
+
+/// <summary>The game's loading screen: the game calls InvokeOnLoadWorkEnded once its data has loaded.</summary>
+public class VFPreload
+{
+    public static void InvokeOnLoadWorkEnded() { }
+}
+
+public struct PowerNodeComponent
+{
+    public int id;
+    public int entityId;
+}
+
+public class PowerSystem
+{
+    public PowerNodeComponent[] nodePool = new PowerNodeComponent[16];
+    public int nodeCursor = 1;
 }
 
 public class PlanetFactory
@@ -33,6 +69,7 @@ public class PlanetFactory
     public PrebuildData[] prebuildPool = new PrebuildData[64];
     public int prebuildCursor = 1;
     public CargoTraffic cargoTraffic;
+    public PowerSystem powerSystem = new();
     /// <summary>Object links: (object, slot) to (isOutput, other object, other slot); prebuilds have negative ids.</summary>
     private readonly Dictionary<(int, int), (bool, int, int)> conns = new();
 

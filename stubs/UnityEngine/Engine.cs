@@ -7,6 +7,10 @@ namespace UnityEngine
         public static void Destroy(Object obj) { }
         public static void DestroyImmediate(Object obj) { }
         public static implicit operator bool(Object o) => o is not null;
+        public static bool operator ==(Object x, Object y) => ReferenceEquals(x, y);
+        public static bool operator !=(Object x, Object y) => !ReferenceEquals(x, y);
+        public override bool Equals(object other) => ReferenceEquals(this, other);
+        public override int GetHashCode() => base.GetHashCode();
     }
 
     public class Component : Object
@@ -52,5 +56,15 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         public string text { get; set; }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>The engine's log writes to the console.</summary>
+    public static class Debug
+    {
+        public static void Log(object message) => System.Console.WriteLine(message);
+        public static void LogWarning(object message) => System.Console.WriteLine(message);
     }
 }

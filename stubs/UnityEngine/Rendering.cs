@@ -70,8 +70,10 @@ namespace UnityEngine
     public class Shader : Object
     {
         private static readonly Dictionary<string, int> ids = new();
-        public static Shader Find(string name) => null;
+        /// <summary>The engine's shaders are not rebuilt: any name gives a plain shader of that name, with no passes.</summary>
+        public static Shader Find(string name) => new() { name = name };
         public bool isSupported { get; set; } = true;
+        public string[] passNames { get; set; } = new string[0];
         public static int PropertyToID(string name)
         {
             if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1;
@@ -100,6 +102,7 @@ namespace UnityEngine
         public float GetFloat(string name) => properties.TryGetValue(Shader.PropertyToID(name), out var v) ? Convert.ToSingle(v) : 0f;
         public void SetInt(string name, int value) => properties[Shader.PropertyToID(name)] = value;
         public void SetInt(int id, int value) => properties[id] = value;
+        public int FindPass(string passName) => shader == null ? -1 : Array.IndexOf(shader.passNames, passName);
         public void EnableKeyword(string keyword) { }
         public void DisableKeyword(string keyword) { }
         public void SetOverrideTag(string tag, string value) { }
@@ -124,19 +127,33 @@ namespace UnityEngine
         public int count { get; }
         public int stride { get; }
         public void SetData(Array data) { }
+        public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count) { }
         public void Release() { }
         public void Dispose() { }
     }
 
     public class Texture : Object
     {
+        public int width { get; protected set; }
+        public int height { get; protected set; }
     }
 
     public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17 }
 
     public class Texture2D : Texture
     {
+        public Texture2D() { }
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
         public TextureFormat format { get; set; } = TextureFormat.RGBA32;
+
+        /// <summary>Reads a PNG's size from its header; the pixels are the renderer's and are not kept.</summary>
+        public bool LoadImage(byte[] data)
+        {
+            if (data == null || data.Length < 24 || data[0] != 0x89 || data[1] != (byte)'P' || data[2] != (byte)'N' || data[3] != (byte)'G') return false;
+            width = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19];
+            height = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
+            return true;
+        }
         public static Texture2D blackTexture { get; } = new() { name = "black" };
         public static Texture2D whiteTexture { get; } = new() { name = "white" };
     }
@@ -147,6 +164,9 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect, name = texture.name };
     }
 
     public class AssetBundle : Object

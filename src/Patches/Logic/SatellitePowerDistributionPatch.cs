@@ -25,6 +25,10 @@ namespace ProjectOrbitalRing.Patches.Logic {
 			return matcher.InstructionEnumeration();
 		}
 
+		[HarmonyPatch(typeof(VFPreload), nameof(VFPreload.InvokeOnLoadWorkEnded))]
+		[HarmonyPostfix]
+		public static void VFPreload_InvokeOnLoadWorkEnded_Postfix() => ChangeWeiXinPowerPoint();
+
 		/// <summary>
 		/// Adjusts loaded model data in place, so it must run after LDB is populated; a second call
 		/// would raise the points again.
