@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
@@ -52,6 +53,9 @@ namespace ProjectOrbitalRing
                 Shader.Find("ProjectOrbitalRing/Logistic Courier Effect Instancing"));
             BlueprintTweaks.Awake();
             FastTravelEnabler.Awake();
+            // Without the track models (art that may be absent) the track renderer stays idle.
+            try { OrbitalTrackVisuals.Register(); }
+            catch (InvalidDataException e) { LogWarning(e.Message); }
         }
 
         /// <summary>
@@ -83,7 +87,10 @@ namespace ProjectOrbitalRing
         public void Update()
         {
             StructuralTrackConstruction.Update();
+            OrbitalTrackVisuals.Update();
         }
+
+        public void OnDestroy() => OrbitalTrackVisuals.Dispose();
 
         public static void LogInfo(object data) => logger?.LogInfo(data);
 

@@ -402,9 +402,9 @@ namespace ProjectOrbitalRing.Rendering
         static IEnumerable<object> BuildSlot(PlanetFactory factory, SlotState slot, OrbitalAttachmentMesh[][] levels)
         {
             bool occupied = slot.Facility.id > 0;
-            OrbitalFacilityGeometry.SeatState seatState = occupied ? OrbitalFacilityGeometry.SeatState.Built
-                : slot.Available ? OrbitalFacilityGeometry.SeatState.Available
-                : OrbitalFacilityGeometry.SeatState.Blocked;
+            OrbitalFacilityGeometry.SeatState seatState = occupied ? OrbitalFacilityGeometry.SeatState.Connected
+                : slot.Available ? OrbitalFacilityGeometry.SeatState.Vacant
+                : OrbitalFacilityGeometry.SeatState.Unavailable;
             Vector2 seatLongitudes = OrbitalFacilityGeometry.SeatLongitudes(factory, slot.Slot);
             // Bands 1 and 2 are the track bits; each builds a seat at both seat longitudes, with
             // along flipped for the second side.

@@ -32,7 +32,7 @@ internal static class OrbitalFacilityBays
     {
         var armor = surfaces[(int)OrbitalFacilityAttachments.Surface.Armor];
         var recess = surfaces[(int)OrbitalFacilityAttachments.Surface.Recess];
-        var light = surfaces[(int)OrbitalFacilityAttachments.Surface.AccelerationLight];
+        var light = surfaces[(int)OrbitalFacilityAttachments.Surface.BeamLight];
         armor.AddAxialPart("accelerator-shell", frame.Center, frame.Along, frame.Up, frame.Length);
         armor.TubeLining(frame.Center, frame.Along, frame.Up, 1.16f, frame.Length);
         recess.AddAxialPart("accelerator-seam", frame.Center, frame.Along, frame.Up, 1f);
@@ -76,7 +76,7 @@ internal static class OrbitalFacilityBays
         var recess = surfaces[(int)OrbitalFacilityAttachments.Surface.Recess];
         var bushing = surfaces[(int)OrbitalFacilityAttachments.Surface.Ceramic];
         var cable = surfaces[(int)OrbitalFacilityAttachments.Surface.Conductor];
-        var panel = surfaces[(int)OrbitalFacilityAttachments.Surface.SolarPanel];
+        var panel = surfaces[(int)OrbitalFacilityAttachments.Surface.PowerPanel];
         var light = surfaces[(int)OrbitalFacilityAttachments.Surface.PowerLight];
         recess.BeveledBox(frame.Center, frame.Outward, frame.Up, frame.Along,
             new Vector3(1.8f, 1.15f, frame.Length), 0.18f);
@@ -184,9 +184,9 @@ internal static class OrbitalFacilityBays
         var metal = surfaces[(int)OrbitalFacilityAttachments.Surface.Metal];
         var lights = new[]
         {
-            surfaces[(int)OrbitalFacilityAttachments.Surface.CollectorLight],
-            surfaces[(int)OrbitalFacilityAttachments.Surface.FieldLight],
-            surfaces[(int)OrbitalFacilityAttachments.Surface.MatterLight]
+            surfaces[(int)OrbitalFacilityAttachments.Surface.BeamGuide0],
+            surfaces[(int)OrbitalFacilityAttachments.Surface.BeamGuide1],
+            surfaces[(int)OrbitalFacilityAttachments.Surface.BeamGuide2]
         };
         var station = frame.Station.normalized;
         var outward = Vector3.ProjectOnPlane(frame.Outward, station).normalized;

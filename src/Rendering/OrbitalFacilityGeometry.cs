@@ -12,12 +12,12 @@ internal static class OrbitalFacilityGeometry
     internal static void Seat(OrbitalAttachmentMesh[] surfaces, Vector3 center,
         Vector3 across, Vector3 up, Vector3 along, SeatState state)
     {
-        // Vacant falls through to SeatLight.
+        // Vacant falls through to ServiceLight.
         var fifth = state switch
         {
-            SeatState.Unavailable => OrbitalFacilityAttachments.Surface.SeatDark,
-            SeatState.Connected => OrbitalFacilityAttachments.Surface.SupportLight,
-            _ => OrbitalFacilityAttachments.Surface.SeatLight
+            SeatState.Unavailable => OrbitalFacilityAttachments.Surface.UnavailableLight,
+            SeatState.Connected => OrbitalFacilityAttachments.Surface.ConnectedLight,
+            _ => OrbitalFacilityAttachments.Surface.ServiceLight
         };
         AddAssembly(surfaces, "seat-" + state, center, across, up, along,
             OrbitalFacilityAttachments.Surface.Armor,
@@ -124,7 +124,7 @@ internal static class OrbitalFacilityGeometry
                         new Vector3(0.95f, 0.2f, 0.76f), 0.08f);
                     surfaces[(int)OrbitalFacilityAttachments.Surface.Metal]
                         .AddAxialPart("support-hinge", foot, across, up, 1f);
-                    surfaces[(int)OrbitalFacilityAttachments.Surface.SupportLight]
+                    surfaces[(int)OrbitalFacilityAttachments.Surface.ConnectedLight]
                         .AddRod("support-light", firstLight, lastLight);
                 }
                 // Yields once per arm, so at most four steps.

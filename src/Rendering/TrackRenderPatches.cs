@@ -156,6 +156,9 @@ internal static class TrackRenderPatches
 
 internal static class TrackTopology
 {
+    /// <summary>A node links through its slots 0 to 3.</summary>
+    internal const int MaxEndpoints = 4;
+
     /// <summary>
     /// Entity and belt must point at each other. A one-way reference does not count as a node.
     /// </summary>

@@ -67,6 +67,15 @@ public class BuildTool_Path : BuildTool
     public bool CheckBuildConditions() => AllOk(buildPreviews, buildPreviews.Count);
 
     public void CreatePrebuilds() => AddPrebuilds(buildPreviews, buildPreviews.Count);
+
+    public int gizmoSpeed;
+
+    /// <summary>The direction gizmos along the path move at the belt model's speed.</summary>
+    public void UpdateGizmos()
+    {
+        foreach (var preview in buildPreviews)
+            if (preview.desc != null && preview.desc.isBelt) gizmoSpeed = preview.desc.beltSpeed;
+    }
 }
 
 public class BuildTool_Click : BuildTool

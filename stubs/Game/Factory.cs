@@ -11,10 +11,13 @@ public class PrefabDesc
 {
     public EMinerType minerType;
     public int minerPeriod;
+    public int modelIndex;
     public bool isBelt;
+    public int beltSpeed;
     public bool isPowerNode;
     public UnityEngine.Vector3 powerPoint;
     public UnityEngine.Mesh[] lodMeshes;
+    public UnityEngine.GameObject prefab;
 }
 
 public struct MinerComponent
@@ -33,16 +36,58 @@ public class PlanetData
     public float realRadius = 200f;
     public PlanetFactory factory;
     public PlanetPhysics physics;
+    public bool factoryLoaded;
+    public FactoryModel factoryModel;
 }
 
+/// <summary>The planet's colliders in chunks; a change marks them for the physics engine.</summary>
 public class PlanetPhysics
 {
+    public ColliderContainer[] colChunks;
+    public bool colliderDirty;
+
+    public void SetPlanetPhysicsColliderDirty() => colliderDirty = true;
+}
+
+public class ColliderContainer
+{
+    public ColliderData[] colliderPool;
+}
+
+public struct ColliderData
+{
+    public UnityEngine.Vector3 pos;
+    public UnityEngine.Quaternion q;
+}
+
+/// <summary>The planet's factory drawing: entities are drawn through the instancing manager.</summary>
+public class FactoryModel
+{
+    public bool disableFactoryEntities;
+    public GPUInstancingManager gpuiManager;
+}
+
+public struct AssemblerComponent
+{
+    public int id;
+    public int entityId;
+    public int recipeId;
+}
+
+public struct AnimData
+{
+    public float time;
+    public float prepare_length;
+    public float working_length;
+    public uint state;
+    public float power;
 }
 
 public class FactorySystem
 {
     public PlanetData planet;
     public MinerComponent[] minerPool = new MinerComponent[8];
+    public AssemblerComponent[] assemblerPool = new AssemblerComponent[8];
     public int minerCursor = 1;
 
     public FactorySystem(PlanetData planet) => this.planet = planet;
@@ -68,6 +113,7 @@ public struct EntityData
     public int beltId;
     public int stationId;
     public int assemblerId;
+    public int colliderId;
 }
 
 public struct PrebuildData

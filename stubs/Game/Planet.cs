@@ -17,9 +17,17 @@ public class GalaxyData
     public PlanetData PlanetById(int planetId) => Array.Find(planets, planet => planet?.id == planetId);
 }
 
+/// <summary>One loaded game; a new one is made on each load.</summary>
+public class GameData
+{
+}
+
 public static class GameMain
 {
+    public static GameData data;
     public static bool isRunning;
+    public static bool isLoading;
+    public static long gameTick;
     public static PlanetData localPlanet;
     public static GalaxyData galaxy = new();
     public static Player mainPlayer;
@@ -70,6 +78,9 @@ public class PlanetFactory
     public int prebuildCursor = 1;
     public CargoTraffic cargoTraffic;
     public PowerSystem powerSystem = new();
+    public FactorySystem factorySystem;
+    public PlanetTransport transport;
+    public AnimData[] entityAnimPool = new AnimData[64];
     /// <summary>Object links: (object, slot) to (isOutput, other object, other slot); prebuilds have negative ids.</summary>
     private readonly Dictionary<(int, int), (bool, int, int)> conns = new();
 
@@ -79,17 +90,34 @@ public class PlanetFactory
         planetId = planet.id;
         planet.factory = this;
         cargoTraffic = new CargoTraffic(this);
+        factorySystem = new FactorySystem(planet);
+        transport = new PlanetTransport { planet = planet };
     }
 
     /// <summary>Takes the next entity slot; a belt item (isBelt) also gets its belt component.</summary>
     public int AddEntityDataWithComponents(EntityData entity, int prebuildId)
     {
         if (entityCursor == entityPool.Length) Array.Resize(ref entityPool, entityPool.Length * 2);
+        if (entityCursor == entityAnimPool.Length) Array.Resize(ref entityAnimPool, entityPool.Length);
         entity.id = entityCursor++;
-        if (LDB.items.Select(entity.protoId)?.prefabDesc?.isBelt == true)
-            entity.beltId = cargoTraffic.NewBeltComponent(entity.id, 1);
         entityPool[entity.id] = entity;
+        CreateEntityLogicComponents(entity.id, LDB.items.Select(entity.protoId)?.prefabDesc, prebuildId);
         return entity.id;
+    }
+
+    /// <summary>A belt model (isBelt) gets its belt component at the model's speed.</summary>
+    public void CreateEntityLogicComponents(int entityId, PrefabDesc desc, int prebuildId)
+    {
+        if (desc?.isBelt == true)
+            entityPool[entityId].beltId = cargoTraffic.NewBeltComponent(entityId, Math.Max(1, desc.beltSpeed));
+    }
+
+    /// <summary>Turns the entity into another item of the same kind: a belt takes the new speed.</summary>
+    public void UpgradeEntityWithComponents(int entityId, ItemProto newProto)
+    {
+        entityPool[entityId].protoId = (short)newProto.ID;
+        int beltId = entityPool[entityId].beltId;
+        if (beltId > 0) cargoTraffic.UpgradeBeltComponent(beltId, Math.Max(1, newProto.prefabDesc.beltSpeed));
     }
 
     public int AddPrebuildDataWithComponents(PrebuildData prebuild)
@@ -116,6 +144,8 @@ public class PlanetFactory
     /// <summary>Links this end only.</summary>
     public void WriteObjectConnDirect(int objId, int slot, bool isOutput, int otherObjId, int otherSlot) =>
         conns[(objId, slot)] = (isOutput, otherObjId, otherSlot);
+
+    public void ClearObjectConnDirect(int objId, int slot) => conns.Remove((objId, slot));
 
     public void ClearObjectConn(int objId)
     {
@@ -172,6 +202,11 @@ public struct BeltComponent
     public int rightInputId;
     public int backInputId;
     public int leftInputId;
+    public int segIndex;
+    public int segLength;
+    public int segPivotOffset;
+    public int modelBatchIndex;
+    public int modelIndex;
 }
 
 public struct Cargo
@@ -196,6 +231,13 @@ public class CargoContainer
     }
 }
 
+/// <summary>The cap batch of a path end: short paths and long ones.</summary>
+public enum PathCap
+{
+    Short,
+    Long
+}
+
 public class CargoTraffic
 {
     public PlanetFactory factory;
@@ -204,8 +246,131 @@ public class CargoTraffic
     public CargoPath[] pathPool = new CargoPath[16];
     public int pathCursor = 1;
     public CargoContainer container = new();
+    private BeltRenderingBatch[] beltRenderingBatch;
+    private PathRenderingBatch[] pathRenderingBatch;
+    /// <summary>A drawn path's two end caps, each (batch index + 1) * 100000 + node.</summary>
+    private readonly Dictionary<int, int[]> pathRenderers = new();
 
-    public CargoTraffic(PlanetFactory factory) => this.factory = factory;
+    public CargoTraffic(PlanetFactory factory)
+    {
+        this.factory = factory;
+        CreateRenderingBatches();
+    }
+
+    /// <summary>Twelve belt batches (three speeds, four anchor counts) and two path-cap batches.</summary>
+    public void CreateRenderingBatches()
+    {
+        beltRenderingBatch = new BeltRenderingBatch[12];
+        for (int i = 0; i < 12; i++) beltRenderingBatch[i] = new BeltRenderingBatch(i, 2 + i % 4);
+        pathRenderingBatch = new PathRenderingBatch[2];
+        for (int i = 0; i < 2; i++) pathRenderingBatch[i] = new PathRenderingBatch(i);
+    }
+
+    public void DestroyRenderingBatches()
+    {
+        for (int i = 0; i < 12; i++) beltRenderingBatch[i].Free();
+        for (int i = 0; i < 2; i++) pathRenderingBatch[i].Free();
+        for (int beltId = 1; beltId < beltCursor; beltId++) beltPool[beltId].modelBatchIndex = 0;
+        pathRenderers.Clear();
+        CreateRenderingBatches();
+    }
+
+    public void Draw(Camera _cam)
+    {
+        for (int i = 0; i < 12; i++) beltRenderingBatch[i].Draw(_cam);
+        for (int i = 0; i < 2; i++) pathRenderingBatch[i].Draw(_cam);
+    }
+
+    public void ClearStates()
+    {
+        for (int i = 0; i < 12; i++) beltRenderingBatch[i].ClearStates();
+        for (int i = 0; i < 2; i++) pathRenderingBatch[i].ClearStates();
+    }
+
+    public void SetBeltState(int beltId, int state)
+    {
+        ref var belt = ref beltPool[beltId];
+        if (belt.modelBatchIndex > 0) beltRenderingBatch[belt.modelBatchIndex - 1].SetState(belt.modelIndex, state);
+    }
+
+    /// <summary>A selected belt shows its speed times ten.</summary>
+    public void SetBeltSelected(int beltId) => SetBeltState(beltId, beltPool[beltId].speed * 10);
+
+    /// <summary>
+    /// Puts the belt into the batch of its speed (1, 2, 5 and up) and of its anchor count (two when it
+    /// faces its output, else three), with anchors from its position toward its output.
+    /// </summary>
+    public void AlterBeltRenderer(int beltId, EntityData[] entityPool, CargoPath path, bool isFacting)
+    {
+        RemoveBeltRenderer(beltId);
+        ref BeltComponent belt = ref beltPool[beltId];
+        int tier = belt.speed >= 5 ? 2 : belt.speed >= 2 ? 1 : 0;
+        int shape = isFacting ? 0 : 1;
+        Vector3 from = entityPool[belt.entityId].pos;
+        Quaternion rotation = entityPool[belt.entityId].rot;
+        Vector3 to = belt.outputId > 0 ? entityPool[beltPool[belt.outputId].entityId].pos : from + rotation * Vector3.forward;
+        int index = tier * 4 + shape;
+        belt.modelBatchIndex = index + 1;
+        BeltRenderingBatch batch = beltRenderingBatch[index];
+        var anchors = new BeltAnchor[batch.nodeWidth];
+        for (int i = 0; i < anchors.Length; i++)
+        {
+            float step = i / (float)(anchors.Length - 1);
+            anchors[i] = new BeltAnchor { pos = Vector3.Lerp(from, (from + to) * 0.5f, step), rot = rotation, t = belt.segIndex + step * belt.segLength };
+        }
+        int node = batch.AddNodeNoRefresh(anchors);
+        beltPool[beltId].modelIndex = node;
+    }
+
+    public void RemoveBeltRenderer(int beltId)
+    {
+        ref BeltComponent belt = ref beltPool[beltId];
+        if (belt.modelBatchIndex > 0) beltRenderingBatch[belt.modelBatchIndex - 1].RemoveNode(belt.modelIndex);
+        belt.modelBatchIndex = 0;
+        belt.modelIndex = 0;
+    }
+
+    /// <summary>Caps the path's head and tail: a path longer than 10 takes the long cap (batch 1).</summary>
+    public void AlterPathRenderer(int pathId)
+    {
+        RemovePathRenderer(pathId);
+        CargoPath path = pathPool[pathId];
+        if (path == null || path.belts.Count == 0) return;
+        int headIndex = (int)(path.pathLength <= 10 ? PathCap.Short : PathCap.Long);
+        int tailIndex = (int)(path.pathLength <= 10 ? PathCap.Short : PathCap.Long);
+        BeltComponent head = beltPool[path.belts[0]], tail = beltPool[path.belts[path.belts.Count - 1]];
+        int headNode = pathRenderingBatch[headIndex].AddNode(new BeltAnchor { pos = factory.entityPool[head.entityId].pos, rot = factory.entityPool[head.entityId].rot }, head.speed);
+        int tailNode = pathRenderingBatch[tailIndex].AddNode(new BeltAnchor { pos = factory.entityPool[tail.entityId].pos, rot = factory.entityPool[tail.entityId].rot, t = path.pathLength }, tail.speed);
+        pathRenderers[pathId] = new[] { (headIndex + 1) * 100000 + headNode, (tailIndex + 1) * 100000 + tailNode };
+    }
+
+    public void RemovePathRenderer(int pathId)
+    {
+        if (!pathRenderers.TryGetValue(pathId, out var ends)) return;
+        foreach (int end in ends) pathRenderingBatch[end / 100000 - 1].RemoveNode(end % 100000);
+        pathRenderers.Remove(pathId);
+    }
+
+    /// <summary>Sets each drawn anchor's distance along the path from its belt's segment.</summary>
+    public void RefreshPathUV(int pathId)
+    {
+        foreach (int beltId in pathPool[pathId].belts)
+        {
+            BeltComponent belt = beltPool[beltId];
+            if (belt.modelBatchIndex <= 0) continue;
+            BeltRenderingBatch batch = beltRenderingBatch[belt.modelBatchIndex - 1];
+            for (int i = 0; i < batch.nodeWidth; i++)
+                batch.nodePool[belt.modelIndex + i].t = belt.segIndex + i / (float)(batch.nodeWidth - 1) * belt.segLength;
+        }
+    }
+
+    public void RemoveBeltComponent(int id)
+    {
+        RemoveBeltRenderer(id);
+        int pathId = beltPool[id].segPathId;
+        if (pathId > 0 && pathPool[pathId] != null) pathPool[pathId].RemoveRelatedBelt(id);
+        beltPool[id] = default;
+    }
 
     public int NewBeltComponent(int entityId, int speed)
     {
@@ -225,13 +390,14 @@ public class CargoTraffic
         belt.backInputId = input1Id;
         belt.leftInputId = input2Id;
         belt.mainInputId = input1Id != 0 ? input1Id : input0Id != 0 ? input0Id : input2Id;
+        if (updateRender) AlterBeltRenderer(beltId, factory.entityPool, GetCargoPath(belt.segPathId), true);
     }
 
     /// <summary>A new path over the traffic's container.</summary>
     public CargoPath NewCargoPath(bool closed, int bufferLength)
     {
         if (pathCursor == pathPool.Length) Array.Resize(ref pathPool, pathPool.Length * 2);
-        var path = new CargoPath { id = pathCursor, closed = closed, cargoContainer = container, buffer = new byte[bufferLength], bufferLength = bufferLength };
+        var path = new CargoPath { id = pathCursor, closed = closed, cargoContainer = container, buffer = new byte[bufferLength], bufferLength = bufferLength, pointPos = new Vector3[bufferLength] };
         pathPool[pathCursor++] = path;
         return path;
     }
@@ -252,6 +418,10 @@ public class CargoPath
     public bool closed;
     public CargoContainer cargoContainer;
     public List<int> belts = new();
+    public int pathLength => bufferLength;
+    /// <summary>The path's curve, one point per buffer index.</summary>
+    public Vector3[] pointPos = new Vector3[0];
+    public CargoPath outputPath;
     public byte[] buffer;
     public int bufferLength;
 

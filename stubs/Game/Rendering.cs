@@ -2,9 +2,16 @@
 // drawing is the engine's, and nothing is drawn.
 using UnityEngine;
 
+public class StationComponent
+{
+    public int id;
+    public int entityId;
+}
+
 public class PlanetTransport
 {
     public PlanetData planet;
+    public StationComponent[] stationPool = new StationComponent[8];
 }
 
 public class LogisticCourierRenderer
@@ -57,6 +64,7 @@ public class InstanceObjectRenderer
 
 public class GPUInstancingManager
 {
+    public bool renderEntity = true;
     public InstanceObjectRenderer[] objectRenderers = new InstanceObjectRenderer[0];
 
     public InstanceObjectRenderer GetObjectRenderer(int modelIndex) =>

@@ -26,6 +26,18 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
     }
+
+    public class Renderer : Component
+    {
+        public Material[] sharedMaterials { get; set; } = new Material[0];
+    }
+
+    /// <summary>A scene object with its components; children are not kept apart.</summary>
+    public class GameObject : Object
+    {
+        public System.Collections.Generic.List<Component> components = new();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OfType<T>(components));
+    }
 }
 
 namespace UnityEngine
@@ -35,6 +47,9 @@ namespace UnityEngine
         public static Camera main { get; set; }
         public Matrix4x4 projectionMatrix { get; set; } = Matrix4x4.identity;
         public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float fieldOfView { get; set; } = 60f;
+        public int pixelHeight { get; set; } = 1080;
     }
 }
 
@@ -51,6 +66,8 @@ namespace UnityEngine
     {
         public static int frameCount { get; set; }
         public static float deltaTime { get; set; } = 1f / 60f;
+        public static float time { get; set; }
+        public static float unscaledTime { get; set; }
     }
 
     public class TextAsset : Object

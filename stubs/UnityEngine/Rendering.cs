@@ -89,6 +89,7 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => properties.ContainsKey(Shader.PropertyToID(name));
         public bool HasProperty(int id) => properties.ContainsKey(id);
         public void SetTexture(string name, Texture value) => properties[Shader.PropertyToID(name)] = value;
@@ -113,7 +114,9 @@ namespace UnityEngine
         private readonly Dictionary<int, object> properties = new();
         public void Clear() => properties.Clear();
         public void SetColor(int id, Color value) => properties[id] = value;
+        public void SetColor(string name, Color value) => properties[Shader.PropertyToID(name)] = value;
         public void SetFloat(int id, float value) => properties[id] = value;
+        public void SetFloat(string name, float value) => properties[Shader.PropertyToID(name)] = value;
         public void SetVector(int id, Vector4 value) => properties[id] = value;
         public void SetBuffer(int id, ComputeBuffer value) => properties[id] = value;
         public void SetTexture(int id, Texture value) => properties[id] = value;
@@ -169,11 +172,21 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect, name = texture.name };
     }
 
+    /// <summary>
+    /// The engine's bundle format is not read: a loaded bundle gives a blank placeholder of the art asked
+    /// for (an empty mesh, a 1×1 texture, a material on the Standard shader, a plain shader) and no other asset.
+    /// </summary>
     public class AssetBundle : Object
     {
-        /// <summary>The stand-in reads no bundle format: empty or unknown data gives null, as a bad bundle does.</summary>
-        public static AssetBundle LoadFromMemory(byte[] binary) => null;
-        public T LoadAsset<T>(string name) where T : Object => null;
+        public static AssetBundle LoadFromMemory(byte[] binary) => binary == null ? null : new AssetBundle();
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            Object asset = typeof(T) == typeof(Mesh) ? new Mesh() : typeof(T) == typeof(Texture2D) ? new Texture2D(1, 1)
+                : typeof(T) == typeof(Cubemap) ? new Cubemap() : typeof(T) == typeof(Material) ? new Material(Shader.Find("Standard"))
+                : typeof(T) == typeof(Shader) ? Shader.Find(name) : null;
+            if (asset != null) asset.name = name;
+            return (T)asset;
+        }
         public void Unload(bool unloadAllLoadedObjects) { }
     }
 
@@ -187,12 +200,23 @@ namespace UnityEngine
     {
         public static int DrawCalls;
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null) => DrawCalls++;
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true) => DrawCalls++;
         public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null) => DrawCalls++;
+        public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs, int argsOffset, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows, int layer, Camera camera, LightProbeUsage lightProbeUsage) => DrawCalls++;
+    }
+
+    public enum ShadowQuality { Disable, HardOnly, All }
+
+    public static class QualitySettings
+    {
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
     }
 }
 
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum LightProbeUsage { Off, BlendProbes }
 }
