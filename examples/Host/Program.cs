@@ -1,6 +1,7 @@
 // The host: loads the plug-in as the loader would, then drives the game stand-in the way the game runs it.
 // "dotnet run --project examples/Host": every job; with the argument "tracks-off" it loads the plug-in with
-// the orbital-track setting off and runs the track job alone (the host starts itself so once).
+// the orbital-track and air-rail settings off and runs the track and rendering jobs alone (the host starts
+// itself so once).
 using System;
 using System.Diagnostics;
 using HarmonyLib;
@@ -9,6 +10,7 @@ var tracksOff = args.Length > 0 && args[0] == "tracks-off";
 if (!tracksOff) LogicPatches.Run("the game alone");
 var plugin = new ProjectOrbitalRing.ProjectOrbitalRing();
 if (tracksOff) plugin.Config.Bind("Orbital tracks", "StructuralTracks", true, "").Value = false;
+if (tracksOff) plugin.Config.Bind("Remodels", "AirRail", true, "").Value = false;
 plugin.Awake();
 plugin.Update();
 
@@ -26,6 +28,8 @@ if (!tracksOff)
 
 Console.WriteLine(tracksOff ? "-- orbital tracks, setting StructuralTracks off" : "-- orbital tracks, setting StructuralTracks on");
 OrbitalTracks.Run(plugin);
+Console.WriteLine(tracksOff ? "-- rendering, setting AirRail off" : "-- rendering");
+Rendering.Run(plugin);
 
 if (!tracksOff)
 {
