@@ -10,6 +10,8 @@ using ProjectOrbitalRing.Compatibility;
 using ProjectOrbitalRing.Patches.Logic;
 using ProjectOrbitalRing.Patches.Logic.OrbitalRing;
 using ProjectOrbitalRing.Rendering;
+using ProjectOrbitalRing.Utils;
+using NebulaAPI;
 
 namespace ProjectOrbitalRing
 {
@@ -39,6 +41,8 @@ namespace ProjectOrbitalRing
             logger = Logger;
             RemodelSettings.Configure(Config);
             StructuralTrackPolicy.Configure(Config);
+            NebulaModAPI.RegisterPackets(Assembly.GetExecutingAssembly());
+            MultiplayerSync.Initialize();
             harmony = new Harmony(MODGUID);
             // Patch classes carry [HarmonyPatch] on the class or only on their methods; both are patched.
             foreach (var type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly()))
@@ -88,9 +92,14 @@ namespace ProjectOrbitalRing
         {
             StructuralTrackConstruction.Update();
             OrbitalTrackVisuals.Update();
+            MultiplayerSync.Update();
         }
 
-        public void OnDestroy() => OrbitalTrackVisuals.Dispose();
+        public void OnDestroy()
+        {
+            OrbitalTrackVisuals.Dispose();
+            MultiplayerSync.Shutdown();
+        }
 
         public static void LogInfo(object data) => logger?.LogInfo(data);
 

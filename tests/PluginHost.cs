@@ -17,3 +17,11 @@ namespace ProjectOrbitalRing.Tests
         }
     }
 }
+
+namespace ProjectOrbitalRing.Tests
+{
+    /// <summary>The game has an Assert class of its own; in the tests Assert is xunit's.</summary>
+    internal class Assert : Xunit.Assert
+    {
+    }
+}

@@ -7,9 +7,17 @@ using ProjectOrbitalRing.Patches.Logic.OrbitalRing;
 
 namespace ProjectOrbitalRing.Utils
 {
-    internal static class MultiplayerSync
+    /// <summary>
+    /// Host authority: the patches change the host's own state, and this class sends what the other
+    /// players need through the multiplayer mod's public API.
+    /// </summary>
+    internal static partial class MultiplayerSync
     {
         internal const int ProtocolVersion = 2;
+        /// <summary>
+        /// Makes a client request global state only once per session. Reset clears it when a game
+        /// starts or ends.
+        /// </summary>
         private static bool requestedGlobal;
 
         internal static bool IsHost =>
@@ -20,6 +28,10 @@ namespace ProjectOrbitalRing.Utils
             NebulaAPI.NebulaModAPI.IsMultiplayerActive &&
             NebulaAPI.NebulaModAPI.MultiplayerSession.LocalPlayer.IsClient;
 
+        /// <summary>
+        /// True only while a factory action authored by another player is replayed. Local actions
+        /// and single player give false.
+        /// </summary>
         internal static bool IsRemoteFactoryRequest =>
             NebulaAPI.NebulaModAPI.IsMultiplayerActive &&
             NebulaAPI.NebulaModAPI.MultiplayerSession.Factories.IsIncomingRequest.Value &&
@@ -42,6 +54,8 @@ namespace ProjectOrbitalRing.Utils
             NebulaAPI.NebulaModAPI.OnPlanetLoadRequest -= RequestPlanet;
             NebulaAPI.NebulaModAPI.OnPlanetLoadFinished -=
                 OrbitalRingPlanetDataProcessor.PlanetLoaded;
+            // Reset runs after unsubscribing, so no loading state or pending transfers outlive the
+            // session.
             Reset();
         }
 
@@ -67,29 +81,36 @@ namespace ProjectOrbitalRing.Utils
             Send(new OrbitalRingPlanetLoadRequest(planetId));
         }
 
+        /// <summary>
+        /// Does nothing outside multiplayer, so callers need not check the session.
+        /// </summary>
         internal static void Send<T>(T packet) where T : class, new()
         {
             if (NebulaAPI.NebulaModAPI.IsMultiplayerActive)
                 NebulaAPI.NebulaModAPI.MultiplayerSession.Network.SendPacket(packet);
         }
 
+        /// <summary>
+        /// Only the host forwards, to every player except the sender. On clients this does nothing, so
+        /// received packets are never re-broadcast.
+        /// </summary>
         internal static void Relay<T>(T packet, INebulaConnection connection) where T : class, new()
         {
             if (IsHost)
                 NebulaAPI.NebulaModAPI.MultiplayerSession.Network.SendPacketExclude(packet, connection);
         }
 
+        /// <summary>
+        /// The write order must match ImportGlobal exactly: the version number first, then each part
+        /// in the same sequence.
+        /// </summary>
         internal static OrbitalRingGlobalData ExportGlobal()
         {
             using (IWriterProvider writer = NebulaAPI.NebulaModAPI.GetBinaryWriter())
             {
                 var binary = writer.BinaryWriter;
                 binary.Write(ProjectOrbitalRing.VersionNumber());
-                Patches.Logic.ModifyUpgradeTech.Unlock_Save_Load.Export(binary);
-                Patches.Logic.StarGate.Export(binary);
-                Patches.Logic.MathematicalRateEngine.EnergyCalculate.Export(binary);
                 Patches.Logic.GlobalPowerSupplyPatches.Export(binary);
-                Patches.Logic.PlanetFocus.MoonPatch.Export(binary);
                 Patches.Logic.FullPowerMode.FullPowerModePatches.Export(binary);
                 return new OrbitalRingGlobalData { Data = writer.CloseAndGetBytes() };
             }
@@ -105,17 +126,14 @@ namespace ProjectOrbitalRing.Utils
             using (IReaderProvider reader = NebulaAPI.NebulaModAPI.GetBinaryReader(data))
             {
                 var binary = reader.BinaryReader;
+                // importVersion is shared state. The host's version is placed there only for the
+                // length of the import, and the finally block restores it even if reading throws.
                 int previousVersion = ProjectOrbitalRing.importVersion;
                 try
                 {
                     ProjectOrbitalRing.importVersion = binary.ReadInt32();
-                    Patches.Logic.ModifyUpgradeTech.Unlock_Save_Load.Import(binary);
-                    Patches.Logic.StarGate.Import(binary);
-                    Patches.Logic.MathematicalRateEngine.EnergyCalculate.Import(binary);
                     Patches.Logic.GlobalPowerSupplyPatches.Import(binary);
-                    Patches.Logic.PlanetFocus.MoonPatch.Import(binary);
                     Patches.Logic.FullPowerMode.FullPowerModePatches.Import(binary);
-                    Patches.Logic.ModifyUpgradeTech.Unlock_Save_Load.ApplyImportedLuminosity();
                 }
                 finally
                 {
@@ -124,6 +142,10 @@ namespace ProjectOrbitalRing.Utils
             }
         }
 
+        /// <summary>
+        /// Returns null for an unknown planet or a ring index out of range, so packet handlers can drop
+        /// bad ids.
+        /// </summary>
         internal static OrbitalRingStorage GetStorage(
             int planetId, int ringId, bool requireComplete = false)
         {

@@ -7,16 +7,33 @@ using ProjectOrbitalRing.Patches.UI;
 
 namespace ProjectOrbitalRing.Utils
 {
-    internal static class MultiplayerTransfers
+    /// <summary>
+    /// Installs, removals and storage deposits are not done apart on the client and the host: the
+    /// client first moves its own hand items, the host runs the authoritative transaction, and as the
+    /// outcome may differ from the request, the result packet returns any surplus to the client. So
+    /// the slot is taken before latency can let it be filled twice, and no item is made or lost.
+    /// </summary>
+    internal static partial class MultiplayerTransfers
     {
+        /// <summary>
+        /// Sent as plain ints in Kind, so host and client must agree on these values.
+        /// </summary>
         internal const int InstallModule = 0;
         internal const int RemoveModule = 1;
         internal const int DepositStorage = 2;
         internal const int WithdrawStorage = 3;
         internal const int ReplaceModule = 4;
 
+        /// <summary>
+        /// Client side only: requests waiting for the host's result. A result whose id is missing here
+        /// is dropped, so a duplicate result cannot deliver items twice.
+        /// </summary>
         private static readonly Dictionary<long, OrbitalRingItemRequest> Pending =
             new Dictionary<long, OrbitalRingItemRequest>();
+        /// <summary>
+        /// Pre-incremented, so the first id is 1. The host's processor drops ids of 0 or less, and
+        /// Receive treats 0 as a result with no pending request.
+        /// </summary>
         private static long nextRequest;
 
         internal static void Reset() => Pending.Clear();
@@ -170,6 +187,11 @@ namespace ProjectOrbitalRing.Utils
             }
         }
 
+        /// <summary>
+        /// Runs where the state is authoritative. The result starts as a full refund of what was sent.
+        /// Each successful branch lowers it to what the player keeps, so any rejection returns the
+        /// items unchanged.
+        /// </summary>
         internal static OrbitalRingItemResult Execute(OrbitalRingItemRequest request)
         {
             var result = new OrbitalRingItemResult

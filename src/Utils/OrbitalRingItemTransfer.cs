@@ -3,6 +3,7 @@ using NebulaAPI.Packets;
 
 namespace ProjectOrbitalRing.Utils
 {
+    /// <summary>A client's request to install, remove or replace a module, or to deposit or withdraw ring storage.</summary>
     public sealed class OrbitalRingItemRequest
     {
         public long RequestId { get; set; }
@@ -17,6 +18,7 @@ namespace ProjectOrbitalRing.Utils
         public bool ToHand { get; set; }
     }
 
+    /// <summary>What the host's authoritative transaction actually gave back.</summary>
     public sealed class OrbitalRingItemResult
     {
         public long RequestId { get; set; }
@@ -34,6 +36,17 @@ namespace ProjectOrbitalRing.Utils
         {
             if (IsHost && packet != null && packet.RequestId > 0)
                 connection.SendPacket(MultiplayerTransfers.Execute(packet));
+        }
+    }
+
+    [RegisterPacketProcessor]
+    public sealed class OrbitalRingItemResultProcessor
+        : BasePacketProcessor<OrbitalRingItemResult>
+    {
+        public override void ProcessPacket(OrbitalRingItemResult packet, INebulaConnection connection)
+        {
+            if (!IsHost && packet != null)
+                MultiplayerTransfers.Receive(packet);
         }
     }
 }

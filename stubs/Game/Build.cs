@@ -30,12 +30,93 @@ public class BuildPreview
     public Vector3 lpos;
     public Quaternion lrot = Quaternion.identity;
     public Quaternion lrot2 = Quaternion.identity;
+    public Vector3 lpos2;
+    public bool isConnNode;
+    public bool needModel;
     public EBuildCondition condition;
+}
+
+public class BuildModel
+{
+    public string cursorText = "";
+    public int cursorState;
+}
+
+/// <summary>The planet's build grid: a box of cells around a centre, here in whole world units.</summary>
+public class PlanetGrid
+{
+    public Vector4 GratboxByCenterSize(Vector3 center, int size) =>
+        new(center.x - size / 2f, center.z - size / 2f, center.x + size / 2f, center.z + size / 2f);
+
+    public bool IsPointInGratbox(Vector3 point, Vector4 gratbox) =>
+        point.x >= gratbox.x && point.z >= gratbox.y && point.x <= gratbox.z && point.z <= gratbox.w;
+}
+
+public class PlanetAuxData
+{
+    public PlanetGrid activeGrid = new();
+}
+
+public class PlayerAction_Build
+{
+    public BuildModel model = new();
+    public PlanetAuxData planetAux = new();
+}
+
+/// <summary>A raycast hit: an entity or a prebuild.</summary>
+public struct RCHCPU
+{
+    public EObjectType objType;
+    public int objId;
+}
+
+public class RaycastLogic
+{
+    public RCHCPU[] castAll = new RCHCPU[8];
+    public int castAllCount;
+}
+
+public class CommandState
+{
+    public RaycastLogic raycast = new();
+}
+
+public class PlayerController
+{
+    public CommandState cmd = new();
 }
 
 public abstract class BuildTool
 {
     public PlanetFactory factory;
+    public Player player;
+    public PlayerAction_Build actionBuild = new();
+    public PlayerController controller = new();
+    /// <summary>The objects the box cursor overlaps, left by the tool's last DeterminePreviews.</summary>
+    public static int[] _overlappedIds = new int[64];
+    public static int _overlappedCount;
+
+    public ItemProto GetItemProto(int objId) =>
+        LDB.items.Select(objId > 0 ? factory.entityPool[objId].protoId : factory.prebuildPool[-objId].protoId);
+
+    public PrefabDesc GetPrefabDesc(int objId) => GetItemProto(objId)?.prefabDesc;
+
+    public Pose GetObjectPose(int objId) => objId > 0
+        ? new Pose(factory.entityPool[objId].pos, factory.entityPool[objId].rot)
+        : new Pose(factory.prebuildPool[-objId].pos, factory.prebuildPool[-objId].rot);
+
+    /// <summary>The entities under the cursor: the first raycast hit, or those the box overlaps.</summary>
+    protected void PreviewCursorTargets(List<BuildPreview> previews, int cursorType)
+    {
+        previews.Clear();
+        var raycast = controller.cmd.raycast;
+        var count = cursorType == 1 ? _overlappedCount : System.Math.Min(1, raycast.castAllCount);
+        for (int i = 0; i < count; i++)
+        {
+            int objId = cursorType == 1 ? _overlappedIds[i] : raycast.castAll[i].objId;
+            if (objId > 0) previews.Add(new BuildPreview { item = GetItemProto(objId), desc = GetPrefabDesc(objId), objId = objId });
+        }
+    }
 
     /// <summary>Every preview must be Ok.</summary>
     protected static bool AllOk(IEnumerable<BuildPreview> previews, int count)
@@ -78,6 +159,51 @@ public class BuildTool_Path : BuildTool
     }
 }
 
+/// <summary>The dismantle tool: confirm removes the entities of its previews.</summary>
+public class BuildTool_Dismantle : BuildTool
+{
+    public bool filterFacility;
+    public int cursorType;
+    public int cursorSize = 3;
+    public bool castGround = true;
+    public Vector3 castGroundPos;
+    public List<BuildPreview> buildPreviews = new();
+    public List<int> dismantled = new();
+
+    public void DeterminePreviews() => PreviewCursorTargets(buildPreviews, cursorType);
+
+    public void DismantleAction()
+    {
+        if (!VFInput._buildConfirm.onDown && !VFInput._buildConfirm.pressing) return;
+        foreach (var preview in buildPreviews) dismantled.Add(preview.objId);
+        buildPreviews.Clear();
+    }
+}
+
+/// <summary>The upgrade tool: only belts are upgraded here, by upgradeLevel grades.</summary>
+public class BuildTool_Upgrade : BuildTool
+{
+    public int upgradeLevel;
+    public int cursorType;
+    public int cursorSize = 3;
+    public bool castGround = true;
+    public Vector3 castGroundPos;
+    public List<BuildPreview> buildPreviews = new();
+    public List<int> upgraded = new();
+
+    public void DeterminePreviews()
+    {
+        PreviewCursorTargets(buildPreviews, cursorType);
+        buildPreviews.RemoveAll(preview => preview.desc?.isBelt != true);
+    }
+
+    public void UpgradeAction()
+    {
+        if (!VFInput._buildConfirm.onDown && !VFInput._buildConfirm.pressing) return;
+        foreach (var preview in buildPreviews) upgraded.Add(preview.objId);
+    }
+}
+
 public class BuildTool_Click : BuildTool
 {
     public List<BuildPreview> buildPreviews = new();
@@ -114,40 +240,4 @@ public class BuildTool_BlueprintPaste : BuildTool
     public bool CheckBuildConditions() => AllOk(bpPool, bpCursor);
 
     public void CreatePrebuilds() => AddPrebuilds(bpPool, bpCursor);
-}
-
-public class UIBeltWindow
-{
-    public CargoTraffic traffic;
-    public int _beltId;
-    public bool active;
-
-    public int beltId => _beltId;
-
-    public void _Open()
-    {
-        active = true;
-        _OnOpen();
-    }
-
-    public void _OnOpen() { }
-
-    public void _Close() => active = false;
-}
-
-public class UIGame
-{
-    public int inspectBeltId;
-    public UIBeltWindow beltWindow = new();
-
-    /// <summary>Inspecting a belt entity opens the belt window on it.</summary>
-    public void OnPlayerInspecteeChange(EObjectType objType, int objId)
-    {
-        var factory = GameMain.localPlanet?.factory;
-        inspectBeltId = objType == EObjectType.Entity && objId > 0 && factory != null ? factory.entityPool[objId].beltId : 0;
-        if (inspectBeltId <= 0) return;
-        beltWindow.traffic = factory.cargoTraffic;
-        beltWindow._beltId = inspectBeltId;
-        beltWindow._Open();
-    }
 }

@@ -17,6 +17,7 @@ public class PrefabDesc
     public bool isPowerNode;
     public UnityEngine.Vector3 powerPoint;
     public UnityEngine.Mesh[] lodMeshes;
+    public int lodCount;
     public UnityEngine.GameObject prefab;
 }
 
@@ -67,11 +68,22 @@ public class FactoryModel
     public GPUInstancingManager gpuiManager;
 }
 
+public enum ERecipeType
+{
+    None,
+    Smelt,
+    Chemical,
+    Refine,
+    Assemble
+}
+
 public struct AssemblerComponent
 {
     public int id;
     public int entityId;
     public int recipeId;
+    public ERecipeType recipeType;
+    public int speed;
 }
 
 public struct AnimData
@@ -88,6 +100,7 @@ public class FactorySystem
     public PlanetData planet;
     public MinerComponent[] minerPool = new MinerComponent[8];
     public AssemblerComponent[] assemblerPool = new AssemblerComponent[8];
+    public int assemblerCursor = 1;
     public int minerCursor = 1;
 
     public FactorySystem(PlanetData planet) => this.planet = planet;
@@ -135,6 +148,8 @@ public class ModelProto
 public class ItemProto
 {
     public int ID;
+    public string name;
+    public UnityEngine.Sprite iconSprite;
     public PrefabDesc prefabDesc;
 }
 

@@ -44,16 +44,77 @@ public class GameHistoryData
     public float logisticCourierSpeedModified = 1f;
 }
 
+public class ItemBundle
+{
+}
+
+public class Mecha
+{
+    public float buildArea = 80f;
+}
+
+/// <summary>The package: a count and spray points per item.</summary>
+public class StorageComponent
+{
+    private readonly Dictionary<int, (int count, int inc)> items = new();
+
+    public int GetItemCount(int itemId) => items.TryGetValue(itemId, out var stack) ? stack.count : 0;
+
+    public int AddItem(int itemId, int count, int inc)
+    {
+        var stack = items.TryGetValue(itemId, out var held) ? held : default;
+        items[itemId] = (stack.count + count, stack.inc + inc);
+        return count;
+    }
+
+    /// <summary>Takes up to count of the item; count becomes what was taken, inc its share of the points.</summary>
+    public void TakeTailItems(ref int itemId, ref int count, out int inc, bool useBan = false)
+    {
+        var stack = items.TryGetValue(itemId, out var held) ? held : default;
+        count = Math.Min(count, stack.count);
+        inc = stack.count > 0 ? stack.inc * count / stack.count : 0;
+        if (stack.count - count > 0) items[itemId] = (stack.count - count, stack.inc - inc);
+        else items.Remove(itemId);
+    }
+}
+
 public class Player
 {
     public Vector3 position;
     public PlanetFactory factory;
+    public int inhandItemId;
+    public int inhandItemCount;
+    public int inhandItemInc;
+    public StorageComponent package = new();
+    public Mecha mecha = new();
+
+    public void SetHandItemId_Unsafe(int itemId) => inhandItemId = itemId;
+    public void SetHandItemCount_Unsafe(int count) => inhandItemCount = count;
+    public void SetHandItemInc_Unsafe(int inc) => inhandItemInc = inc;
+
+    public int TryAddItemToPackage(int itemId, int count, int inc, bool throwTrash, int objId = 0) => package.AddItem(itemId, count, inc);
+
+    /// <summary>Takes up to count of the item from the hand, or from the package; an emptied hand holds nothing.</summary>
+    public void TakeItemFromPlayer(ref int itemId, ref int count, out int inc, bool fromPackage, ItemBundle bundle)
+    {
+        if (fromPackage)
+        {
+            package.TakeTailItems(ref itemId, ref count, out inc);
+            return;
+        }
+        if (itemId != inhandItemId) count = 0;
+        count = Math.Min(count, inhandItemCount);
+        inc = inhandItemCount > 0 ? inhandItemInc * count / inhandItemCount : 0;
+        inhandItemCount -= count;
+        inhandItemInc -= inc;
+        if (inhandItemCount == 0) inhandItemId = inhandItemInc = 0;
+    }
 }
 
-/// <summary>The game's loading screen: the game calls InvokeOnLoadWorkEnded once its data has loaded.</summary>
+/// <summary>The game's loading screen: the game calls InvokeOnLoadWorkEnded once its data and its UI have loaded.</summary>
 public class VFPreload
 {
-    public static void InvokeOnLoadWorkEnded() { }
+    public static void InvokeOnLoadWorkEnded() => UIRoot.instance.uiGame._Create();
 }
 
 public struct PowerNodeComponent
@@ -66,6 +127,9 @@ public class PowerSystem
 {
     public PowerNodeComponent[] nodePool = new PowerNodeComponent[16];
     public int nodeCursor = 1;
+    public PowerGeneratorComponent[] genPool = new PowerGeneratorComponent[16];
+    public int genCursor = 1;
+    public PowerNetwork[] netPool = new PowerNetwork[8];
 }
 
 public class PlanetFactory
@@ -211,6 +275,9 @@ public struct BeltComponent
 
 public struct Cargo
 {
+    /// <summary>The spray mark (0 none, 1 to 3) for an average of 0 to 10 points an item.</summary>
+    public static readonly int[] fastIncArrowTable = { 0, 1, 2, 2, 3, 3, 3, 3, 3, 3, 3 };
+
     public short item;
     public byte stack;
     public byte inc;

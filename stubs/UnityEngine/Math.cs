@@ -346,10 +346,26 @@ namespace UnityEngine
         public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
     }
 
+    public struct Pose
+    {
+        public Vector3 position;
+        public Quaternion rotation;
+        public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+    }
+
     public struct Rect
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
+        public float xMin => x;
+        public float yMin => y;
+        public float xMax => x + width;
+        public float yMax => y + height;
+        public Vector2 min => new(x, y);
+        public Vector2 max => new(xMax, yMax);
+        public Vector2 size => new(width, height);
+        public Vector2 center => new(x + width / 2, y + height / 2);
     }
 
     public static class GeometryUtility

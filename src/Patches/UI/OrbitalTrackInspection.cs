@@ -6,8 +6,6 @@
  * reads __state and opens the storage window or the power node window. A transpiler on
  * UIPowerNodeWindow makes a global power node with protoId 0 show item 6517 in its title.
  */
-namespace ProjectOrbitalRing.Patches.UI;
-
 using System.Collections.Generic;
 using System.Reflection.Emit;
 using HarmonyLib;
@@ -15,6 +13,8 @@ using UnityEngine;
 using ProjectOrbitalRing.Patches.Logic;
 using ProjectOrbitalRing.Patches.Logic.OrbitalRing;
 using ProjectOrbitalRing.Patches.UI.UIOrbitalRingStorageWindow;
+
+namespace ProjectOrbitalRing.Patches.UI;
 
 [HarmonyPatch]
 internal static class OrbitalTrackInspection

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -169,8 +170,62 @@ namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
         }
     }
 
-    /// <summary>The items a complete ring holds; its contents come with the UI and multiplayer parts.</summary>
+    /// <summary>
+    /// The items a complete ring holds: per item its count and spray points, the custom limits, and per
+    /// station whether each of its five storage slots is shared.
+    /// </summary>
     internal sealed class OrbitalRingStorage
     {
+        internal readonly Dictionary<int, int[]> storageItem = new();
+        internal readonly Dictionary<int, int> storageLimit = new();
+        internal readonly Dictionary<int, StationStoreIsShares> storageShare = new();
+
+        /// <summary>Items, limits and shares, each as a count and then its entries.</summary>
+        internal void Export(BinaryWriter w)
+        {
+            lock (storageItem)
+            {
+                w.Write(storageItem.Count);
+                foreach (var item in storageItem) { w.Write(item.Key); w.Write(item.Value[0]); w.Write(item.Value[1]); }
+                w.Write(storageLimit.Count);
+                foreach (var limit in storageLimit) { w.Write(limit.Key); w.Write(limit.Value); }
+                w.Write(storageShare.Count);
+                foreach (var share in storageShare)
+                {
+                    w.Write(share.Key);
+                    for (int slot = 0; slot < StationStoreIsShares.SlotCount; slot++) w.Write(share.Value[slot]);
+                }
+            }
+        }
+
+        internal void Import(BinaryReader r)
+        {
+            lock (storageItem)
+            {
+                storageItem.Clear();
+                storageLimit.Clear();
+                storageShare.Clear();
+                for (int n = r.ReadInt32(); n > 0; n--) storageItem[r.ReadInt32()] = new[] { r.ReadInt32(), r.ReadInt32() };
+                for (int n = r.ReadInt32(); n > 0; n--) storageLimit[r.ReadInt32()] = r.ReadInt32();
+                for (int n = r.ReadInt32(); n > 0; n--)
+                {
+                    var share = storageShare[r.ReadInt32()] = new StationStoreIsShares();
+                    for (int slot = 0; slot < StationStoreIsShares.SlotCount; slot++) share[slot] = r.ReadBoolean();
+                }
+            }
+        }
+    }
+
+    /// <summary>Whether each of a station's five storage slots is shared with the ring.</summary>
+    internal sealed class StationStoreIsShares
+    {
+        internal const int SlotCount = 5;
+        private readonly bool[] shares = new bool[SlotCount];
+
+        internal bool this[int slot]
+        {
+            get => shares[slot];
+            set => shares[slot] = value;
+        }
     }
 }

@@ -9,6 +9,7 @@
  */
 using HarmonyLib;
 using ProjectOrbitalRing.Patches.Logic.FullPowerMode;
+using ProjectOrbitalRing.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -138,7 +139,7 @@ namespace ProjectOrbitalRing.Patches.UI.FullPowerMode
                     localizer.stringKey = "";
                     localizer.translation = "";
                 }
-                _label.text = Utils.TranslateUtils.TranslateFromJson(LabelText);
+                _label.text = TranslateUtils.TranslateFromJson(LabelText);
             }
             else
             {
@@ -180,7 +181,7 @@ namespace ProjectOrbitalRing.Patches.UI.FullPowerMode
         {
             if (_uiButton != null) _uiButton.highlighted = isOn;
             if (_uiSwitch != null) _uiSwitch.SetToggleNoEvent(isOn);
-            var labelText = Utils.TranslateUtils.TranslateFromJson(LabelText);
+            var labelText = TranslateUtils.TranslateFromJson(LabelText);
             if (_label != null && _label.text != labelText) _label.text = labelText;
         }
     }
