@@ -33,6 +33,12 @@ Rendering.Run(plugin);
 
 if (!tracksOff)
 {
+    Console.WriteLine("-- interface");
+    Interface.Run(plugin);
+}
+
+if (!tracksOff)
+{
     var restart = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "tracks-off") { UseShellExecute = false });
     restart!.WaitForExit();
 }

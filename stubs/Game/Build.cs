@@ -170,7 +170,11 @@ public class BuildTool_Dismantle : BuildTool
     public List<BuildPreview> buildPreviews = new();
     public List<int> dismantled = new();
 
-    public void DeterminePreviews() => PreviewCursorTargets(buildPreviews, cursorType);
+    public void DeterminePreviews()
+    {
+        PreviewCursorTargets(buildPreviews, cursorType);
+        actionBuild.model.cursorText = buildPreviews.Count > 0 ? "Dismantle" : "";
+    }
 
     public void DismantleAction()
     {
@@ -195,6 +199,7 @@ public class BuildTool_Upgrade : BuildTool
     {
         PreviewCursorTargets(buildPreviews, cursorType);
         buildPreviews.RemoveAll(preview => preview.desc?.isBelt != true);
+        actionBuild.model.cursorText = buildPreviews.Count > 0 ? "Upgrade" : "";
     }
 
     public void UpgradeAction()

@@ -57,6 +57,7 @@ public class UIButton : MonoBehaviour
 {
     public enum ItemTipType { Other, Item, Popup }
 
+    [Serializable]
     public class Tips
     {
         public int itemId, itemCount, itemInc, corner, width;

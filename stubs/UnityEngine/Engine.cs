@@ -30,6 +30,9 @@ namespace UnityEngine
             return (T)copies[original];
         }
 
+        private static readonly MethodInfo memberwiseClone = typeof(object).GetMethod(nameof(MemberwiseClone), BindingFlags.Instance | BindingFlags.NonPublic);
+
+        /// <summary>As the engine does: references into the copied hierarchy point at the copies, serializable values are copied, events are not.</summary>
         private static void Remap(object clone, Dictionary<object, object> copies)
         {
             for (var type = clone.GetType(); type != null && type != typeof(object); type = type.BaseType)
@@ -37,7 +40,10 @@ namespace UnityEngine
                 {
                     var value = field.GetValue(clone);
                     if (value == null) continue;
-                    if (copies.TryGetValue(value, out var mapped)) field.SetValue(clone, mapped);
+                    if (value is Delegate) field.SetValue(clone, null);
+                    else if (copies.TryGetValue(value, out var mapped)) field.SetValue(clone, mapped);
+                    else if (value is not Object && value.GetType() is { IsClass: true, IsSerializable: true } type2 && type2 != typeof(string) && value is not Array)
+                        field.SetValue(clone, memberwiseClone.Invoke(value, null));
                     else if (value is Array array && field.FieldType.GetElementType() is { } element && typeof(Object).IsAssignableFrom(element))
                     {
                         var copied = (Array)array.Clone();
