@@ -35,6 +35,8 @@ if (!tracksOff)
 {
     Console.WriteLine("-- interface");
     Interface.Run(plugin);
+    Console.WriteLine("-- multiplayer");
+    Multiplayer.Run(plugin);
 }
 
 if (!tracksOff)

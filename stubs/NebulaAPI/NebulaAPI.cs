@@ -18,6 +18,8 @@ namespace NebulaAPI
         private static readonly Dictionary<Type, object> processors = new();
 
         public static bool IsMultiplayerActive { get; set; }
+        /// <summary>Each packet handed to a processor: its type and the side that received it.</summary>
+        public static readonly List<string> Delivered = new();
         public static Session MultiplayerSession { get; } = new();
 
         public static event Action OnMultiplayerGameStarted;
@@ -57,6 +59,7 @@ namespace NebulaAPI
             foreach (var property in properties) property.SetValue(copy, Read(reader, property.PropertyType));
             var local = MultiplayerSession.LocalPlayer;
             local.IsHost = !local.IsHost;
+            Delivered.Add(typeof(T).Name + (local.IsHost ? " to the host" : " to a client"));
             try { ((BasePacketProcessor<T>)processor).ProcessPacket(copy, from); }
             finally { local.IsHost = !local.IsHost; }
         }
