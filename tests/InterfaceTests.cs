@@ -26,6 +26,7 @@ namespace ProjectOrbitalRing.Tests
                 new ItemProto { ID = 7617 }, new ItemProto { ID = 7618 }
             }).ToArray();
             GameMain.mainPlayer = new Player { factory = world.Factory };
+            LDB.models.dataArray = new[] { 68, 808, 820, 802 }.Select(id => new ModelProto { ID = id, prefabDesc = new PrefabDesc() }).ToArray();
             VFPreload.InvokeOnLoadWorkEnded();
             return world;
         }
@@ -37,6 +38,8 @@ namespace ProjectOrbitalRing.Tests
             for (int i = 0; i < tracks.Length; i++) world.Factory.WriteObjectConn(tracks[i], 0, true, tracks[(i + 1) % tracks.Length], 1);
             world.Factory.cargoTraffic.beltPool[world.Factory.entityPool[tracks[0]].beltId].segPathId = world.Factory.cargoTraffic.NewCargoPath(true, 40).id;
             Frame();
+            // The planet's rings keep their storage from earlier tests: start empty.
+            OrbitalStationManager.Instance.GetPlanetOrbitalRingData(world.Factory.planetId).Rings.ForEach(each => { each.orbitalRingStorage.storageItem.Clear(); each.orbitalRingStorage.storageLimit.Clear(); });
             return (tracks[0], tracks[35]);
         }
 

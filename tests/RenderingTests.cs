@@ -160,7 +160,7 @@ namespace ProjectOrbitalRing.Tests
                 Assert.Equal(0, Cached("geometry"));
                 Assert.Equal(0, Cached("distantChunks"));
             }
-            finally { PluginHost.Plugin.OnDestroy(); }
+            finally { OrbitalTrackVisuals.Dispose(); }
         }
 
         [Fact]
