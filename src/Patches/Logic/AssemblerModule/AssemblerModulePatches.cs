@@ -34,7 +34,8 @@ namespace ProjectOrbitalRing.Patches.Logic.AssemblerModule
         /// <summary>The assembler's module; an assembler with none gets an empty one.</summary>
         internal static AssemblerModuleData GetAssemblerModuleData(FactorySystem factory, int assemblerId)
         {
-            if (!modules.TryGetValue(Key(factory, assemblerId), out var data)) modules[Key(factory, assemblerId)] = data = new AssemblerModuleData();
+            var key = Key(factory, assemblerId);
+            if (!modules.TryGetValue(key, out var data)) modules[key] = data = new AssemblerModuleData();
             return data;
         }
 

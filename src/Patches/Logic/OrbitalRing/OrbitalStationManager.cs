@@ -45,12 +45,13 @@ namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
             while (Rings.Count > layout.StationRingCount) Rings.RemoveAt(Rings.Count - 1);
             while (Rings.Count < layout.StationRingCount) Rings.Add(new EquatorRing());
             foreach (var ring in Rings) ring.Reset(layout.StationCapacity);
+            var walked = new HashSet<int>();
             for (int entityId = 1; entityId < factory.entityCursor; entityId++)
             {
                 ref var entity = ref factory.entityPool[entityId];
                 if (entity.id != entityId) continue;
                 if (entity.stationId > 0 || entity.assemblerId > 0) PlaceFacility(layout, entityId, entity);
-                else if (entity.beltId > 0 && StructuralTrackPolicy.IsTrackItem(entity.protoId)) ReadChain(factory, layout, entityId);
+                else if (entity.beltId > 0 && StructuralTrackPolicy.IsTrackItem(entity.protoId)) ReadChain(factory, layout, entityId, walked);
             }
             Frame = Time.frameCount;
             Stale = false;
@@ -79,15 +80,19 @@ namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
 
         /// <summary>
         /// Follows the track's outputs through tracks of the same item; a chain that comes back to its
-        /// start after turning once around the planet completes its band.
+        /// start after turning once around the planet completes the band of each of its tracks. Each
+        /// track is followed once a read: walked holds the tracks whose chains are already accounted
+        /// for. A walk that joins such a track, or a loop the start is not on, completes nothing (its
+        /// loop's own tracks are followed from themselves).
         /// </summary>
-        void ReadChain(PlanetFactory factory, PosTool.OrbitalRingLayout layout, int start)
+        void ReadChain(PlanetFactory factory, PosTool.OrbitalRingLayout layout, int start, HashSet<int> walked)
         {
+            if (walked.Contains(start)) return;
             var item = factory.entityPool[start].protoId;
-            var (band, ringIndex) = PosTool.CalculateRingPosMark(factory.entityPool[start].pos, layout);
-            if (band < 0) return;
+            var path = new List<int> { start };
+            var onPath = new HashSet<int> { start };
             var turned = 0f;
-            for (int current = start, steps = 0; steps < factory.entityCursor; steps++)
+            for (int current = start; ;)
             {
                 int next = 0;
                 for (int slot = 0; slot < 4 && next == 0; slot++)
@@ -95,13 +100,28 @@ namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
                     factory.ReadObjectConn(current, slot, out bool isOutput, out int other, out _);
                     if (isOutput && other > 0 && factory.entityPool[other].protoId == item) next = other;
                 }
-                if (next == 0) return;
+                if (next == 0 || walked.Contains(next)) break;
                 turned += Mathf.DeltaAngle(Longitude(factory.entityPool[current].pos), Longitude(factory.entityPool[next].pos));
+                if (next == start)
+                {
+                    if (Mathf.Abs(turned) > 180f)
+                        foreach (int track in path)
+                        {
+                            var (band, ringIndex) = PosTool.CalculateRingPosMark(factory.entityPool[track].pos, layout);
+                            if (band >= 0) Complete(Rings[ringIndex], band, item);
+                        }
+                    break;
+                }
+                if (!onPath.Add(next))
+                {
+                    int seen = path.IndexOf(next);
+                    path.RemoveRange(seen, path.Count - seen);
+                    break;
+                }
+                path.Add(next);
                 current = next;
-                if (current != start) continue;
-                if (Mathf.Abs(turned) > 180f) Complete(Rings[ringIndex], band, item);
-                return;
             }
+            walked.UnionWith(path);
         }
 
         static float Longitude(Vector3 position) => Mathf.Atan2(position.x, position.z) * Mathf.Rad2Deg;
