@@ -61,16 +61,22 @@ namespace ProjectOrbitalRing.Tests
                 .Select(slot => slot.itemButton.tips.itemId + "x" + slot.itemAmountText.text).ToArray();
         }
 
-        [Fact]
-        public void InspectingACompleteRingsTrackOpensItsStorageToDepositAndTakeBack()
+        /// <summary>A complete ring with a Tianshu beside it, whose first track the player inspects.</summary>
+        private static (TrackWorld World, (int First, int Last) Ring, UIOrbitalRingStorageWindow Window) InspectRingWithTianshu()
         {
             var world = World();
             var ring = Ring(world, TrackWorld.Track, 12);
             world.Build(Tianshu, TrackWorld.At(10, 90), assemblerId: 3);
             Frame();
+            UIRoot.instance.uiGame.OnPlayerInspecteeChange(EObjectType.Entity, ring.First);
+            return (world, ring, Window);
+        }
+
+        [Fact]
+        public void InspectingACompleteRingsTrackOpensItsStorageToDepositAndTakeBack()
+        {
+            var (world, ring, window) = InspectRingWithTianshu();
             var ui = UIRoot.instance.uiGame;
-            ui.OnPlayerInspecteeChange(EObjectType.Entity, ring.First);
-            var window = Window;
             Assert.True(window.active);
             Assert.False(ui.beltWindow.active);
 
@@ -102,6 +108,27 @@ namespace ProjectOrbitalRing.Tests
             Assert.False(window.active);
             world.Factory.cargoTraffic.beltPool[world.Factory.entityPool[ring.Last].beltId].segPathId = world.Factory.cargoTraffic.NewCargoPath(true, 40).id;
             ui.OnPlayerInspecteeChange(EObjectType.Entity, ring.Last);
+            Assert.False(window.active);
+        }
+
+        [Fact]
+        public void EscapeDuringASplitCancelsTheSplitAndKeepsTheWindowOpen()
+        {
+            var (_, _, window) = InspectRingWithTianshu();
+            var ui = UIRoot.instance.uiGame;
+            (GameMain.mainPlayer.inhandItemId, GameMain.mainPlayer.inhandItemCount) = (Iron, 50);
+            Frame();
+            window.transform.Find("vacant-slot").Find("cargo-slot").GetComponent<UIControlPanelStorageItem>().itemButton.Press(PointerEventData.InputButton.Left);
+            window.transform.Find("inventory-list").Find("item-tile-0").Find("cargo-slot").GetComponent<UIControlPanelStorageItem>().itemButton.Press(PointerEventData.InputButton.Right);
+            Assert.True(ui.gridSplit.active);
+            VFInput.escape = true;
+            Frame();
+            Assert.False(ui.gridSplit.active);
+            Assert.True(window.active);
+            Assert.False(VFInput.escape);
+            Assert.Equal(new[] { Iron + "x50" }, Tiles(window));
+            VFInput.escape = true;
+            Frame();
             Assert.False(window.active);
         }
 

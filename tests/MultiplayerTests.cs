@@ -68,6 +68,19 @@ namespace ProjectOrbitalRing.Tests
         }
 
         [Fact]
+        public void TheHostsFullPowerSwitchReachesTheClients()
+        {
+            AsClientOfARing((world, storage) =>
+            {
+                NebulaModAPI.MultiplayerSession.LocalPlayer.IsHost = true;
+                FullPowerModePatches.Toggle(world.Factory.planetId, 3);
+                Assert.Equal(new[] { "OrbitalRingGlobalData to a client" }, NebulaModAPI.Delivered);
+                Assert.True(FullPowerModePatches.IsFullPowerMode(world.Factory.planetId, 3));
+                FullPowerModePatches.Toggle(world.Factory.planetId, 3);
+            });
+        }
+
+        [Fact]
         public void AClientsDepositAndWithdrawalRunOnTheHost()
         {
             AsClientOfARing((world, storage) =>
@@ -119,6 +132,30 @@ namespace ProjectOrbitalRing.Tests
                 Assert.Empty(storage.storageItem);
                 NebulaModAPI.FinishPlanetLoad(planetId);
                 Assert.Equal(35, storage.storageItem[Iron][0]);
+            });
+        }
+
+        [Fact]
+        public void AClientsModuleRemovalRunsOnTheHostAndComesBack()
+        {
+            AsClientOfARing((world, storage) =>
+            {
+                VFPreload.InvokeOnLoadWorkEnded();
+                var system = world.Factory.factorySystem;
+                int assembler = world.Build(TrackWorld.PlainBelt, GameMain.mainPlayer.position, assemblerId: 1);
+                system.assemblerPool[1] = new AssemblerComponent { id = 1, entityId = assembler };
+                system.assemblerCursor = 2;
+                AssemblerModulePatches.ApplyNetworkData(system, 1, new AssemblerModuleData { ItemId = 7617, ItemCount = 1, NeedCount = 1 });
+                var dismantle = new BuildTool_Dismantle { factory = world.Factory, player = GameMain.mainPlayer };
+                dismantle.controller.cmd.raycast.castAll[0] = new RCHCPU { objType = EObjectType.Entity, objId = assembler };
+                dismantle.controller.cmd.raycast.castAllCount = 1;
+                VFInput._buildConfirm = new VFInput.InputValue { onDown = true };
+                dismantle.DeterminePreviews();
+                dismantle.DismantleAction();
+                VFInput._buildConfirm = default;
+                Assert.Equal(new[] { "OrbitalRingItemRequest to the host", "SyncAssemblerModuleData to a client", "OrbitalRingItemResult to a client" }, NebulaModAPI.Delivered);
+                Assert.Equal(0, AssemblerModulePatches.GetAssemblerModuleData(system, 1).ItemCount);
+                Assert.Equal(1, GameMain.mainPlayer.package.GetItemCount(7617));
             });
         }
 

@@ -96,6 +96,10 @@ static class Interface
 
         var firstTile = window.transform.Find("inventory-list").Find("item-tile-0").Find("cargo-slot").GetComponent<UIControlPanelStorageItem>();
         firstTile.itemButton.Press(PointerEventData.InputButton.Right);
+        VFInput.escape = true;
+        Frame(plugin);
+        Console.WriteLine($"Escape with the split dialog open: split dialog open {ui.gridSplit.active}, storage window open {window.active}, escape used {!VFInput.escape}; {Listing(window)}");
+        firstTile.itemButton.Press(PointerEventData.InputButton.Right);
         Input.keysDown.Add(KeyCode.Return);
         Frame(plugin);
         Input.keysDown.Clear();

@@ -80,11 +80,26 @@ static class Multiplayer
         AssemblerModulePatches.SetAssemblerModuleData(system, 1, new AssemblerModuleData { ItemId = 7617, ItemCount = 1, NeedCount = 1 });
         Console.WriteLine($"host fits Module I: {Packets()}; module {AssemblerModulePatches.GetAssemblerModuleData(system, 1).ItemId}");
 
-        FullPowerModePatches.Toggle(planet.id, 3);
-        var global = MultiplayerSync.ExportGlobal();
-        FullPowerModePatches.Toggle(planet.id, 3);
-        MultiplayerSync.Send(global);
-        Console.WriteLine($"host sends its global state ({global.Data.Length} bytes) with generator 3 at full power: {Packets()}; full power {FullPowerModePatches.IsFullPowerMode(planet.id, 3)}");
+        var power = factory.powerSystem;
+        power.genPool[3] = new PowerGeneratorComponent { id = 3, entityId = assembler, networkId = 1, fuelMask = 1 };
+        power.netPool[1] = new PowerNetwork { id = 1 };
+        var generatorWindow = UIRoot.instance.uiGame.generatorWindow;
+        (generatorWindow.factory, generatorWindow.powerSystem, generatorWindow.generatorId) = (factory, power, 3);
+        generatorWindow._Open();
+        UIRoot.instance.uiGame._Update();
+        GameObject.Find("UI Root/Overlay Canvas/In Game/Windows/Power Generator Window/FullPowerMode/boost-switch").GetComponent<UIButton>().Click();
+        generatorWindow._Close();
+        Console.WriteLine($"host clicks generator 3's full-power switch: {Packets()}; full power {FullPowerModePatches.IsFullPowerMode(planet.id, 3)}");
+
+        AsClient();
+        var dismantle = new BuildTool_Dismantle { factory = factory, player = player };
+        dismantle.controller.cmd.raycast.castAll[0] = new RCHCPU { objType = EObjectType.Entity, objId = assembler };
+        dismantle.controller.cmd.raycast.castAllCount = 1;
+        VFInput._buildConfirm = new VFInput.InputValue { onDown = true, pressing = true };
+        dismantle.DeterminePreviews();
+        dismantle.DismantleAction();
+        VFInput._buildConfirm = default;
+        Console.WriteLine($"client dismantles the module: {Packets()}; module {AssemblerModulePatches.GetAssemblerModuleData(system, 1).ItemId}, Module I in the client's package {player.package.GetItemCount(7617)}");
 
         NebulaModAPI.EndGame();
         NebulaModAPI.IsMultiplayerActive = false;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using ProjectOrbitalRing.Utils;
 
 namespace ProjectOrbitalRing.Patches.Logic.FullPowerMode
 {
@@ -18,6 +19,7 @@ namespace ProjectOrbitalRing.Patches.Logic.FullPowerMode
         internal static void Toggle(int planetId, int generatorId)
         {
             if (!fullPower.Remove((planetId, generatorId))) fullPower.Add((planetId, generatorId));
+            MultiplayerSync.BroadcastGlobal();
         }
 
         internal static void Export(BinaryWriter w)

@@ -100,7 +100,10 @@ namespace ProjectOrbitalRing.Patches.UI.Module
                     continue;
                 }
 
-                AssemblerModulePatches.SetEmpty(factorySystem, assemblerId, true, null);
+                if (NebulaModAPI.IsMultiplayerActive)
+                    MultiplayerTransfers.Remove(factorySystem, assemblerId, GameMain.mainPlayer, false);
+                else
+                    AssemblerModulePatches.SetEmpty(factorySystem, assemblerId, true, null);
             }
 
             // Removes every preview whose objId is a module target, including any the game added

@@ -306,6 +306,7 @@ namespace ProjectOrbitalRing.Patches.UI.UIOrbitalRingStorageWindow
 
         public override void _OnUpdate()
         {
+            HandleSplitEscape();
             OrbitalRingStorage storage = GetCurrentStorage();
             // A missing ring, a player who left the planet, or an escape press closes the window.
             // The escape is marked as used first so the same press does not act again elsewhere.
