@@ -140,6 +140,7 @@ namespace ProjectOrbitalRing.Tests
         {
             AsClientOfARing((world, storage) =>
             {
+                LDB.models.dataArray = new[] { 68, 808, 820, 802 }.Select(id => new ModelProto { ID = id, prefabDesc = new PrefabDesc() }).ToArray();
                 VFPreload.InvokeOnLoadWorkEnded();
                 var system = world.Factory.factorySystem;
                 int assembler = world.Build(TrackWorld.PlainBelt, GameMain.mainPlayer.position, assemblerId: 1);

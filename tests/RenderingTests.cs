@@ -111,14 +111,15 @@ namespace ProjectOrbitalRing.Tests
 
         /// <summary>
         /// The track models are art not in the repo: the test hands the renderer a plain square tube as
-        /// each item's model at each detail level, as the bundle's manifest would.
+        /// each item's model at each detail level, as the bundle's manifest would. A model spans one
+        /// repeat along z, from 0 to its reference arc length.
         /// </summary>
         private static void SupplyTrackModels()
         {
             var tube = new Mesh
             {
-                vertices = new[] { new Vector3(-1, -1, -1), new Vector3(1, -1, -1), new Vector3(1, 1, -1), new Vector3(-1, 1, -1),
-                    new Vector3(-1, -1, 1), new Vector3(1, -1, 1), new Vector3(1, 1, 1), new Vector3(-1, 1, 1) },
+                vertices = new[] { new Vector3(-1, -1, 0), new Vector3(1, -1, 0), new Vector3(1, 1, 0), new Vector3(-1, 1, 0),
+                    new Vector3(-1, -1, 2), new Vector3(1, -1, 2), new Vector3(1, 1, 2), new Vector3(-1, 1, 2) },
                 triangles = new[] { 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 }
             };
             tube.normals = tube.vertices;
@@ -137,8 +138,14 @@ namespace ProjectOrbitalRing.Tests
             int a = world.Build(TrackWorld.Track, TrackWorld.At(8, 10)), b = world.Build(TrackWorld.Track, TrackWorld.At(8, 11));
             Chain(world, a, b);
             PluginHost.Plugin.Update();
-            // The plug-in loaded without the models: the track renderer stayed idle.
+            // The plug-in loaded without the models: the track renderer stayed idle, and a draw of the
+            // traffic, whose only belts are tracks, draws nothing.
             Assert.Equal(0, Cached("geometry"));
+            world.Factory.planet.factoryModel = new FactoryModel { gpuiManager = new GPUInstancingManager() };
+            var camera = new Camera { transform = { position = TrackWorld.At(8, 10) * 1.1f } };
+            int drawn = Graphics.DrawCalls;
+            world.Factory.cargoTraffic.Draw(camera);
+            Assert.Equal(drawn, Graphics.DrawCalls);
 
             SupplyTrackModels();
             try
@@ -149,6 +156,18 @@ namespace ProjectOrbitalRing.Tests
                 PluginHost.Plugin.Update();
                 Assert.Equal(2, Cached("geometry"));
                 Assert.True(Cached("distantChunks") > 0);
+                // The game draws the traffic each frame; the chunk meshes are built within a budget a frame and
+                // then drawn. The game's batches hold none of the tracks: each draw call is a track chunk's.
+                int trackDraws = 0;
+                for (int frame = 0; frame < 100 && trackDraws == 0; frame++)
+                {
+                    Time.frameCount++;
+                    PluginHost.Plugin.Update();
+                    drawn = Graphics.DrawCalls;
+                    world.Factory.cargoTraffic.Draw(camera);
+                    trackDraws = Graphics.DrawCalls - drawn;
+                }
+                Assert.True(trackDraws > 0);
 
                 world.Factory.cargoTraffic.RemoveBeltComponent(world.Belt(b).id);
                 PluginHost.Plugin.Update();

@@ -1,6 +1,7 @@
 // The rendering job: track belts, air belts and a plain belt on the local planet, drawn through the game's
 // belt and path batches as the game draws them, then a frame of the plug-in and a belt removed.
 using System;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 
@@ -79,7 +80,9 @@ static class Rendering
         var camera = new Camera { transform = { position = new Vector3(0, 0, 230) } };
         int drawn = Graphics.DrawCalls;
         traffic.Draw(camera);
-        Console.WriteLine($"one draw of the traffic: {Graphics.DrawCalls - drawn} draw calls");
+        int ownBatches = beltBatches(traffic).Count(batch => batch.nodeCount > 0) + pathBatches(traffic).Count(batch => batch.nodeCount > 0);
+        Console.WriteLine($"one draw of the traffic: {Graphics.DrawCalls - drawn} draw calls, {ownBatches} of them the game's own batches, " +
+            $"{Graphics.DrawCalls - drawn - ownBatches} beyond them (the tracks draw none while their models are the blank placeholder)");
         for (int frame = 0; frame < 3; frame++)
         {
             Time.frameCount++;

@@ -1,4 +1,5 @@
 using System;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ProjectOrbitalRing.Rendering
@@ -207,6 +208,18 @@ internal static class OrbitalTrackVisuals
         }
         // Detail builds advance only after the track update of the same frame.
         if (beltsReady) TrackRenderer.AdvanceDetailBuilds();
+    }
+
+    /// <summary>
+    /// Draws the tracks, ring braces and facility attachments where the game draws its belts each frame.
+    /// </summary>
+    [HarmonyPostfix, HarmonyPatch(typeof(CargoTraffic), nameof(CargoTraffic.Draw))]
+    private static void Draw(CargoTraffic __instance, Camera _cam)
+    {
+        if (!registered || !RemodelSettings.AnyTrack) return;
+        TrackRenderer.Draw(__instance.factory, _cam);
+        OrbitalRingBraces.Draw(__instance.factory, _cam);
+        OrbitalFacilityAttachments.Draw(__instance.factory, _cam);
     }
 
     /// <summary>

@@ -10,7 +10,9 @@ namespace UnityEngine
     public class Mesh : Object
     {
         private readonly List<int[]> subMeshes = new() { Array.Empty<int>() };
-        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
+        private Vector3[] points = Array.Empty<Vector3>();
+        /// <summary>Setting the vertices or the triangles recomputes the bounds, as the engine does.</summary>
+        public Vector3[] vertices { get => points; set { points = value; RecalculateBounds(); } }
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
         public Vector4[] tangents { get; set; } = Array.Empty<Vector4>();
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
@@ -24,7 +26,7 @@ namespace UnityEngine
             get => subMeshes.Count;
             set { while (subMeshes.Count < value) subMeshes.Add(Array.Empty<int>()); subMeshes.RemoveRange(value, subMeshes.Count - value); }
         }
-        public int[] triangles { get => subMeshes.SelectMany(t => t).ToArray(); set { subMeshCount = 1; subMeshes[0] = value; } }
+        public int[] triangles { get => subMeshes.SelectMany(t => t).ToArray(); set { subMeshCount = 1; subMeshes[0] = value; RecalculateBounds(); } }
         public int[] GetTriangles(int submesh) => subMeshes[submesh];
         public uint GetIndexCount(int submesh) => (uint)subMeshes[submesh].Length;
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
@@ -32,7 +34,7 @@ namespace UnityEngine
         public void SetTangents(List<Vector4> v) => tangents = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) => uv = v.ToArray();
         public void SetColors(List<Color> v) => colors = v.ToArray();
-        public void SetTriangles(List<int> t, int submesh) { if (submesh >= subMeshCount) subMeshCount = submesh + 1; subMeshes[submesh] = t.ToArray(); }
+        public void SetTriangles(List<int> t, int submesh) { if (submesh >= subMeshCount) subMeshCount = submesh + 1; subMeshes[submesh] = t.ToArray(); RecalculateBounds(); }
         public void SetTriangles(int[] t, int submesh) => SetTriangles(t.ToList(), submesh);
         public void SetTriangles(List<int> t, int submesh, bool calculateBounds) => SetTriangles(t, submesh);
         public void RecalculateTangents() { }
@@ -174,14 +176,14 @@ namespace UnityEngine
 
     /// <summary>
     /// The engine's bundle format is not read: a loaded bundle gives a blank placeholder of the art asked
-    /// for (an empty mesh, a 1×1 texture, a material on the Standard shader, a plain shader) and no other asset.
+    /// for (an empty mesh, a 1×1 HDR texture, a material on the Standard shader, a plain shader) and no other asset.
     /// </summary>
     public class AssetBundle : Object
     {
         public static AssetBundle LoadFromMemory(byte[] binary) => binary == null ? null : new AssetBundle();
         public T LoadAsset<T>(string name) where T : Object
         {
-            Object asset = typeof(T) == typeof(Mesh) ? new Mesh() : typeof(T) == typeof(Texture2D) ? new Texture2D(1, 1)
+            Object asset = typeof(T) == typeof(Mesh) ? new Mesh() : typeof(T) == typeof(Texture2D) ? new Texture2D(1, 1) { format = TextureFormat.RGBAHalf }
                 : typeof(T) == typeof(Cubemap) ? new Cubemap() : typeof(T) == typeof(Material) ? new Material(Shader.Find("Standard"))
                 : typeof(T) == typeof(Shader) ? Shader.Find(name) : null;
             if (asset != null) asset.name = name;
