@@ -124,7 +124,6 @@ namespace ProjectOrbitalRing.Tests
             };
             tube.normals = tube.vertices;
             tube.uv = new Vector2[8];
-            tube.RecalculateBounds();
             var models = (IDictionary)typeof(TrackModelAssets).GetField("models", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             foreach (int item in new[] { 6515, 6516, 6517 })
                 for (int lod = 0; lod < 3; lod++)

@@ -34,9 +34,14 @@ namespace UnityEngine
         public void SetTangents(List<Vector4> v) => tangents = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) => uv = v.ToArray();
         public void SetColors(List<Color> v) => colors = v.ToArray();
-        public void SetTriangles(List<int> t, int submesh) { if (submesh >= subMeshCount) subMeshCount = submesh + 1; subMeshes[submesh] = t.ToArray(); RecalculateBounds(); }
+        public void SetTriangles(List<int> t, int submesh) => SetTriangles(t, submesh, true);
         public void SetTriangles(int[] t, int submesh) => SetTriangles(t.ToList(), submesh);
-        public void SetTriangles(List<int> t, int submesh, bool calculateBounds) => SetTriangles(t, submesh);
+        public void SetTriangles(List<int> t, int submesh, bool calculateBounds)
+        {
+            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
+            subMeshes[submesh] = t.ToArray();
+            if (calculateBounds) RecalculateBounds();
+        }
         public void RecalculateTangents() { }
         public void RecalculateNormals() { }
         public void UploadMeshData(bool markNoLongerReadable) => isReadable = !markNoLongerReadable;
