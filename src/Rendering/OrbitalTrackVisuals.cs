@@ -6,7 +6,7 @@ namespace ProjectOrbitalRing.Rendering
 {
 /// <summary>
 /// Chooses per-frame colours, emission, flow offsets and textures for orbital track surfaces, and
-/// runs the per-frame track, brace and attachment updates.
+/// runs the per-frame track, brace and attachment updates and draws.
 /// </summary>
 internal static class OrbitalTrackVisuals
 {
