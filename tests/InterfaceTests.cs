@@ -205,15 +205,11 @@ namespace ProjectOrbitalRing.Tests
         {
             var world = World();
             var player = GameMain.mainPlayer;
-            int assembler = world.Build(TrackWorld.PlainBelt, player.position, assemblerId: 1);
+            int assembler = world.Assembler(player.position);
             var system = world.Factory.factorySystem;
-            system.assemblerPool[1] = new AssemblerComponent { id = 1, entityId = assembler };
-            system.assemblerCursor = 2;
             var module = new AssemblerModuleData { ItemId = 7617, ItemCount = 1, NeedCount = 1 };
             AssemblerModulePatches.SetAssemblerModuleData(system, 1, module);
-            var dismantle = new BuildTool_Dismantle { factory = world.Factory, player = player };
-            dismantle.controller.cmd.raycast.castAll[0] = new RCHCPU { objType = EObjectType.Entity, objId = assembler };
-            dismantle.controller.cmd.raycast.castAllCount = 1;
+            var dismantle = world.DismantleTool(assembler);
             VFInput._buildConfirm = new VFInput.InputValue { onDown = true, pressing = true };
             try
             {

@@ -143,13 +143,9 @@ namespace ProjectOrbitalRing.Tests
                 LDB.models.dataArray = new[] { 68, 808, 820, 802 }.Select(id => new ModelProto { ID = id, prefabDesc = new PrefabDesc() }).ToArray();
                 VFPreload.InvokeOnLoadWorkEnded();
                 var system = world.Factory.factorySystem;
-                int assembler = world.Build(TrackWorld.PlainBelt, GameMain.mainPlayer.position, assemblerId: 1);
-                system.assemblerPool[1] = new AssemblerComponent { id = 1, entityId = assembler };
-                system.assemblerCursor = 2;
+                int assembler = world.Assembler(GameMain.mainPlayer.position);
                 AssemblerModulePatches.ApplyNetworkData(system, 1, new AssemblerModuleData { ItemId = 7617, ItemCount = 1, NeedCount = 1 });
-                var dismantle = new BuildTool_Dismantle { factory = world.Factory, player = GameMain.mainPlayer };
-                dismantle.controller.cmd.raycast.castAll[0] = new RCHCPU { objType = EObjectType.Entity, objId = assembler };
-                dismantle.controller.cmd.raycast.castAllCount = 1;
+                var dismantle = world.DismantleTool(assembler);
                 VFInput._buildConfirm = new VFInput.InputValue { onDown = true };
                 dismantle.DeterminePreviews();
                 dismantle.DismantleAction();
@@ -166,9 +162,7 @@ namespace ProjectOrbitalRing.Tests
             AsClientOfARing((world, storage) =>
             {
                 var system = world.Factory.factorySystem;
-                int assembler = world.Build(TrackWorld.PlainBelt, TrackWorld.At(0, 0), assemblerId: 1);
-                system.assemblerPool[1] = new AssemblerComponent { id = 1, entityId = assembler };
-                system.assemblerCursor = 2;
+                world.Assembler(TrackWorld.At(0, 0));
                 NebulaModAPI.MultiplayerSession.LocalPlayer.IsHost = true;
                 AssemblerModulePatches.SetAssemblerModuleData(system, 1, new AssemblerModuleData { ItemId = 7617, ItemCount = 1, NeedCount = 1 });
                 Assert.Equal(new[] { "SyncAssemblerModuleData to a client" }, NebulaModAPI.Delivered);

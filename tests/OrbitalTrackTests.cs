@@ -39,6 +39,24 @@ namespace ProjectOrbitalRing.Tests
         internal int Build(int item, Vector3 pos, int assemblerId = 0) =>
             Factory.AddEntityDataWithComponents(new EntityData { protoId = (short)item, pos = pos, rot = Quaternion.identity, assemblerId = assemblerId }, 0);
 
+        /// <summary>Assembler 1, standing at pos; returns its entity.</summary>
+        internal int Assembler(Vector3 pos)
+        {
+            int entity = Build(PlainBelt, pos, assemblerId: 1);
+            Factory.factorySystem.assemblerPool[1] = new AssemblerComponent { id = 1, entityId = entity };
+            Factory.factorySystem.assemblerCursor = 2;
+            return entity;
+        }
+
+        /// <summary>The main player's dismantle tool with its cursor on the entity.</summary>
+        internal BuildTool_Dismantle DismantleTool(int entityId)
+        {
+            var tool = new BuildTool_Dismantle { factory = Factory, player = GameMain.mainPlayer };
+            tool.controller.cmd.raycast.castAll[0] = new RCHCPU { objType = EObjectType.Entity, objId = entityId };
+            tool.controller.cmd.raycast.castAllCount = 1;
+            return tool;
+        }
+
         internal (bool Output, int Other, int OtherSlot) Link(int objId, int slot)
         {
             Factory.ReadObjectConn(objId, slot, out var output, out var other, out var otherSlot);

@@ -35,6 +35,15 @@ static class Interface
         return (first, previous);
     }
 
+    /// <summary>The player's dismantle tool with its cursor on the entity.</summary>
+    internal static BuildTool_Dismantle DismantleTool(PlanetFactory factory, Player player, int entityId)
+    {
+        var tool = new BuildTool_Dismantle { factory = factory, player = player };
+        tool.controller.cmd.raycast.castAll[0] = new RCHCPU { objType = EObjectType.Entity, objId = entityId };
+        tool.controller.cmd.raycast.castAllCount = 1;
+        return tool;
+    }
+
     /// <summary>Puts the track's belt on a closed cargo path, as a finished ring's belts are.</summary>
     internal static void ClosePath(PlanetFactory factory, int track) =>
         factory.cargoTraffic.beltPool[factory.entityPool[track].beltId].segPathId = factory.cargoTraffic.NewCargoPath(true, 40).id;
@@ -156,9 +165,7 @@ static class Interface
         AssemblerModulePatches.SetAssemblerModuleData(system, 1, new AssemblerModuleData { ItemId = 7617, ItemCount = 1, NeedCount = 1 });
         var checkbox = GameObject.Find("UI Root/Overlay Canvas/In Game/Function Panel/Build Menu/ux-group/MoudleCheckbox/checkbox-facilities");
         Console.WriteLine($"module checkbox '{checkbox.transform.GetChild(1).GetComponent<Text>().text}' ticked {checkbox.transform.GetChild(0).GetComponent<Image>().enabled}");
-        var dismantle = new BuildTool_Dismantle { factory = factory, player = player };
-        dismantle.controller.cmd.raycast.castAll[0] = new RCHCPU { objType = EObjectType.Entity, objId = assembler };
-        dismantle.controller.cmd.raycast.castAllCount = 1;
+        var dismantle = DismantleTool(factory, player, assembler);
         VFInput._buildConfirm = new VFInput.InputValue { onDown = true, pressing = true };
         dismantle.DeterminePreviews();
         Console.Write($"dismantle the assembler: cursor '{dismantle.actionBuild.model.cursorText.Replace("\r\n", " / ")}'; ");

@@ -92,9 +92,7 @@ static class Multiplayer
         Console.WriteLine($"host clicks generator 3's full-power switch: {Packets()}; full power {FullPowerModePatches.IsFullPowerMode(planet.id, 3)}");
 
         AsClient();
-        var dismantle = new BuildTool_Dismantle { factory = factory, player = player };
-        dismantle.controller.cmd.raycast.castAll[0] = new RCHCPU { objType = EObjectType.Entity, objId = assembler };
-        dismantle.controller.cmd.raycast.castAllCount = 1;
+        var dismantle = Interface.DismantleTool(factory, player, assembler);
         VFInput._buildConfirm = new VFInput.InputValue { onDown = true, pressing = true };
         dismantle.DeterminePreviews();
         dismantle.DismantleAction();
