@@ -79,6 +79,13 @@ namespace ProjectOrbitalRing.Tests
         }
 
         [Fact]
+        public void AFacilityCoordinateJustBelowZeroWrapsToTheFirstSlot()
+        {
+            var planet = World().Factory.planet;
+            Assert.Equal(OrbitalTextureLayout.FacilityLongitude(planet, 0f), OrbitalTextureLayout.FacilityLongitude(planet, -1e-7f));
+        }
+
+        [Fact]
         public void AirBeltsTakeRailBatchesCapsAndSelection()
         {
             var world = World();

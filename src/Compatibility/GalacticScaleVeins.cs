@@ -96,7 +96,7 @@ internal static class GalacticScaleVeins
 
                 bool drillOnly = !forcedRare && type is >= (int)EVeinType.Diamond and <= (int)EVeinType.Mag && rareTheme.RareVeins.Contains(type) &&
                     (type > rareTheme.VeinSpot.Length || rareTheme.VeinSpot[type - 1] == 0);
-                AddMissingResourceType(settings, (EVeinType)type, spots[type], GetNodeCount(richness[type]), counts[type], drillOnly);
+                AddMissingResourceType(settings, (EVeinType)type, spots[type], GetNodeCount(counts[type]), richness[type], drillOnly);
             }
         }
 

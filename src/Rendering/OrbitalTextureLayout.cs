@@ -97,8 +97,9 @@ internal readonly struct OrbitalTextureLayout
         PlanetData planet, float facilityCoordinate)
     {
         var layout = GetFacilityAngles(planet);
-        // This wraps negative and overlarge coordinates; with 12 slots, -0.5 becomes 11.5.
-        float periodic = Mathf.Repeat(facilityCoordinate, layout.Count);
+        // This wraps negative and overlarge coordinates; with 12 slots, -0.5 becomes 11.5. A tiny
+        // negative coordinate rounds up to 12 in the wrap, which the modulo turns back into 0.
+        float periodic = Mathf.Repeat(facilityCoordinate, layout.Count) % layout.Count;
         int slot = Mathf.FloorToInt(periodic);
         double span = layout.Degrees[slot + 1] - layout.Degrees[slot];
         double degrees = layout.Degrees[slot] + span * (periodic - slot);

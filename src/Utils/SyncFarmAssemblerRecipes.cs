@@ -16,6 +16,7 @@ namespace ProjectOrbitalRing.Utils
     {
         public override void ProcessPacket(SyncFarmRecipes packet, INebulaConnection connection)
         {
+            // RecipeId 0 clears the recipe. Any other id must exist in LDB.recipes.
             if (packet == null || packet.RecipeId < 0 ||
                 (packet.RecipeId > 0 && LDB.recipes.Select(packet.RecipeId) == null) ||
                 !MultiplayerTransfers.TryGetAssembler(
@@ -23,10 +24,12 @@ namespace ProjectOrbitalRing.Utils
                 return;
             var factoryData = factory.factory;
             int entityId = factory.assemblerPool[packet.AssemblerId].entityId;
+            // Only buildings with prototype 6254 accept a farm recipe from the network.
             if (factoryData.entityPool[entityId].protoId != 6254) return;
             factory.assemblerPool[packet.AssemblerId].SetRecipe(
                 packet.RecipeId, factoryData.entitySignPool);
             SyncFarmAssemblerRecipes.SyncRecipes(factoryData, packet.AssemblerId, false, false);
+            // Applied locally first, then relayed by the host to the other players.
             MultiplayerSync.Relay(packet, connection);
         }
     }
