@@ -49,7 +49,7 @@ static class AirBeltPowerRenderer
         /// </summary>
         internal void Add(int slot, Support support, float clearance)
         {
-            Vector3 height = new(0f, .58f, 0f);
+            Vector3 height = new(AirBeltMesh.WireSide, AirBeltMesh.WireHeight, 0f);
             Vector3 point = support.Point(height);
             for (int i = 0; i < SupportSlots; i++)
                 if ((Mask & 1 << i) != 0 && (Entries[i].Point(height) - point).sqrMagnitude < clearance * clearance) return;
@@ -337,7 +337,7 @@ static class AirBeltPowerRenderer
             Support second = new Support(junction.End.Point(cover), junction.Start.Rotation);
             Section(first, second, AirBeltMesh.BeamSection, SupportSurface.Steel);
             if (!junction.HasWire) return;
-            Vector3 wireHeight = new(0f, .58f, 0f);
+            Vector3 wireHeight = new(AirBeltMesh.WireSide, AirBeltMesh.WireHeight, 0f);
             Vector3 start = junction.Start.Point(wireHeight);
             Vector3 end = junction.WireEnd;
             Vector3 wire = end - start;
@@ -347,7 +347,8 @@ static class AirBeltPowerRenderer
             Quaternion wireRotation = Quaternion.LookRotation(
                 wire, (start + end).normalized);
             Section(new Support(start, wireRotation), new Support(end, wireRotation),
-                -.008f, .008f, -.008f, .008f);
+                -AirBeltMesh.WireHalfWidth, AirBeltMesh.WireHalfWidth,
+                -AirBeltMesh.WireHalfWidth, AirBeltMesh.WireHalfWidth);
         }
 
         void Section(Support start, Support end, float left, float right,
@@ -1041,7 +1042,7 @@ static class AirBeltPowerRenderer
     {
         point = default;
         wire = default;
-        Vector3 height = new Vector3(0f, .58f, 0f);
+        Vector3 height = new Vector3(AirBeltMesh.WireSide, AirBeltMesh.WireHeight, 0f);
         for (int node = first; node < last; node++)
         {
             BeltAnchor a = batch.nodePool[node];

@@ -14,7 +14,7 @@ internal static class OrbitalConstructionOrientation
 {
     private static bool HasNeighbors(PlanetFactory factory, int entityId)
     {
-        for (int port = 0; port < 4; port++)
+        for (int port = 0; port < TrackTopology.MaxEndpoints; port++)
         {
             factory.ReadObjectConn(entityId, port,
                 out _, out int toId, out _);

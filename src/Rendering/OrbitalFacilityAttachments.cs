@@ -293,7 +293,7 @@ namespace ProjectOrbitalRing.Rendering
         {
             // Only these two item ids count; the first maps to counter 0 (bit 4), the second to
             // counter 1 (bit 8).
-            if (itemId != 6516 && itemId != 6517) return -1;
+            if (itemId != TrackDefinition.OrbitalInteriorTransportId && itemId != TrackDefinition.OrbitalPhotoncatapultId) return -1;
             int ring = PosTool.CalculateRingPosMark(position, layout).Item2;
             if (ring < 0) return -1;
             float coordinate = OrbitalTextureLayout.FacilityCoordinate(planet, position);
@@ -306,7 +306,7 @@ namespace ProjectOrbitalRing.Rendering
             // the 14 unit limit.
             float radians = Mathf.DeltaAngle(seatLongitude * Mathf.Rad2Deg, actualLongitude * Mathf.Rad2Deg) * Mathf.Deg2Rad
                 * new Vector2(position.x, position.z).magnitude;
-            int track = itemId == 6516 ? 0 : 1;
+            int track = itemId == TrackDefinition.OrbitalInteriorTransportId ? 0 : 1;
             return Mathf.Abs(radians) <= 14f ? (ring * layout.StationCapacity + slot) * 2 + track : -1;
         }
 
@@ -413,7 +413,7 @@ namespace ProjectOrbitalRing.Rendering
                 if ((slot.Tracks & band) == 0) continue;
                 for (int side = 0; side < 2; side++)
                 {
-                    Vector3 center = OrbitalTextureLayout.TrackCenter(factory, slot.Ring, band, seatLongitudes[side], 6515);
+                    Vector3 center = OrbitalTextureLayout.TrackCenter(factory, slot.Ring, band, seatLongitudes[side], TrackDefinition.OrbitalTransportId);
                     Vector3 up = center.normalized;
                     Vector3 along = (Vector3.Cross(up, Vector3.up).normalized) * (side == 0 ? -1 : 1);
                     Vector3 across = Vector3.Cross(along, up).normalized;
@@ -455,7 +455,7 @@ namespace ProjectOrbitalRing.Rendering
                 List<Mesh> meshes = surfaces[surfaceIndex].Chunks;
                 if (meshes.Count == 0) continue;
                 // Surfaces 8 to 10 are the three beam guide lanes.
-                bool track = surfaceIndex >= 8 && surfaceIndex <= 10;
+                bool track = surfaceIndex >= (int)Surface.BeamGuide0 && surfaceIndex <= (int)Surface.BeamGuide2;
                 bool signal = IsSignalSurface((Surface)surfaceIndex);
                 Material material = MaterialFor((Surface)surfaceIndex);
                 lighting.Clear();
@@ -464,11 +464,11 @@ namespace ProjectOrbitalRing.Rendering
                 {
                     Color tint = SignalTint((Surface)surfaceIndex);
                     // The unavailable light is steady; the others swing 1.05 to 1.35.
-                    float intensity = surfaceIndex == 13 ? 1f : 1.2f + Mathf.Sin(Time.time * 1.4f) * 0.15f;
+                    float intensity = surfaceIndex == (int)Surface.UnavailableLight ? 1f : 1.2f + Mathf.Sin(Time.time * 1.4f) * 0.15f;
                     if (track)
                     {
                         // Each beam guide lane pulses with its own phase offset.
-                        int lane = surfaceIndex - 8;
+                        int lane = surfaceIndex - (int)Surface.BeamGuide0;
                         // Lanes are 120 degrees apart; cubing the 0..1 wave gives a short peak, so
                         // intensity runs 0.8 to 2.9.
                         float execution = 0.5f + Mathf.Sin(Time.time * 2.2f - lane * Mathf.PI * 2f / 3f) * 0.5f;

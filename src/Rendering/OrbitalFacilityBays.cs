@@ -11,7 +11,7 @@ internal static class OrbitalFacilityBays
     {
         // If no frame can be measured the iterator ends before yielding, so the entity gets no bay
         // geometry at all.
-        if (!TryFrame(factory, ring, band: 1, longitude, 6516, entity, 1.4f, out var frame))
+        if (!TryFrame(factory, ring, band: 1, longitude, TrackDefinition.OrbitalInteriorTransportId, entity, 1.4f, out var frame))
             yield break;
         // Collider ports only exist on the collider tower.
         var tower = entity.protoId == 6265 ? new OrbitalTrackIntersection.TowerSurface(entity) : null;
@@ -58,7 +58,7 @@ internal static class OrbitalFacilityBays
         PlanetFactory factory, int ring, float longitude, EntityData entity)
     {
         if (!TryFrame(factory, ring, band: 2, longitude,
-                6517, entity, 0.95f, out var frame))
+                TrackDefinition.OrbitalPhotoncatapultId, entity, 0.95f, out var frame))
             yield break;
         var tower = new OrbitalTrackIntersection.TowerSurface(entity);
         foreach (var surfaces in levels)

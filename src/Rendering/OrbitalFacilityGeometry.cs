@@ -50,7 +50,7 @@ internal static class OrbitalFacilityGeometry
     {
         var longitude = OrbitalTextureLayout.FacilityLongitude(planet, slot);
         var center = OrbitalTextureLayout.TrackCenterOnPlanet(
-            planet, 0, 1, longitude, 6515);
+            planet, 0, 1, longitude, TrackDefinition.OrbitalTransportId);
         var radius = new Vector2(center.x, center.z).magnitude;
         // x holds the lower-side limit and y the upper-side limit.
         var longitudes = new Vector2(longitude, longitude);
@@ -95,12 +95,12 @@ internal static class OrbitalFacilityGeometry
             // tracks is a bit mask: bit value 1 selects band 1 and bit value 2 selects band 2.
             if ((tracks & band) == 0) continue;
             var bandCenter = OrbitalTextureLayout.TrackCenter(
-                factory, ring, band, longitude, 6515);
+                factory, ring, band, longitude, TrackDefinition.OrbitalTransportId);
             var lateral = Vector3.Dot(bandCenter - entity.pos, across);
             foreach (var sign in new[] { -1f, 1f })
             {
                 var footCenter = OrbitalTextureLayout.TrackCenter(
-                    factory, ring, band, sign < 0f ? seatLongitudes.x : seatLongitudes.y, 6515);
+                    factory, ring, band, sign < 0f ? seatLongitudes.x : seatLongitudes.y, TrackDefinition.OrbitalTransportId);
                 var foot = footCenter + footCenter.normalized * 1.32f;
                 // The anchor aim point is 30.8 m up and 13.2 m to either side, in line with the
                 // band across the entity.

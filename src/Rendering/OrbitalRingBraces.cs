@@ -302,9 +302,9 @@ namespace ProjectOrbitalRing.Rendering
 
         private static Vector3 Center(RingPair pair, float longitude, bool structure)
         {
-            int itemId = structure ? 6515
-                : pair.Band == 1 ? 6516
-                    : 6517;
+            int itemId = structure ? TrackDefinition.OrbitalTransportId
+                : pair.Band == 1 ? TrackDefinition.OrbitalInteriorTransportId
+                    : TrackDefinition.OrbitalPhotoncatapultId;
             return OrbitalTextureLayout.TrackCenter(pair.Factory, pair.Ring, pair.Band, longitude, itemId);
         }
         /// <summary>

@@ -53,7 +53,7 @@ internal static class OrbitalTrackVisuals
         // The first connected interior-transport neighbour decides the direction. From and to are
         // swapped by the output flag so the longitude step follows the flow. With no such
         // neighbour the direction is forward.
-        for (var direction = 0; direction < 4; direction++)
+        for (var direction = 0; direction < TrackTopology.MaxEndpoints; direction++)
         {
             factory.ReadObjectConn(entityId, direction, out var isOutput, out var otherEntity, out _);
             if (!IsEntity(factory, otherEntity) || factory.entityPool[otherEntity].protoId != TrackDefinition.OrbitalInteriorTransportId) continue;
@@ -110,7 +110,7 @@ internal static class OrbitalTrackVisuals
             // Pairs the catapult beams, with at least one pair. RepeatCount 10 gives 5 pairs and a
             // tiling of 5/512.
             var beamPairs = Math.Max(1, Mathf.RoundToInt(layout.RepeatCount / 2f));
-            scaleY = beamPairs / 512f;
+            scaleY = beamPairs / OrbitalTextureLayout.CoordinatePeriod;
         }
         else if (itemId == TrackDefinition.OrbitalTransportId && surface == TrackSurfaceRole.Fittings) scaleY /= 2f;
         // Tiling x = 1, tiling y = scaleY, offset x = 0, offset y = the flow offset.
@@ -124,7 +124,7 @@ internal static class OrbitalTrackVisuals
         var brightness = 1.3f;
         if (detailSurface) brightness = 0.8f;
         else if (glassTrack) brightness = 4.8f;
-        else if (itemId == TrackDefinition.OrbitalTransportId) brightness = 1.6f;
+        else if (itemId == TrackDefinition.OrbitalTransportId) brightness = OrbitalTrackAppearance.StructureLightIntensity;
 
         var tint = detailSurface || itemId == TrackDefinition.OrbitalPhotoncatapultId || glassTrack ? Color.white : lightColor;
         var inactiveBrightness = glassTrack && detailSurface ? 0.55f : 0.18f;

@@ -72,7 +72,7 @@ internal sealed class TrackModelTemplate
         ReferenceArcLength = arcLength;
         // Maps a longitude span onto a 512-unit full turn. For example, a span of π/2 gives 0.25 ×
         // 512 = 128.
-        ReferenceCoordinateSpan = longitudeSpan / (Mathf.PI * 2f) * 512f;
+        ReferenceCoordinateSpan = longitudeSpan / (Mathf.PI * 2f) * OrbitalTextureLayout.CoordinatePeriod;
     }
 }
 

@@ -204,7 +204,7 @@ namespace ProjectOrbitalRing.Rendering
                     Vector2[] bounds = model.TriangleLongitudinalBounds[surface];
                     if (bounds.Length == 0) continue;
                     Array.Clear(mapping, 0, mapping.Length);
-                    bool localCoordinates = itemId == 6516 && (surface == 1 || surface == 4);
+                    bool localCoordinates = itemId == TrackDefinition.OrbitalInteriorTransportId && (surface == 1 || surface == 4);
 
                     int triangleCount = bounds.Length;
                     for (int triangle = 0; triangle < triangleCount; triangle++)

@@ -134,7 +134,7 @@ internal static class TrackRenderPatches
     {
         // Only slots 0 to 3 are handled, the same range TryReadLink accepts for a neighbour's
         // slot.
-        if (slot >= 0 && slot < 4 && TrackTopology.IsNode(__instance, objId))
+        if (slot >= 0 && slot < TrackTopology.MaxEndpoints && TrackTopology.IsNode(__instance, objId))
             TrackRenderer.Dirty(__instance, objId);
     }
 
@@ -183,7 +183,7 @@ internal static class TrackTopology
         if (!IsNode(factory, entityId)) return false;
         factory.ReadObjectConn(entityId, slot, out output, out int candidate, out foreignSlot);
         if (!IsNode(factory, candidate)
-            || foreignSlot < 0 || foreignSlot >= 4
+            || foreignSlot < 0 || foreignSlot >= MaxEndpoints
             || factory.entityPool[candidate].protoId != factory.entityPool[entityId].protoId) return false;
         factory.ReadObjectConn(candidate, foreignSlot, out bool reverseOutput, out int reverseSlot, out _);
         // The neighbour must point back to this entity with the opposite direction, otherwise

@@ -90,7 +90,7 @@ internal static class TrackRenderer {
                 // live links; both are needed so a node that just lost a link is also remeshed.
                 if (geometry.TryGetValue(entityId, out var shape))changedNodes
                     .UnionWith(shape.Neighbors);
-                for (var end = 0; end < 4; end++) {
+                for (var end = 0; end < TrackTopology.MaxEndpoints; end++) {
                     if (!TrackTopology.TryReadLink(current, entityId, end, out
                             _, out var neighbor))continue;
                     changedNodes.Add(neighbor);
@@ -224,7 +224,7 @@ internal static class TrackRenderer {
             InputEnd = -1,
             OutputEnd = -1
         };
-        for (var end = 0; end < 4; end++) {
+        for (var end = 0; end < TrackTopology.MaxEndpoints; end++) {
             if (!TrackTopology.TryReadLink(factory, entityId, end, out var output, out
                     var neighbor) || shape.Neighbors.Contains(neighbor))continue;
             var otherEntity = factory.entityPool[neighbor];
@@ -384,7 +384,7 @@ internal static class TrackRenderer {
             TrackLighting.Apply(state.Properties);
             OrbitalTrackVisuals.ApplyEffects(factory,definition,key.Group,role,state
                 .Properties);
-            if(key.ItemId==6515
+            if(key.ItemId==TrackDefinition.OrbitalTransportId
                 &&(role==TrackSurfaceRole.Fittings||role==TrackSurfaceRole.Detail))
                 state.Properties.SetFloat(planetRadius,factory.planet.realRadius);
             state.Frame=Time.frameCount;
@@ -553,7 +553,7 @@ internal static class TrackRenderer {
             var mesh=chunk.DetailMeshes[2]?.Core;
             if(mesh==null||itemId>0&&chunk.Key.ItemId!=itemId)continue;
             var materials=OrbitalTrackAppearance.GetMaterials(GetDefinition(chunk.Key.ItemId));
-            SubmitStructureShadow(mesh,materials[(int)TrackSurfaceRole.Core],5
+            SubmitStructureShadow(mesh,materials[(int)TrackSurfaceRole.Core],TrackMesh.ShadowSurface
                 ,Matrix4x4.Translate(Origin(chunk.Key)),camera);
         }
     }
@@ -633,7 +633,7 @@ internal static class TrackRenderer {
         }
         var definition=GetDefinition(chunk.Key.ItemId);
         var corridorRadius=definition.WallRadius;
-        for(var lod=0;lod<3;lod++)corridorRadius=Mathf
+        for(var lod=0;lod<DetailLevelCount;lod++)corridorRadius=Mathf
             .Max(corridorRadius,TrackModelAssets.Get(definition.ItemId,lod)
                 .CrossSectionRadius);
         // Bounds.Expand adds to the full size. A corridor radius of 1.5 adds 4.6, which is 2.3 per
@@ -803,9 +803,9 @@ internal static class TrackRenderer {
             var direction = shape.Forward.normalized;
             foreach (var step in AppendPath(factory, key, target, walls, detailLevel,
                          [
-                             new TrackSample(shape.Center + offset - direction * 0.7f
+                             new TrackSample(shape.Center + offset - direction * TrackDefinition.IsolatedHalfLength
                                  , direction, shape.Up),
-                             new TrackSample(shape.Center + offset + direction * 0.7f
+                             new TrackSample(shape.Center + offset + direction * TrackDefinition.IsolatedHalfLength
                                  , direction , shape.Up)
                          ], capStart: true, capEnd: true)) yield return step;
         }
@@ -842,7 +842,7 @@ internal static class TrackRenderer {
             phases[index]=phase;
         }
         // Example: a capacity of 100 gives a scale of 5.12.
-        var textureScale=512f/capacity;
+        var textureScale=OrbitalTextureLayout.CoordinatePeriod/capacity;
         walls?.Path(samples,phases,textureScale,capStart,capEnd);
         foreach(var step in TrackModelWarp.Append(target,key.ItemId,detailLevel,samples
             ,phases,textureScale))yield return step;

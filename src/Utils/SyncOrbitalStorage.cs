@@ -31,7 +31,7 @@ namespace ProjectOrbitalRing.Utils
                 return OrbitalRingStorageCalculate.TrySetItemStorageLimit(
                     storage, ItemId, limit, validateAgainstStock);
             }
-            if (Kind != 0 || Slot < 0 || Slot >= 5 || (Value != 0 && Value != 1) ||
+            if (Kind != 0 || Slot < 0 || Slot >= StationStoreIsShares.SlotCount || (Value != 0 && Value != 1) ||
                 !storage.storageShare.TryGetValue(StationId, out StationStoreIsShares shares))
                 return false;
             shares[Slot] = Value == 1;

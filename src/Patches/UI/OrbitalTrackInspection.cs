@@ -13,6 +13,7 @@ using UnityEngine;
 using ProjectOrbitalRing.Patches.Logic;
 using ProjectOrbitalRing.Patches.Logic.OrbitalRing;
 using ProjectOrbitalRing.Patches.UI.UIOrbitalRingStorageWindow;
+using ProjectOrbitalRing.Rendering;
 
 namespace ProjectOrbitalRing.Patches.UI;
 
@@ -43,20 +44,20 @@ internal static class OrbitalTrackInspection
         var ring = data.Rings[ringIndex];
         switch (itemId)
         {
-            case 6515
+            case TrackDefinition.OrbitalTransportId
                 when IsConnectorComplete(ring, band) && HasTianshu(factory, ring):
                 __state = (TrackWindow.Storage, factory.planetId, ringIndex, 0);
                 // The original handler then runs with objId 0 instead of the track entity, and the
                 // postfix opens the storage window.
                 objId = 0;
                 break;
-            case 6516 when ring.isLowInsideRingComplete:
+            case TrackDefinition.OrbitalInteriorTransportId when ring.isLowInsideRingComplete:
                 // If a collider is found, the original handler inspects it instead of the track;
                 // no __state is recorded. If none is found, the track is inspected as usual.
                 if (ring.FindParticleColliderEntity(factory) is > 0 and var colliderId)
                     objId = colliderId;
                 break;
-            case 6517 when ring.isLowOutsideRingComplete:
+            case TrackDefinition.OrbitalPhotoncatapultId when ring.isLowOutsideRingComplete:
                 if (GlobalPowerSupplyPatches.FindGlobalPowerNode(factory) is > 0 and var nodeId)
                 {
                     __state = (TrackWindow.Power, factory.planetId, ringIndex, nodeId);
@@ -107,7 +108,7 @@ internal static class OrbitalTrackInspection
     /// </summary>
     private static int GetPowerNodeTitleItem(int protoId, UIPowerNodeWindow window) =>
         protoId == 0 && GlobalPowerSupplyPatches.IsGlobalPowerNode(in window.powerSystem.nodePool[window.nodeId])
-            ? 6517
+            ? TrackDefinition.OrbitalPhotoncatapultId
             : protoId;
 
     private static bool HasClosedPath(PlanetFactory factory, int entityId)

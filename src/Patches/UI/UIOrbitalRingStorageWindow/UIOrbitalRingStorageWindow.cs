@@ -568,8 +568,8 @@ namespace ProjectOrbitalRing.Patches.UI.UIOrbitalRingStorageWindow
         /// </summary>
         private CargoTile CreateCargoTile(int index)
         {
-            float x = 4 + (index % CargoColumns) * CargoStride;
-            float y = 4 + (index / CargoColumns) * CargoStride;
+            float x = CargoPadding + (index % CargoColumns) * CargoStride;
+            float y = CargoPadding + (index / CargoColumns) * CargoStride;
             RectTransform rect = Panel("item-tile-" + index, _cargoContent, x, y, CargoSize, CargoSize);
             // Sibling index + 1 places each tile after the selection fill and before the selection
             // frame, so the fill draws behind the tiles and the frame draws over them.
