@@ -157,13 +157,13 @@ internal static class AirBeltAppearance
         if (count == 0) return false;
 
         int lastIndex = count - 1;
-        int credibleIndex = path.belts[head ? 0 : lastIndex];
-        if (IsPathEnd(traffic.beltPool[credibleIndex], path.pathLength, head))
-            return IsAirBelt(traffic, credibleIndex);
+        int expectedBelt = path.belts[head ? 0 : lastIndex];
+        if (IsPathEnd(traffic.beltPool[expectedBelt], path.pathLength, head))
+            return IsAirBelt(traffic, expectedBelt);
 
-        int oppositeIndex = path.belts[head ? lastIndex : 0];
-        if (IsPathEnd(traffic.beltPool[oppositeIndex], path.pathLength, head))
-            return IsAirBelt(traffic, oppositeIndex);
+        int oppositeBelt = path.belts[head ? lastIndex : 0];
+        if (IsPathEnd(traffic.beltPool[oppositeBelt], path.pathLength, head))
+            return IsAirBelt(traffic, oppositeBelt);
 
         for (int i = 1; i < lastIndex; i++)
         {
@@ -211,7 +211,7 @@ internal static class AirBeltAppearance
     {
         MethodInfo pathLength = AccessTools.PropertyGetter(typeof(CargoPath), nameof(CargoPath.pathLength));
         MethodInfo batchIndex = AccessTools.Method(typeof(AirBeltAppearance), nameof(PathBatchIndex));
-        LocalBuilder startTail = generator.DeclareLocal(typeof(int));
+        LocalBuilder routedHead = generator.DeclareLocal(typeof(int));
 
         CodeMatcher matcher = new CodeMatcher(instructions);
         for (int i = 0; i < NativePathBatchCount; i++)
@@ -247,7 +247,7 @@ internal static class AirBeltAppearance
             {
                 matcher.InsertAndAdvance(
                     new CodeInstruction(OpCodes.Dup),
-                    new CodeInstruction(OpCodes.Stloc, startTail));
+                    new CodeInstruction(OpCodes.Stloc, routedHead));
             }
             matcher.Advance(1);
         }
@@ -261,7 +261,7 @@ internal static class AirBeltAppearance
             new CodeMatch(OpCodes.Ldc_I4),
             new CodeMatch(OpCodes.Mul));
         matcher.ThrowIfInvalid("Native path endpoint link is unavailable.");
-        matcher.Set(OpCodes.Ldloc, startTail);
+        matcher.Set(OpCodes.Ldloc, routedHead);
 
         return matcher.InstructionEnumeration();
     }

@@ -529,16 +529,16 @@ static class AirBeltPowerRenderer
         try
         {
             // The junction mesh, if any, is entry 0. With no supports, both LODs use it directly.
-            int springs = junctionMesh != null ? 1 : 0;
+            int firstSupport = junctionMesh != null ? 1 : 0;
             if (junctionMesh != null) parts.Insert(0, new CombineInstance
                 { mesh = junctionMesh, transform = Matrix4x4.identity });
             detailed = distant = junctionMesh;
-            if (parts.Count > springs)
+            if (parts.Count > firstSupport)
             {
                 CombineInstance[] supports = parts.ToArray();
-                detailed = CombineSupports(supports, springs,
+                detailed = CombineSupports(supports, firstSupport,
                     "air-support-lod0", "AirBelt.Power.Detail");
-                distant = CombineSupports(supports, springs,
+                distant = CombineSupports(supports, firstSupport,
                     "air-support-lod1",
                     "AirBelt.Power.Distant");
             }
@@ -610,11 +610,11 @@ static class AirBeltPowerRenderer
             // DirectionSpeeds is set only by a completed build, so chunks never built are skipped.
             // SqrDistance is 0 inside the bounds and is compared with 4900 and 22500.
             if (chunk.DirectionSpeeds == null || !GeometryUtility.TestPlanesAABB(frustum, chunk.Bounds)) continue;
-            float distance = chunk.Bounds.SqrDistance(origin);
-            if (distance > VisibleDistance * VisibleDistance) continue;
+            float sqrDistance = chunk.Bounds.SqrDistance(origin);
+            if (sqrDistance > VisibleDistance * VisibleDistance) continue;
             // Switch only at chunk granularity, avoiding half-hidden worldwide
             // gaps during ordinary camera motion around the 70 m boundary.
-            Mesh support = distance <= DetailedDistance * DetailedDistance ?
+            Mesh support = sqrDistance <= DetailedDistance * DetailedDistance ?
                 chunk.Detailed : chunk.Distant;
             if (support != null)
                 Graphics.DrawMesh(support, Matrix4x4.identity, SupportMaterial, 0, _cam, 0,
@@ -706,7 +706,7 @@ static class AirBeltPowerRenderer
         {
             int[] ducts = { belt.backInputId, belt.leftInputId, belt.rightInputId,
                 belt.outputId };
-            float bestBlock = -1f;
+            float bestClear = -1f;
             Quaternion bestRotation = junction.Rotation;
             // Sixteen 22.5° steps cover a full turn. Each candidate is scored by its worst duct as
             // 1 - dot² with the right-hand arm. An arm aimed straight along a duct scores 0, and
@@ -729,9 +729,9 @@ static class AirBeltPowerRenderer
                     float block = Mathf.Max(0f, Vector3.Dot(arm, direction));
                     candidateClear = Mathf.Min(candidateClear, 1f - block * block);
                 }
-                if (candidateClear > bestBlock)
+                if (candidateClear > bestClear)
                 {
-                    bestBlock = candidateClear;
+                    bestClear = candidateClear;
                     bestRotation = candidateRotation;
                 }
             }
@@ -876,13 +876,13 @@ static class AirBeltPowerRenderer
         float gradeChange = LocalGradeChange(traffic, beltId, start, end);
         gradeBreak = gradeChange >= GradeBreakAngle;
         Vector3 planetNormal = (start.pos + end.pos).normalized;
-        Vector3 first2 = Vector3.ProjectOnPlane(start.rot * Vector3.forward, planetNormal);
-        Vector3 second2 = Vector3.ProjectOnPlane(end.rot * Vector3.forward, planetNormal);
+        Vector3 firstHeading = Vector3.ProjectOnPlane(start.rot * Vector3.forward, planetNormal);
+        Vector3 secondHeading = Vector3.ProjectOnPlane(end.rot * Vector3.forward, planetNormal);
         float turn = 0f;
         // Headings within about 5.7° of the radial direction project too short to measure, leaving
         // the turn at 0.
-        if (first2.sqrMagnitude >= .01f && second2.sqrMagnitude >= .01f)
-            turn = Vector3.Angle(first2, second2);
+        if (firstHeading.sqrMagnitude >= .01f && secondHeading.sqrMagnitude >= .01f)
+            turn = Vector3.Angle(firstHeading, secondHeading);
         // A turn of exactly CornerAngle counts, and a grade break alone also makes a corner. The
         // returned angle is the larger of turn and grade change, for PreferCorner.
         if (!gradeBreak && turn < CornerAngle) return false;

@@ -304,10 +304,10 @@ namespace ProjectOrbitalRing.Rendering
             // DeltaAngle wraps the offset into -180..180 degrees; times the horizontal radius it
             // becomes an arc length. At radius 300, a 2 degree offset is about 10.5 units, inside
             // the 14 unit limit.
-            float radians = Mathf.DeltaAngle(seatLongitude * Mathf.Rad2Deg, actualLongitude * Mathf.Rad2Deg) * Mathf.Deg2Rad
+            float arcLength = Mathf.DeltaAngle(seatLongitude * Mathf.Rad2Deg, actualLongitude * Mathf.Rad2Deg) * Mathf.Deg2Rad
                 * new Vector2(position.x, position.z).magnitude;
             int track = itemId == TrackDefinition.OrbitalInteriorTransportId ? 0 : 1;
-            return Mathf.Abs(radians) <= 14f ? (ring * layout.StationCapacity + slot) * 2 + track : -1;
+            return Mathf.Abs(arcLength) <= 14f ? (ring * layout.StationCapacity + slot) * 2 + track : -1;
         }
 
         static IEnumerable<object> Rebuild(AttachmentBuild candidate)

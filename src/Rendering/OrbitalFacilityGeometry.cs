@@ -13,7 +13,7 @@ internal static class OrbitalFacilityGeometry
         Vector3 across, Vector3 up, Vector3 along, SeatState state)
     {
         // Vacant falls through to ServiceLight.
-        var fifth = state switch
+        var light = state switch
         {
             SeatState.Unavailable => OrbitalFacilityAttachments.Surface.UnavailableLight,
             SeatState.Connected => OrbitalFacilityAttachments.Surface.ConnectedLight,
@@ -23,7 +23,7 @@ internal static class OrbitalFacilityGeometry
             OrbitalFacilityAttachments.Surface.Armor,
             OrbitalFacilityAttachments.Surface.Recess,
             OrbitalFacilityAttachments.Surface.Metal,
-            fifth);
+            light);
     }
 
     internal static void AddAssembly(OrbitalAttachmentMesh[] surfaces, string name,

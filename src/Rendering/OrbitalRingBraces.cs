@@ -181,24 +181,24 @@ namespace ProjectOrbitalRing.Rendering
 
         internal static void Draw(PlanetFactory factory, Camera camera)
         {
-            var entities = factory?.planet?.factoryModel;
-            if (camera == null || entities == null || entities.disableFactoryEntities
-                || entities.gpuiManager == null || !entities.gpuiManager.renderEntity) return;
+            var factoryModel = factory?.planet?.factoryModel;
+            if (camera == null || factoryModel == null || factoryModel.disableFactoryEntities
+                || factoryModel.gpuiManager == null || !factoryModel.gpuiManager.renderEntity) return;
             TrackLighting.Apply(lighting);
             foreach (var pair in pairs.Values)
             {
                 if (pair.Factory != factory || !pair.Active) continue;
                 // Nothing is published yet, so there is nothing to draw.
                 if (pair.AvailableDetail == DetailCount) continue;
-                Color spawnerColor = pair.Band == 1
+                Color bandColor = pair.Band == 1
                     ? new Color(0.64f, 0.36f, 0.95f)
                     : new Color(0.1f, 0.9f, 0.28f);
                 // The pulse swings between 0.8 and 1.4 with a period of 3 seconds, and each ring
                 // is offset by 0.4 rad so neighbouring rings blink out of step.
                 var pulse = 1.1f + Mathf.Sin(Time.time * Mathf.PI * 2f / 3f + pair.Ring * 0.4f) * 0.3f;
                 // emission keeps the indicator readable without making it a point light
-                signalProperties.SetColor("_Color", Color.Lerp(spawnerColor, Color.white, 0.35f) * 0.4f);
-                signalProperties.SetColor("_EmissionColor", spawnerColor * pulse);
+                signalProperties.SetColor("_Color", Color.Lerp(bandColor, Color.white, 0.35f) * 0.4f);
+                signalProperties.SetColor("_EmissionColor", bandColor * pulse);
                 DrawPair(pair, camera);
             }
         }
@@ -415,10 +415,10 @@ namespace ProjectOrbitalRing.Rendering
             Vector3 side = Vector3.right;
             Vector3 outside = Vector3.down;
             float bank = accelerator ? 1.29f : 0.64f;
-            for (int side_index = 0; side_index < 2; side_index++)
+            for (int sideIndex = 0; sideIndex < 2; sideIndex++)
             {
                 // The two braces mirror each other across the ring plane.
-                float sign = side_index == 0 ? -1 : 1;
+                float sign = sideIndex == 0 ? -1 : 1;
                 Vector3 stationAnchor = -station * (accelerator ? 0.8f : 0.655f)
                     + outside * (sign * bank);
                 Vector3 trackAnchor = station * ((accelerator ? 0f : 0.574f) - rise)

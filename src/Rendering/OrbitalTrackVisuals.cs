@@ -53,9 +53,9 @@ internal static class OrbitalTrackVisuals
         // The first connected interior-transport neighbour decides the direction. From and to are
         // swapped by the output flag so the longitude step follows the flow. With no such
         // neighbour the direction is forward.
-        for (var direction = 0; direction < TrackTopology.MaxEndpoints; direction++)
+        for (var slot = 0; slot < TrackTopology.MaxEndpoints; slot++)
         {
-            factory.ReadObjectConn(entityId, direction, out var isOutput, out var otherEntity, out _);
+            factory.ReadObjectConn(entityId, slot, out var isOutput, out var otherEntity, out _);
             if (!IsEntity(factory, otherEntity) || factory.entityPool[otherEntity].protoId != TrackDefinition.OrbitalInteriorTransportId) continue;
 
             var fromPosition = factory.entityPool[isOutput ? entityId : otherEntity].pos;
@@ -117,10 +117,10 @@ internal static class OrbitalTrackVisuals
         properties.SetVector(textureTransform, new Vector4(1f, scaleY, 0f, flowOffset));
 
         var beatSpeed = 1.8f;
-        const float maximumPulse = 0.14f;
-        const float minimumPulse = 0.86f;
+        const float pulseAmplitude = 0.14f;
+        const float pulseCenter = 0.86f;
         // The pulse swings between 0.72 and 1.0.
-        var intensityBeat = minimumPulse + Mathf.Sin(visualTime * beatSpeed) * maximumPulse;
+        var intensityBeat = pulseCenter + Mathf.Sin(visualTime * beatSpeed) * pulseAmplitude;
         var brightness = 1.3f;
         if (detailSurface) brightness = 0.8f;
         else if (glassTrack) brightness = 4.8f;

@@ -63,12 +63,12 @@ internal sealed class TrackModelTemplate
             VertexSections[i] = section;
         }
         SectionCount = sections.Count;
-        var bounds3 = mesh.bounds;
-        LongitudinalBounds = new Vector2(bounds3.min.z, bounds3.max.z);
+        var meshBounds = mesh.bounds;
+        LongitudinalBounds = new Vector2(meshBounds.min.z, meshBounds.max.z);
         // This is the hypotenuse of the largest |x| and largest |y|. For example, |x| 3 and |y| 4
         // give a radius of 5.
-        CrossSectionRadius = new Vector2(Mathf.Max(Mathf.Abs(bounds3.min.x), Mathf.Abs(bounds3.max.x)),
-            Mathf.Max(Mathf.Abs(bounds3.min.y), Mathf.Abs(bounds3.max.y))).magnitude;
+        CrossSectionRadius = new Vector2(Mathf.Max(Mathf.Abs(meshBounds.min.x), Mathf.Abs(meshBounds.max.x)),
+            Mathf.Max(Mathf.Abs(meshBounds.min.y), Mathf.Abs(meshBounds.max.y))).magnitude;
         ReferenceArcLength = arcLength;
         // Maps a longitude span onto a 512-unit full turn. For example, a span of π/2 gives 0.25 ×
         // 512 = 128.

@@ -150,15 +150,15 @@ namespace ProjectOrbitalRing.Rendering
                 // Ratio of the real chord to the arc length the phase span implies. For example,
                 // span 0.1 with referenceLength 20 expects 2; a chord of 3 gives 1.5, so normal z
                 // is scaled by about 0.667. The Max caps the inverse at 10000.
-                float chordLength = 1f;
+                float longitudinalScale = 1f;
                 if (span > 1e-7f)
                 {
                     float chord = Vector3.Distance(first.Position, second.Position);
                     float expected = span * referenceLength;
-                    chordLength = chord / expected;
+                    longitudinalScale = chord / expected;
                 }
                 return new WarpFrame(center, tangent, up, side,
-                    1f / Mathf.Max(0.0001f, chordLength));
+                    1f / Mathf.Max(0.0001f, longitudinalScale));
             }
         }
 

@@ -185,10 +185,10 @@ internal static class TrackTopology
         if (!IsNode(factory, candidate)
             || foreignSlot < 0 || foreignSlot >= MaxEndpoints
             || factory.entityPool[candidate].protoId != factory.entityPool[entityId].protoId) return false;
-        factory.ReadObjectConn(candidate, foreignSlot, out bool reverseOutput, out int reverseSlot, out _);
+        factory.ReadObjectConn(candidate, foreignSlot, out bool reverseOutput, out int reverseNeighbor, out _);
         // The neighbour must point back to this entity with the opposite direction, otherwise
         // there is no link.
-        if (reverseSlot != entityId || reverseOutput == output) return false;
+        if (reverseNeighbor != entityId || reverseOutput == output) return false;
         neighbor = candidate;
         return true;
     }

@@ -175,19 +175,19 @@ namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
             var segments = new HashSet<int>();
             var first = 0;
             var coherent = true;
-            var attachmentNormalizationRequired = false;
+            var normalizationRequired = false;
             foreach (var node in nodes)
             {
                 if (first == 0 && node.ObjectId > 0) first = node.ObjectId;
                 if (node.BeltId > 0) segments.Add(factory.cargoTraffic.beltPool[node.BeltId].segPathId);
                 coherent &= node.Assignable;
-                attachmentNormalizationRequired |= !node.Canonical;
+                normalizationRequired |= !node.Canonical;
             }
             // Cargo on the affected paths is checked before anything changes. A false result
             // leaves the component untouched and marks it failed.
             if (!StructuralTrackCargo.CanNormalize(factory.cargoTraffic, segments)) return false;
             // Already canonical, so no writes are needed.
-            if (!attachmentNormalizationRequired) return true;
+            if (!normalizationRequired) return true;
 
             normalizationDepth++;
             try
@@ -331,7 +331,7 @@ namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
             foreach (var link in previewLinks) ConnectPreview(factory, link.Preview, link.Other, link.OtherObject);
             foreach (var pair in previewPorts)
             {
-                var (preview, cast) = pair.Key;
+                var (preview, forward) = pair.Key;
                 var (other, otherObject, declared) = pair.Value;
                 // An implied reverse end is applied only in reciprocal mode, and only when the
                 // preview itself was not rejected.
@@ -339,7 +339,7 @@ namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
                 // In reciprocal mode a link to another preview drops the object id, so the preview
                 // takes precedence.
                 if (reciprocalPorts && other != null) otherObject = 0;
-                if (cast) { preview.output = other; preview.outputObjId = otherObject; }
+                if (forward) { preview.output = other; preview.outputObjId = otherObject; }
                 else { preview.input = other; preview.inputObjId = otherObject; }
             }
             previewLinks.Clear();

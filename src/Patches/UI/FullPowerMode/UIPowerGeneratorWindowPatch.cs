@@ -124,11 +124,11 @@ namespace ProjectOrbitalRing.Patches.UI.FullPowerMode
         /// </summary>
         private const string LabelText = "全功率发电";
 
-        public UIFullPowerMode(GameObject gameObject1)
+        public UIFullPowerMode(GameObject gameObject)
         {
-            _uiButton = gameObject1.GetComponent<UIButton>();
-            _uiSwitch = gameObject1.GetComponent<UISwitch>();
-            _label = FindLabel(gameObject1.transform);
+            _uiButton = gameObject.GetComponent<UIButton>();
+            _uiSwitch = gameObject.GetComponent<UISwitch>();
+            _label = FindLabel(gameObject.transform);
             if (_label != null)
             {
                 var localizer = _label.GetComponent<Localizer>();

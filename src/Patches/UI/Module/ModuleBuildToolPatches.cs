@@ -309,7 +309,7 @@ namespace ProjectOrbitalRing.Patches.UI.Module
                     return;
                 }
 
-                var grafboxRect = grid.GratboxByCenterSize(castGroundPos, cursorSize);
+                var gratboxRect = grid.GratboxByCenterSize(castGroundPos, cursorSize);
                 // Reads the static overlap buffer that the tool's own DeterminePreviews left for
                 // this frame, since this runs as its postfix.
                 for (var i = 0; i < BuildTool._overlappedCount; i++)
@@ -321,7 +321,7 @@ namespace ProjectOrbitalRing.Patches.UI.Module
                     }
 
                     var pose = tool.GetObjectPose(id);
-                    if (!grid.IsPointInGratbox(pose.position, grafboxRect)
+                    if (!grid.IsPointInGratbox(pose.position, gratboxRect)
                         || !IsInBuildRange(tool, pose.position)
                         || !IsModuleCandidate(tool, id, levelDelta, out _, out _))
                     {
@@ -350,13 +350,13 @@ namespace ProjectOrbitalRing.Patches.UI.Module
             // target.
             for (var i = 0; i < raycast.castAllCount; i++)
             {
-                var castAll = raycast.castAll[i];
-                if (castAll.objType != EObjectType.Entity && castAll.objType != EObjectType.Prebuild)
+                var hit = raycast.castAll[i];
+                if (hit.objType != EObjectType.Entity && hit.objType != EObjectType.Prebuild)
                 {
                     continue;
                 }
 
-                var objId = castAll.objType == EObjectType.Entity ? castAll.objId : -castAll.objId;
+                var objId = hit.objType == EObjectType.Entity ? hit.objId : -hit.objId;
                 if (objId <= 0 || !IsInBuildRange(tool, tool.GetObjectPose(objId).position))
                 {
                     return;

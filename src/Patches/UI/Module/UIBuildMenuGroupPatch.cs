@@ -48,14 +48,14 @@ namespace ProjectOrbitalRing.Patches.UI.Module
         private UIButton _button;
         public bool IsChecked = true;
 
-        public UIMoudleCheckbox(GameObject gameObject1)
+        public UIMoudleCheckbox(GameObject gameObject)
         {
             // Expects the cloned layout: the tick image on child 0 and the label text on child 1.
-            _image = gameObject1.transform.GetChild(0).GetComponent<Image>();
+            _image = gameObject.transform.GetChild(0).GetComponent<Image>();
             _image.enabled = IsChecked;
-            _button = gameObject1.GetComponent<UIButton>();
+            _button = gameObject.GetComponent<UIButton>();
             _button.onClick += OnMoudleCheckboxClick;
-            var text = gameObject1.transform.GetChild(1).GetComponent<Text>();
+            var text = gameObject.transform.GetChild(1).GetComponent<Text>();
             // The label comes from a translation key.
             text.text = TranslateUtils.TranslateFromJson("插件");
         }

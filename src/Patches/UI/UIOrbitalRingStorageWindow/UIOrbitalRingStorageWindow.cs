@@ -351,9 +351,9 @@ namespace ProjectOrbitalRing.Patches.UI.UIOrbitalRingStorageWindow
         private OrbitalRingStorage GetCurrentStorage()
         {
             if (GameMain.mainPlayer?.factory?.planetId != _planetId) return null;
-            PlanetOrbitalRingData ds = OrbitalStationManager.Instance.GetPlanetOrbitalRingData(_planetId);
-            if (ds == null || _ringIndex < 0 || _ringIndex >= ds.Rings.Count) return null;
-            EquatorRing ring = ds.Rings[_ringIndex];
+            PlanetOrbitalRingData data = OrbitalStationManager.Instance.GetPlanetOrbitalRingData(_planetId);
+            if (data == null || _ringIndex < 0 || _ringIndex >= data.Rings.Count) return null;
+            EquatorRing ring = data.Rings[_ringIndex];
             // Keep an open panel safe if its ring was dismantled or otherwise removed.
             return ring.IsOneFull() ? ring.orbitalRingStorage : null;
         }
