@@ -54,8 +54,8 @@ internal static class AirBeltAppearance
         internal int PathStart = -1;
     }
 
-    private static readonly ConditionalWeakTable<CargoTraffic, AirBeltAppearance.AirBeltBatches> airBatches =
-        new ConditionalWeakTable<CargoTraffic, AirBeltAppearance.AirBeltBatches>();
+    private static readonly ConditionalWeakTable<CargoTraffic, AirBeltBatches> airBatches =
+        new ConditionalWeakTable<CargoTraffic, AirBeltBatches>();
     private static readonly AccessTools.FieldRef<CargoTraffic, BeltRenderingBatch[]> beltBatches =
         AccessTools.FieldRefAccess<CargoTraffic, BeltRenderingBatch[]>("beltRenderingBatch");
     private static readonly AccessTools.FieldRef<CargoTraffic, PathRenderingBatch[]> pathBatches =

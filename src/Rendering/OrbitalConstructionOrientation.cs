@@ -33,10 +33,8 @@ internal static class OrbitalConstructionOrientation
     private static void AlignPrebuild(ref PrebuildData prebuild)
     {
         bool isStructuralTrack =
-            global::ProjectOrbitalRing.Patches.Logic.OrbitalRing
-            .StructuralTrackPolicy.Enabled
-            && global::ProjectOrbitalRing.Patches.Logic.OrbitalRing
-            .StructuralTrackPolicy.IsTrackItem(prebuild.protoId);
+            StructuralTrackPolicy.Enabled
+            && StructuralTrackPolicy.IsTrackItem(prebuild.protoId);
         if (isStructuralTrack
             || TrackRenderer.IsRegistered(prebuild.protoId))
         {
@@ -61,10 +59,8 @@ internal static class OrbitalConstructionOrientation
     private static void AlignEntity(ref EntityData entity)
     {
         bool isStructuralTrack =
-            global::ProjectOrbitalRing.Patches.Logic.OrbitalRing
-            .StructuralTrackPolicy.Enabled
-            && global::ProjectOrbitalRing.Patches.Logic.OrbitalRing
-            .StructuralTrackPolicy.IsTrackItem(entity.protoId);
+            StructuralTrackPolicy.Enabled
+            && StructuralTrackPolicy.IsTrackItem(entity.protoId);
         if (isStructuralTrack
             || TrackRenderer.IsRegistered(entity.protoId))
         {

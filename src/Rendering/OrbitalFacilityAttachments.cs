@@ -128,11 +128,9 @@ namespace ProjectOrbitalRing.Rendering
             {
                 AttachmentBuild current = build;
                 long started = Stopwatch.GetTimestamp();
-                bool completed = false;
                 try
                 {
-                    completed = current.Work.MoveNext();
-                    if (completed) continue;
+                    if (current.Work.MoveNext()) continue;
                     // Slots that changed while the old snapshot was building remain current.
                     ObserveSlots(factory);
                     // ObserveSlots leaves build untouched when the scan still matches, which is

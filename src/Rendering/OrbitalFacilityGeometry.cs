@@ -84,7 +84,7 @@ internal static class OrbitalFacilityGeometry
         var up = entity.pos.normalized;
         var along = Vector3.Cross(up, Vector3.up).normalized;
         var across = Vector3.Cross(along, up).normalized;
-        var model = LDB.models.Select((int)entity.modelIndex);
+        var model = LDB.models.Select(entity.modelIndex);
         var mesh = model?.prefabDesc?.lodMeshes?[0];
         // Without a readable first LOD mesh there are no vertices to anchor to, so no arms are
         // built.

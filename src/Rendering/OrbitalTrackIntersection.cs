@@ -32,7 +32,7 @@ internal static class OrbitalTrackIntersection
     {
         // Starts inverted so an empty result leaves x > y.
         interval = new(float.PositiveInfinity, float.NegativeInfinity);
-        var mesh = LDB.models.Select((int)entity.modelIndex)?.prefabDesc?.lodMeshes?[0];
+        var mesh = LDB.models.Select(entity.modelIndex)?.prefabDesc?.lodMeshes?[0];
         if (mesh == null || !mesh.isReadable) return false;
         // Mesh.vertices returns a copy, so overwriting it in place leaves the mesh untouched.
         var vertices = mesh.vertices;
@@ -104,7 +104,7 @@ internal static class OrbitalTrackIntersection
             inverse = Quaternion.Inverse(entity.rot);
             // Tower up is the radial direction from the planet center.
             towerUp = entity.pos.normalized;
-            var mesh = LDB.models.Select((int)entity.modelIndex)?.prefabDesc?.lodMeshes?[0];
+            var mesh = LDB.models.Select(entity.modelIndex)?.prefabDesc?.lodMeshes?[0];
             if (mesh != null && mesh.isReadable)
             {
                 vertices = mesh.vertices;

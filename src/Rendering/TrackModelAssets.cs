@@ -109,8 +109,7 @@ internal static class TrackModelAssets
         if (shader == null || !shader.isSupported)
             throw new InvalidDataException("The orbital material shader is unavailable: " + name);
         // Returns a new copy owned by the caller. The master stays shared in the cache.
-        var material = new Material(master) { shader = shader };
-        return material;
+        return new Material(master) { shader = shader };
     }
 
     internal static Mesh Decoration(string name) => SharedAsset<Mesh>(name);

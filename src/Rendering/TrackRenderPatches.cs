@@ -179,9 +179,8 @@ internal static class TrackTopology
     {
         output = false;
         neighbor = 0;
-        int foreignSlot;
         if (!IsNode(factory, entityId)) return false;
-        factory.ReadObjectConn(entityId, slot, out output, out int candidate, out foreignSlot);
+        factory.ReadObjectConn(entityId, slot, out output, out int candidate, out int foreignSlot);
         if (!IsNode(factory, candidate)
             || foreignSlot < 0 || foreignSlot >= MaxEndpoints
             || factory.entityPool[candidate].protoId != factory.entityPool[entityId].protoId) return false;

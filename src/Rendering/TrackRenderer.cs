@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using ProjectOrbitalRing.Patches.Logic;
+using ProjectOrbitalRing.Patches.Logic.OrbitalRing;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
@@ -425,7 +425,7 @@ internal static class TrackRenderer {
     private static void RequestDetailBuild(PlanetFactory factory
         ,Chunk chunk,int level,DetailPriority priority=DetailPriority.Background)
     {
-        var preempt=(int)priority!=0;
+        var preempt=priority!=DetailPriority.Background;
         var visibleGeometryFrame=priority==DetailPriority.VisibleGeometry
             ?Time.frameCount
             :-1;
@@ -833,7 +833,7 @@ internal static class TrackRenderer {
         // same texture coordinates. Choose the nearest equivalent so no wall
         // billboards across the ring; the texture still wraps exactly.
         var origin = Origin(key);var phases=new float[samples.Count];
-        var capacity = global::ProjectOrbitalRing.Patches.Logic.OrbitalRing.PosTool
+        var capacity = PosTool
             .GetLayout(factory.planet).StationCapacity;
         for(var index=0;index<samples.Count;index++) {
             var phase=OrbitalTextureLayout.FacilityCoordinate(factory.planet,samples[index]

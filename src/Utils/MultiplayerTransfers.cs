@@ -71,8 +71,7 @@ namespace ProjectOrbitalRing.Utils
                 return;
             }
             int count = 1;
-            int inc;
-            player.TakeItemFromPlayer(ref itemId, ref count, out inc, fromPackage, bundle);
+            player.TakeItemFromPlayer(ref itemId, ref count, out int inc, fromPackage, bundle);
             if (count <= 0) return;
             Submit(new OrbitalRingItemRequest
             {
@@ -122,8 +121,7 @@ namespace ProjectOrbitalRing.Utils
                 !ModuleUpgradeTable.TryGetTarget(data.ItemId, levelDelta, out int itemId))
                 return;
             int count = 1;
-            int inc;
-            player.package.TakeTailItems(ref itemId, ref count, out inc, false);
+            player.package.TakeTailItems(ref itemId, ref count, out int inc, false);
             if (count < 1) return;
             Submit(new OrbitalRingItemRequest
             {
@@ -144,8 +142,7 @@ namespace ProjectOrbitalRing.Utils
             if (MultiplayerSync.IsRemoteFactoryRequest) return;
             int itemId = player.inhandItemId;
             int count = player.inhandItemCount;
-            int inc;
-            player.TakeItemFromPlayer(ref itemId, ref count, out inc, false, null);
+            player.TakeItemFromPlayer(ref itemId, ref count, out int inc, false, null);
             if (count <= 0) return;
             Submit(new OrbitalRingItemRequest
             {

@@ -80,7 +80,7 @@ namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
         /// True only if the container exists, has tmpEnabled false and a zero tmpCargoCount, and no
         /// listed path buffer holds the value 250 in the scanned range.
         /// </summary>
-        internal static bool CanNormalize(CargoTraffic traffic, System.Collections.Generic.HashSet<int> paths)
+        internal static bool CanNormalize(CargoTraffic traffic, HashSet<int> paths)
         {
             Bind(traffic);
             // The property pattern fails on a null container, so a missing container returns

@@ -100,8 +100,7 @@ namespace ProjectOrbitalRing.Patches.Logic.OrbitalRing
             // too.
             for (var index = 0; index < nodes.Count; ++index)
             {
-                var node = ReadNode(factory, nodes[index].ObjectId, nodes, visited);
-                nodes[index] = node;
+                nodes[index] = ReadNode(factory, nodes[index].ObjectId, nodes, visited);
             }
             return nodes;
         }

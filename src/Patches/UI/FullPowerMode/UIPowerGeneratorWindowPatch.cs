@@ -24,16 +24,14 @@ namespace ProjectOrbitalRing.Patches.UI.FullPowerMode
         [HarmonyPostfix, HarmonyPriority(Priority.Last)]
         public static void VFPreload_InvokeOnLoadWorkEnded_Postfix()
         {
-            var init = _obj == null;
-            if (init)
+            if (_obj == null)
             {
                 var groupTransform = GameObject.Find("UI Root/Overlay Canvas/In Game/Windows/Power Generator Window").transform;
                 _obj = new GameObject { name = "FullPowerMode" };
                 _obj.transform.SetParent(groupTransform, false);
                 _obj.transform.localPosition = new Vector3(235F, 0F, 0F);
-                var transform1 = _obj.transform;
                 var originalCheckbox = GameObject.Find("UI Root/Overlay Canvas/In Game/Windows/Power Generator Window/boost-switch");
-                var gameObject = Object.Instantiate(originalCheckbox, transform1);
+                var gameObject = Object.Instantiate(originalCheckbox, _obj.transform);
                 gameObject.transform.localScale = Vector3.one;
                 // Activates the clone even if the source switch was inactive when copied.
                 gameObject.SetActive(true);
@@ -107,7 +105,7 @@ namespace ProjectOrbitalRing.Patches.UI.FullPowerMode
                 _uiFullPowerMode.LocalPlanetId = __instance.factory.planetId;
                 var isSupported = FullPowerModePatches.IsSupported(powerGeneratorComponent);
                 _uiFullPowerMode.Refresh(isSupported && FullPowerModePatches.IsFullPowerMode(__instance.factory.planetId, __instance.generatorId));
-                _obj.gameObject.SetActive(isSupported);
+                _obj.SetActive(isSupported);
             }
         }
     }
@@ -169,8 +167,7 @@ namespace ProjectOrbitalRing.Patches.UI.FullPowerMode
             // Re-reads the state after Toggle instead of inverting locally, so the switch shows
             // whatever state FullPowerModePatches ends with.
             FullPowerModePatches.Toggle(LocalPlanetId, LocalPowerGeneratorId);
-            var isFullPowerMode = FullPowerModePatches.IsFullPowerMode(LocalPlanetId, LocalPowerGeneratorId);
-            Refresh(isFullPowerMode);
+            Refresh(FullPowerModePatches.IsFullPowerMode(LocalPlanetId, LocalPowerGeneratorId));
         }
 
         /// <summary>

@@ -26,16 +26,14 @@ namespace ProjectOrbitalRing.Patches.UI.Module
         [HarmonyPostfix, HarmonyPriority(Priority.Last)]
         public static void VFPreload_InvokeOnLoadWorkEnded_Postfix()
         {
-            var init = _obj == null;
-            if (init)
+            if (_obj == null)
             {
                 var groupTransform = GameObject.Find("UI Root/Overlay Canvas/In Game/Function Panel/Build Menu/ux-group").transform;
                 _obj = new GameObject { name = "MoudleCheckbox" };
                 _obj.transform.SetParent(groupTransform, false);
                 _obj.transform.localPosition = new Vector3(1000F, 90F, 0F);
-                var transform1 = _obj.transform;
                 var originalCheckbox = GameObject.Find("UI Root/Overlay Canvas/In Game/Function Panel/Build Menu/ux-group/checkbox-facilities");
-                var gameObject = Object.Instantiate(originalCheckbox, transform1);
+                var gameObject = Object.Instantiate(originalCheckbox, _obj.transform);
                 gameObject.transform.localScale = Vector3.one;
                 _uiMoudleCheckbox = new UIMoudleCheckbox(gameObject);
             }
