@@ -187,8 +187,8 @@ namespace ProjectOrbitalRing.Patches.UI.UIOrbitalRingStorageWindow
             _selectionFrame = Panel("selected-cargo-frame", _cargoContent, 0, 0, SelectionSize, SelectionSize);
             CreateFrame(_selectionFrame, SelectionSize, SelectionSize, SelectionOutline, 2);
             _selectionFrame.gameObject.SetActive(false);
-            _listEmptyTitle = Label(_cargoContent, "", 19, FooterControlsHeight, 74, 524, 36, TextColor, TextAnchor.MiddleCenter);
-            _listEmptyBody = Label(_cargoContent, "", 15, FooterControlsHeight, 118, 524, 88, Secondary, TextAnchor.UpperCenter);
+            _listEmptyTitle = Label(_cargoContent, "", 19, 28, 74, 524, 36, TextColor, TextAnchor.MiddleCenter);
+            _listEmptyBody = Label(_cargoContent, "", 15, 28, 118, 524, 88, Secondary, TextAnchor.UpperCenter);
 
             // The footer's y position here is provisional. ResizeCargoArea moves it below the last
             // tile row whenever the window height changes.
@@ -238,8 +238,8 @@ namespace ProjectOrbitalRing.Patches.UI.UIOrbitalRingStorageWindow
             _editorTitle.resizeTextMaxSize = 16;
             Label(_editor, T("CurrentLimit"), 13, 0, 40, 96, 20, Secondary);
             Label(_editor, T("DefaultLimit"), 13, 108, 40, 96, 20, Secondary);
-            _currentLimit = Label(_editor, "", 16, 0, CargoStride, 96, 30, Accent);
-            _defaultLimit = Label(_editor, "", 16, 108, CargoStride, 96, 30, TextColor);
+            _currentLimit = Label(_editor, "", 16, 0, 58, 96, 30, Accent);
+            _defaultLimit = Label(_editor, "", 16, 108, 58, 96, 30, TextColor);
             // Overflow wrapping keeps large limit values on one line even when "N0" formatting
             // makes them wider than the 96-unit column.
             _currentLimit.horizontalOverflow = HorizontalWrapMode.Overflow;
@@ -1101,7 +1101,7 @@ namespace ProjectOrbitalRing.Patches.UI.UIOrbitalRingStorageWindow
             // The average spray per item is inc / count in integer division, clamped to 0 through
             // 10. For example, inc 40 over 10 items gives 4, which fastIncArrowTable maps to a
             // mark. A mapped value of 0 shows no mark.
-            int avgSpray = count > 0 ? Mathf.Clamp(inc / count, 0, CargoColumns) : 0;
+            int avgSpray = count > 0 ? Mathf.Clamp(inc / count, 0, 10) : 0;
             int activeMark = Cargo.fastIncArrowTable[avgSpray];
             for (int i = 0; i < cargo.IncMarks.Length; i++)
                 cargo.IncMarks[i].enabled = activeMark == i + 1;
