@@ -1,5 +1,6 @@
 using System;
 using HarmonyLib;
+using ProjectOrbitalRing.Patches.Logic.OrbitalRing;
 using UnityEngine;
 
 namespace ProjectOrbitalRing.Rendering
@@ -27,7 +28,7 @@ internal static class OrbitalTrackVisuals
 
     private static int RingGroup(PlanetFactory factory, int entityId)
     {
-        var mark = Patches.Logic.OrbitalRing.PosTool.CalculateRingPosMark(factory.entityPool[entityId].pos, Patches.Logic.OrbitalRing.PosTool.GetLayout(factory.planet));
+        var mark = PosTool.CalculateRingPosMark(factory.entityPool[entityId].pos, PosTool.GetLayout(factory.planet));
         // Packs ring and band into one key that ApplyEffects unpacks with /4 and %4. Item2 = 2,
         // Item1 = 1 gives 9.
         return mark.Item2 * 4 + mark.Item1;
@@ -44,9 +45,9 @@ internal static class OrbitalTrackVisuals
 
     private static int TravelDirection(PlanetFactory factory, int entityId)
     {
-        if (Patches.Logic.OrbitalRing.StructuralTrackPolicy.Enabled)
+        if (StructuralTrackPolicy.Enabled)
         {
-            var mark = Patches.Logic.OrbitalRing.PosTool.CalculateRingPosMark(factory.entityPool[entityId].pos, Patches.Logic.OrbitalRing.PosTool.GetLayout(factory.planet));
+            var mark = PosTool.CalculateRingPosMark(factory.entityPool[entityId].pos, PosTool.GetLayout(factory.planet));
             return mark.Item2 == 1 ? -1 : 1;
         }
 
@@ -84,7 +85,7 @@ internal static class OrbitalTrackVisuals
 
         var layout = OrbitalTextureLayout.FromBand(factory.planet, itemId, band, definition.CenterHeight);
         var glassTrack = itemId == TrackDefinition.OrbitalInteriorTransportId;
-        var data = Patches.Logic.OrbitalRing.OrbitalStationManager.Instance.GetPlanetOrbitalRingData(factory.planet.id);
+        var data = OrbitalStationManager.Instance.GetPlanetOrbitalRingData(factory.planet.id);
         var ringIndex = ringGroup / 4;
         // A ring index past the stored rings counts as no ring, which leaves the track dark.
         var ring = data != null && ringIndex < data.Rings.Count ? data.Rings[ringIndex] : null;
@@ -155,7 +156,7 @@ internal static class OrbitalTrackVisuals
         }
     }
 
-    private static bool IsComplete(Patches.Logic.OrbitalRing.EquatorRing ring, int band, int itemId)
+    private static bool IsComplete(EquatorRing ring, int band, int itemId)
     {
         // Each track type reads its own completion flag, and only the outer structure track
         // depends on the band.
@@ -164,7 +165,7 @@ internal static class OrbitalTrackVisuals
         return band == 1 ? ring.isInsideRingComplete : ring.isOutsideRingComplete;
     }
 
-    private static bool IsColliderWorking(PlanetFactory factory, Patches.Logic.OrbitalRing.EquatorRing ring)
+    private static bool IsColliderWorking(PlanetFactory factory, EquatorRing ring)
     {
         var assemblers = factory.factorySystem?.assemblerPool;
         if (assemblers == null || !ring.IsOneFull() || !ring.isLowInsideRingComplete) return false;
@@ -176,7 +177,7 @@ internal static class OrbitalTrackVisuals
         {
             var pair = ring.GetPair(index);
             var assemblerId = pair.Item2;
-            if (pair.Item3 != Patches.Logic.OrbitalRing.EquatorRing.StationType.Assembler || assemblerId <= 0 || assemblerId >= assemblers.Length) continue;
+            if (pair.Item3 != EquatorRing.StationType.Assembler || assemblerId <= 0 || assemblerId >= assemblers.Length) continue;
 
             ref var assembler = ref assemblers[assemblerId];
             var entityId = assembler.entityId;
