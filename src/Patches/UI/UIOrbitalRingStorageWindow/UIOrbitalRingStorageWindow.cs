@@ -529,7 +529,7 @@ namespace ProjectOrbitalRing.Patches.UI.UIOrbitalRingStorageWindow
             }
             // The footer's y offset tracks the window height. For an 834-unit window it is 58 -
             // 834 = -776.
-            _cargoFooter.anchoredPosition = new Vector2(WindowPadding, CargoStride - windowHeight);
+            _cargoFooter.anchoredPosition = new Vector2(WindowPadding, 58 - windowHeight);
         }
 
         /// <summary>
